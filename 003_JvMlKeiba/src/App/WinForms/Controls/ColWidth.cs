@@ -1,0 +1,32 @@
+using System.Linq;
+
+namespace JvMlKeiba.Controls;
+
+public readonly struct ColWidth
+{
+    public string Sample { get; }
+
+    public int Count { get; }
+
+    private ColWidth(string sample, int count) { Sample = sample ?? ""; Count = count; }
+
+    public static implicit operator ColWidth(int halfChars) => Half(halfChars);
+
+    public static ColWidth Half(int chars) => new("0", chars);
+
+    public static ColWidth Full(int chars) => new("永", chars);
+
+    public static ColWidth Of(string sample, int count) => new(sample, count);
+
+    public static ColWidth Text(string text) => new(text, 1);
+
+    public static ColWidth Percent => Text("100.0");
+
+    public static ColWidth Hidden => new("", 0);
+
+    public bool IsHidden => Count <= 0 || Sample.Length == 0;
+
+    public string Measured() => IsHidden ? ""
+        : Sample.Length == 1 ? new string(Sample[0], Count)
+        : string.Concat(Enumerable.Repeat(Sample, Count));
+}

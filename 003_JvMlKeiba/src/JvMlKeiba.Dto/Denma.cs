@@ -1,0 +1,13 @@
+using JvMlKeiba.Domain;
+using JvMlKeiba.Domain.Entities;
+
+namespace JvMlKeiba.Dto;
+
+/// <summary>出馬表で使う出走レースのデータ。</summary>
+public sealed class Denma
+{
+    public Race? Race;
+    public List<RaceUma> RaceUmaList = new();
+    public RaceCode RaceCode;
+    public HaraimodoshiData? Haraimodoshi;
+}

@@ -1,0 +1,7 @@
+namespace JvMlKeiba.Domain.Backtest;
+
+public enum BacktestBetKind
+{
+    Tansho,
+    Fukusho,
+}

@@ -1,0 +1,10 @@
+namespace JvMlKeiba.Domain.Features;
+
+public enum FeatureKind
+{
+    Plain,
+    Ranked,
+    Chaku,
+    SireBmsChaku,
+    Smoothed,
+}

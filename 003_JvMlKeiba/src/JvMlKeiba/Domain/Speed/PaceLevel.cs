@@ -1,0 +1,10 @@
+namespace JvMlKeiba.Domain.Speed;
+
+public enum PaceLevel
+{
+    VeryHigh,
+    High,
+    Middle,
+    Slow,
+    VerySlow,
+}

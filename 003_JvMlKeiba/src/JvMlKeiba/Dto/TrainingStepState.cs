@@ -1,0 +1,8 @@
+namespace JvMlKeiba.Dto;
+
+public enum TrainingStepState
+{
+    Waiting,
+    Running,
+    Done,
+}

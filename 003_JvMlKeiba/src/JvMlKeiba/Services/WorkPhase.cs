@@ -1,0 +1,7 @@
+namespace JvMlKeiba.Services;
+
+public enum WorkPhase
+{
+    Before,
+    After,
+}

@@ -1,0 +1,9 @@
+namespace JvMlKeiba.Domain;
+
+public enum WorkStatus
+{
+    Done,
+    Missing,
+    Stale,
+    NotNeeded,
+}
