@@ -1,3 +1,4 @@
+using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Repository;
 

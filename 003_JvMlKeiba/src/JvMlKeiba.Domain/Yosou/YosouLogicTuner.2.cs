@@ -136,18 +136,3 @@ public static class YosouLogicTuner
         return Enumerable.Range(1, 19).Select(i => Math.Round(v[(int)Math.Round((v.Count - 1) * i / 20.0)], 2)).Distinct();
     }
 }
-
-public sealed class TunerResult
-{
-    public YosouLogic Logic { get; set; } = null!;
-    public TunerScore Before { get; set; }
-    public TunerScore After { get; set; }
-    public List<TunerChange> Changes { get; } = [];
-    public int Evaluations { get; set; }
-    public bool Cancelled { get; set; }
-}
-
-public sealed record TunerChange(string Rule, string What, double From, double To)
-{
-    public override string ToString() => $"{Rule}: {What}  {From:0.##} → {To:0.##}";
-}

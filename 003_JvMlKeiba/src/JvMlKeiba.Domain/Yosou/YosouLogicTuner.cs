@@ -27,6 +27,8 @@ public readonly record struct TunerScore(double FukushoRate, double TanshoReturn
 public sealed record TunerChange(string Rule, string What, double Before, double After)
 {
     public string ToS() => $"{Rule}: {What} {NumberText.Setting(Before)} → {NumberText.Setting(After)}";
+
+    public override string ToString() => $"{Rule}: {What}  {Before:0.##} → {After:0.##}";
 }
 
 public sealed class TunerResult

@@ -1,6 +1,7 @@
 using JvMlKeiba.Domain;
 using ScottPlot;
 using ScottPlot.WinForms;
+using Color = ScottPlot.Color;
 
 namespace JvMlKeiba.App;
 

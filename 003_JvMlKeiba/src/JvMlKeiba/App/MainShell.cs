@@ -70,7 +70,7 @@ internal interface IEntriesColumnLender : IEntriesColumnSource
     EntriesSortKey TabSortKey(int group, int item);
     RaceUma TabPastRun(RaceUma h, int group, int item);
     bool TabOpenCell(RaceUma h, int group, int item);
-    (CheckKind, string, string)? TabCheckTargetAt(RaceUma h, int group, int item);
+    (CheckKind Kind, string? Code, string? Name)? TabCheckTargetAt(RaceUma h, int group, int item);
     string TabToolTipAt(RaceUma h, int group, int item);
     bool TabIsMarkAt(int group, int item);
     bool TabIsUmaNameAt(int group, int item);

@@ -40,26 +40,12 @@ public enum NextRaceSignalKind
     Caution,
 }
 
-public enum OddsScale
-{
-    Standard,
-    Fukusho,
-}
-
 public enum PrcMovieKind
 {
     Normal,
     Patrol,
     Multi,
     Paddock,
-}
-
-public enum RaceWebSite
-{
-    Netkeiba,
-    JraResult,
-    Keibabook,
-    JraCourse,
 }
 
 public static class RecentPeriod

@@ -14,6 +14,9 @@ public enum BakenAllocation
 
     /// <summary>組ごとに自分で指定</summary>
     Manual,
+
+    /// <summary>合計金額をオッズの逆数で割り振る（払い戻し均等）</summary>
+    Even,
 }
 
 /// <summary>金額割り振り。</summary>

@@ -1,21 +1,5 @@
 namespace JvMlKeiba.Domain.Baken;
 
-public enum BakenAllocation
-{
-    Flat,
-    Even,
-    Manual,
-}
-
-public enum BakenMode
-{
-    Normal,
-    Box,
-    Nagashi,
-    Multi,
-    Formation,
-}
-
 public enum BakenStatus
 {
     Pending,

@@ -1,11 +1,5 @@
 namespace JvMlKeiba.Domain.Chokyo;
 
-public enum ChokyoCourse
-{
-    Hanro,
-    Wood,
-}
-
 public static class OikiriPeriod
 {
     public const int FinalFrom = 1;

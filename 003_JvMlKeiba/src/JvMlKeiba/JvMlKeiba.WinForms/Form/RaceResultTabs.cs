@@ -5,7 +5,7 @@ using JvMlKeiba.Controls;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Dto;
-using JvMlKeiba.Services.TableExport;
+using static JvMlKeiba.Services.TableExport;
 using static JvMlKeiba.Domain.Analytics.PyMath;
 
 namespace JvMlKeiba.App;

@@ -6,9 +6,6 @@ using JvMlKeiba.Domain.Entities;
 
 namespace JvMlKeiba.Domain;
 
-/// <summary>ワークフロー状態（取込の「済／古／未」の判定結果）。表示は WorkStatusView.</summary>
-public enum WorkStatus { Done, Missing, Stale, Na }
-
 /// <summary>
 /// ワークフロー状態の表示（記号・背景色）と、作業が必要かの判定。
 /// </summary>

@@ -50,27 +50,3 @@ public sealed record RankedValue(
         };
     }
 }
-
-/// <summary>勝利/連対/複勝の集計値（値・平滑化値・ロジット・順位・順位率・上位フラグ・偏差値・標準偏差・絶対順位）</summary>
-public sealed record SmoothedRatio(
-    double? Raw,
-    double? Smoothed,
-    double? Logit,
-    int? Rank,
-    double? RankRatio,
-    int? IsTop3,
-    int? IsTop5,
-    double? Hensachi,
-    double? Std,
-    int? AbsoluteRank);
-
-/// <summary>着順の内訳（総数・1着・2着・3着・着外）と勝率・連対率・複勝率。</summary>
-public sealed record ChakuRatio(
-    int? Total,
-    int? Chaku1,
-    int? Chaku2,
-    int? Chaku3,
-    int? Chakugai,
-    SmoothedRatio Win,
-    SmoothedRatio Rentai,
-    SmoothedRatio Fukusho);

@@ -5,11 +5,6 @@ using JvMlKeiba.Domain.Entities;
 
 namespace JvMlKeiba.Domain.Yosou;
 
-/// <summary>
-/// 印の作用（加点・減点・軸にしない）。
-/// </summary>
-public enum LogicAction { Add, Subtract, NotJiku }
-
 /// <summary>印の作用ごとの表示色。</summary>
 public static class LogicActionColor
 {
