@@ -55,6 +55,7 @@ public static class KolArchive {
 
     private static List<KolCommentRecord> ReadLzh(string path) {
         var tar = Path.Combine(Environment.SystemDirectory, "tar.exe");
+        if (!File.Exists(tar)) tar = "/usr/bin/bsdtar"; // Mono（Linux）: libarchive-tools の bsdtar が lzh を読みます
         if (!File.Exists(tar)) throw new InvalidDataException($"lzh を展開する tar.exe がありません（{tar}）");
 
         var temp = Path.Combine(Path.GetTempPath(), "JvMlKeiba_kol_" + Guid.NewGuid().ToString("N"));

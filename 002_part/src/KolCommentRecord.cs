@@ -138,7 +138,7 @@ public sealed class KolCommentRecord {
     /// </summary>
     public byte[] ToBytes() {
         var buffer = new byte[Length];
-        Array.Fill(buffer, (byte)0x20);
+        buffer.AsSpan().Fill((byte)0x20);
         Put(buffer, 0, 2, KolPlaceCode);
         Put(buffer, 2, 4, Year);
         Put(buffer, 6, 2, Kaiji);
@@ -180,11 +180,17 @@ public sealed class KolCommentRecord {
         if (string.IsNullOrEmpty(value)) return;
         var encoding = Sjis;
         var written = 0;
-        foreach (var rune in value.EnumerateRunes()) {
+        foreach (var rune in EnumerateRunes(value)) {
             var encoded = encoding.GetBytes(rune.ToString());
             if (written + encoded.Length > length) return;
             Array.Copy(encoded, 0, bytes, start + written, encoded.Length);
             written += encoded.Length;
         }
+    }
+
+    /// <summary>文字（サロゲートペアは 2 つで 1 文字）ごとに切り出します（.NET Framework に Rune がないため）。</summary>
+    private static IEnumerable<string> EnumerateRunes(string value) {
+        for (var i = 0; i < value.Length; i += char.IsSurrogatePair(value, i) ? 2 : 1)
+            yield return value.Substring(i, char.IsSurrogatePair(value, i) ? 2 : 1);
     }
 }

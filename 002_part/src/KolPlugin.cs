@@ -15,7 +15,9 @@ public sealed class KolPlugin : IPlugin {
     /// <param name="host">確認・タイトル同期・通知・色・馬とコメントを引く窓口。</param>
     public void Initialize(IPluginHost host) {
         // Shift_JIS は .NET が初期の状態で持っていません（競馬道のファイルはこれです）。
+#if NET
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+#endif
 
         host.AddMenuItem(PluginMenu.Data, "競馬道のコメントの取り込み(&K)", () => {
             if (_form is { IsDisposed: false }) {

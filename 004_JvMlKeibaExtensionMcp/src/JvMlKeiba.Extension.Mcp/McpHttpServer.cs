@@ -60,7 +60,7 @@ public sealed class McpHttpServer : IDisposable
         while (!_stop.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
+            try { client = await _listener.AcceptTcpClientAsync(); }
             catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException)
             { return; }
             _ = Task.Run(() => Serve(client));
@@ -160,12 +160,12 @@ public sealed class McpHttpServer : IDisposable
         };
 
         var head = new StringBuilder();
-        head.Append(CultureInfo.InvariantCulture, $"HTTP/1.1 {status} {reason}\r\n");
+        head.Append(FormattableString.Invariant($"HTTP/1.1 {status} {reason}\r\n"));
         if (json is not null)
         {
             head.Append("Content-Type: application/json; charset=utf-8\r\n");
         }
-        head.Append(CultureInfo.InvariantCulture, $"Content-Length: {body.Length}\r\n");
+        head.Append(FormattableString.Invariant($"Content-Length: {body.Length}\r\n"));
         head.Append(keepAlive ? "Connection: keep-alive\r\n" : "Connection: close\r\n");
         head.Append(extraHeaders);
         head.Append("\r\n");
@@ -212,7 +212,7 @@ public sealed class McpHttpServer : IDisposable
         if (requestLine.Length < 2) { return null; }
 
         var request = new Request { Method = requestLine[0].ToUpperInvariant(), Target = requestLine[1] };
-        foreach (var line in lines[1..])
+        foreach (var line in lines.Skip(1))
         {
             var colon = line.IndexOf(':');
             if (colon > 0)

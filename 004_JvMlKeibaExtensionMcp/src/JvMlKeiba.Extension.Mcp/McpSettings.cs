@@ -18,4 +18,13 @@ public sealed class McpSettings
     public const int DefaultPort = 51874;
 
     public const string FileName = "mcp.json";
+
+    /// <summary><paramref name="dir"/> の <c>mcp.json</c> を読む。ファイルがなければ既定値。</summary>
+    public static McpSettings Load(string dir)
+    {
+        var path = Path.Combine(dir, FileName);
+        if (!File.Exists(path)) { return new McpSettings(); }
+        return JsonSerializer.Deserialize<McpSettings>(File.ReadAllText(path),
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new McpSettings();
+    }
 }

@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Text.Json;
 using JvMlKeiba.Plugin;
 
@@ -96,27 +95,28 @@ internal static class PluginManager
 	/// <summary>
 	/// 拡張機能ごとの入れ物です。本体の約束ごと（JvMlKeiba.Plugin）と本体が読み込み済みの dll は共有し、
 	/// それ以外の dll は拡張機能の入れ物から探して使います。
-	/// （拡張機能どうしの型は共有しない作りです。）
+	/// （.NET Framework には AssemblyLoadContext がないので、Assembly.LoadFrom と AssemblyResolve で同じことをします。）
 	/// </summary>
-	private sealed class PluginLoadContext : AssemblyLoadContext
+	private sealed class PluginLoadContext
 	{
-		private readonly AssemblyDependencyResolver _resolver;
+		private static readonly List<string> _dirs = new();
 
-		public PluginLoadContext(string mainAssemblyPath) : base(isCollectible: false)
-			=> _resolver = new AssemblyDependencyResolver(mainAssemblyPath);
+		static PluginLoadContext() => AppDomain.CurrentDomain.AssemblyResolve += (_, e) => Load(new AssemblyName(e.Name));
 
-		protected override Assembly? Load(AssemblyName name)
+		public PluginLoadContext(string mainAssemblyPath)
 		{
-			if (name.Name == typeof(IPlugin).Assembly.GetName().Name) return null; // 約束ごとは本体の分
-			if (AssemblyLoadContext.Default.Assemblies.Any(a => a.GetName().Name == name.Name)) return null; // 本体と共有
-			var path = _resolver.ResolveAssemblyToPath(name);
-			return path == null ? null : LoadFromAssemblyPath(path);
+			lock (_dirs) _dirs.Add(Path.GetDirectoryName(mainAssemblyPath)!);
 		}
 
-		protected override nint LoadUnmanagedDll(string unmanagedDllName)
+		public Assembly LoadFromAssemblyPath(string path) => Assembly.LoadFrom(path);
+
+		private static Assembly? Load(AssemblyName name)
 		{
-			var path = _resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
-			return path == null ? IntPtr.Zero : LoadUnmanagedDllFromPath(path);
+			var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name);
+			if (loaded != null) return loaded; // 約束ごと・本体と共有
+			string? path;
+			lock (_dirs) path = _dirs.Select(d => Path.Combine(d, name.Name + ".dll")).FirstOrDefault(File.Exists);
+			return path == null ? null : Assembly.LoadFrom(path);
 		}
 	}
 }
