@@ -23,7 +23,7 @@ internal static class CellColors
     }
 
     /// 指数・偏差値の表示。丸め後の値で水準色・太字
-    public static string IndexText(ref CellStyle style, double? raw, int digits, Func<double, Color> color)
+    public static string IndexText(this ref CellStyle style, double? raw, int digits, Func<double, Color> color)
     {
         if (raw is not { } v) return "";
         var r = PyMath.Round(v, digits);
@@ -139,7 +139,7 @@ internal static class CellColors
     }
 
     /// チェックマークの色。無ければ false
-    public static bool PaintCheck(ref CellStyle style, CheckMark? mark)
+    public static bool PaintCheck(this ref CellStyle style, CheckMark? mark)
     {
         if (mark?.Color is not { } c) return false;
         style.Back = c;
@@ -157,7 +157,7 @@ internal static class CellColors
     }
 
     /// 開催場のバッジ色
-    public static void PaintTrack(ref CellStyle style, Track track)
+    public static void PaintTrack(this ref CellStyle style, Track track)
     {
         if (track.BadgeBackColor.IsEmpty) return;
         style.Back = track.BadgeBackColor;
