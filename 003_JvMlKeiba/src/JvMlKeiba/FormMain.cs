@@ -313,8 +313,8 @@ public partial class FormMain : Form
     {
         var today = Domain.Date8.ToDate8(DateTime.Today);
         var yesterday = Domain.Date8.ToDate8(DateTime.Today.AddDays(-1));
-        return _services!.Race.GetNeighborRaceDate(yesterday, before: true, jraOnly: true, doStrictCheck: true)
-            ?? _services!.Race.GetNeighborRaceDate(today, before: false, jraOnly: true, doStrictCheck: true)
+        return _services!.Race.GetNeighborRaceDate(yesterday, forward: false, jraOnly: true, skipEntryListOnly: true)
+            ?? _services!.Race.GetNeighborRaceDate(today, forward: true, jraOnly: true, skipEntryListOnly: true)
             ?? today;
     }
 

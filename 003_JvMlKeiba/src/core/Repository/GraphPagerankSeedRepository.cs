@@ -11,7 +11,7 @@ public sealed class GraphPagerankSeedRepository
     private GraphPagerankSeedFile? _seed;
     private bool _opened;
 
-    public GraphPagerankSeedRepository(string dir, int lookbackDays)
+    public GraphPagerankSeedRepository(string? dir, int lookbackDays)
     {
         _path = Path.Combine(dir ?? DefaultDir, SeedFileName);
         _lookbackDays = lookbackDays;

@@ -229,7 +229,7 @@ public sealed class TrueSkill
         // メッセージは因子ごとに保持する必要があるため class。Python でも全体で参照共有されており、
         // 構造体にすると値の代入で他因子のメッセージから参照できなくなる。
         // キーは因子をインスタンスとして比較するため参照等価でよい。
-        public readonly Dictionary<object, Gaussian> Messages = new(ReferenceEqualityComparer.Instance);
+        public readonly Dictionary<object, Gaussian> Messages = new(); // net48: 因子は Equals を上書きしないので既定の比較が参照等価
 
         public Gaussian Value;
 

@@ -152,7 +152,7 @@ public sealed class PercentileAnalysisService
     {
         var tables = Enumerable.Range(0, count).Select(_ => new IndexRankTable()).ToArray();
 
-        var date = _raceRepository.FindByRaceDate(from).Count > 0 ? from : _raceRepository.FindNeighborRaceDate(from, isNext: true);
+        var date = _raceRepository.FindByRaceDate(from).Count > 0 ? from : _raceRepository.FindNeighborRaceDate(from, forward: true);
         while (date != null && string.CompareOrdinal(date, to) <= 0)
         {
             if (cancelled != null && cancelled()) return null;
@@ -177,7 +177,7 @@ public sealed class PercentileAnalysisService
                 }
             }
 
-            date = _raceRepository.FindNeighborRaceDate(date, isNext: true);
+            date = _raceRepository.FindNeighborRaceDate(date, forward: true);
         }
         return tables;
     }
@@ -243,7 +243,7 @@ public sealed class PercentileAnalysisService
         var host = new Dictionary<(string, string), ChakujunValueCollector>();
         var thisPlace = new Dictionary<(string, string), ChakujunValueCollector>();
 
-        var date = _raceRepository.FindByRaceDate(from).Count > 0 ? from : _raceRepository.FindNeighborRaceDate(from, isNext: true);
+        var date = _raceRepository.FindByRaceDate(from).Count > 0 ? from : _raceRepository.FindNeighborRaceDate(from, forward: true);
         while (date != null && string.CompareOrdinal(date, to) <= 0)
         {
             if (cancelled != null && cancelled()) return null;
@@ -268,7 +268,7 @@ public sealed class PercentileAnalysisService
                     At(h.RaceCode.Place.IsOmote ? host : thisPlace, key).Add(chakujun, value, race1);
             }
 
-            date = _raceRepository.FindNeighborRaceDate(date, isNext: true);
+            date = _raceRepository.FindNeighborRaceDate(date, forward: true);
         }
 
         var table = new PercentileAnalysisTable { Digits = digits };

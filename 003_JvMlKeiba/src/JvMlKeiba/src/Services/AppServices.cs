@@ -332,7 +332,7 @@ public sealed class AppServices
         var externalOddsRepository = new Repository.ExternalOddsRepository(store.Dir);
         var sokuhouService = new SokuhouService(new Repository.SokuhouRepository(store), new Repository.KishuRepository(store), externalOddsRepository);
 
-        var umaRatingSeedRepository = new Repository.UmaRatingSeedRepository(fromYmd: "20000101");
+        var umaRatingSeedRepository = new Repository.UmaRatingSeedRepository(null, startDate: "20000101");
         var denmaService = new DenmaService(
             raceRepository,
             raceUmaRepository,
@@ -370,7 +370,7 @@ public sealed class AppServices
             new KishuKyakushitsuAnalyticsService(raceRepository, raceUmaRepository, kishuKyakushitsuAnalyticsRepository),
             new RaceUmaLapService(raceRepository, raceUmaRepository, raceUmaLapRepository),
             new UmaRatingService(raceRepository, raceUmaRepository, umaRatingRepository, umaRatingSeedRepository),
-            new GraphPagerankService(raceRepository, raceUmaRepository, graphPagerankRepository, new Repository.GraphPagerankSeedRepository()),
+            new GraphPagerankService(raceRepository, raceUmaRepository, graphPagerankRepository, new Repository.GraphPagerankSeedRepository(null, GraphPagerankService.LookbackDays)),
             courseCharacteristicsService,
             new RaceUmaCommentService(raceUmaCommentRepository),
             chokyoService,

@@ -106,8 +106,8 @@ public sealed class RaceUmaDerivedService
     private bool IsComputedDate(string date)
     {
         if (_derivedRepository.AnyOnRaceDate(date)) return true;
-        var prev = _raceRepository.FindNeighborRaceDate(date, ascending: false);
-        var next = _raceRepository.FindNeighborRaceDate(date, ascending: true);
+        var prev = _raceRepository.FindNeighborRaceDate(date, forward: false);
+        var next = _raceRepository.FindNeighborRaceDate(date, forward: true);
         return prev != null && next != null
             && _derivedRepository.AnyOnRaceDate(prev) && _derivedRepository.AnyOnRaceDate(next);
     }
@@ -163,7 +163,7 @@ public sealed class RaceUmaDerivedService
 
         // 対象期間の開催日を順にたどり、レースごとの事前計算と対象馬の収集を行う。
         var curDate = _raceRepository.FindByRaceDate(startDate).Count > 0
-            ? startDate : _raceRepository.FindNeighborRaceDate(startDate, ascending: true);
+            ? startDate : _raceRepository.FindNeighborRaceDate(startDate, forward: true);
         while (curDate != null && string.CompareOrdinal(curDate, endDate) <= 0)
         {
             foreach (var race in _raceRepository.FindByRaceDate(curDate))
@@ -203,7 +203,7 @@ public sealed class RaceUmaDerivedService
                 if (pick != null) paceByRace[race.RaceCode.Value] = pick;
             }
             progress?.Invoke($"出走馬派生データ: 対象を収集しています… {curDate}（{targetRaceCodes.Count:0} 頭）");
-            curDate = _raceRepository.FindNeighborRaceDate(curDate, ascending: true);
+            curDate = _raceRepository.FindNeighborRaceDate(curDate, forward: true);
         }
 
         // 騎手の同場成績: 対象期間とその前 KishuSamePlaceYears 年の確定済み騎乗から
@@ -339,7 +339,7 @@ public sealed class RaceUmaDerivedService
     {
         var counter = new KishuSamePlaceCounter();
         var curDate = _raceRepository.FindByRaceDate(fromDate).Count > 0
-            ? fromDate : _raceRepository.FindNeighborRaceDate(fromDate, ascending: true);
+            ? fromDate : _raceRepository.FindNeighborRaceDate(fromDate, forward: true);
         while (curDate != null && string.CompareOrdinal(curDate, toDate) <= 0)
         {
             foreach (var race in _raceRepository.FindByRaceDate(curDate))
@@ -355,7 +355,7 @@ public sealed class RaceUmaDerivedService
                 }
             }
             progress?.Invoke($"出走馬派生データ: 騎手の騎乗を収集しています… {curDate}");
-            curDate = _raceRepository.FindNeighborRaceDate(curDate, ascending: true);
+            curDate = _raceRepository.FindNeighborRaceDate(curDate, forward: true);
         }
         return counter;
     }
