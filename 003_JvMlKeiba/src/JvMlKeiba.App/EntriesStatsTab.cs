@@ -13,10 +13,10 @@ internal sealed class EntriesStatsTab
 
     private static readonly GridColumn[] StatColumns =
     [
-        new("1", ColWidth.Count, AlignRight),
-        new("2", ColWidth.Count, AlignRight),
-        new("3", ColWidth.Count, AlignRight),
-        new("外", ColWidth.Count, AlignRight),
+        new("1", ColWidth.Narrow, AlignRight),
+        new("2", ColWidth.Narrow, AlignRight),
+        new("3", ColWidth.Narrow, AlignRight),
+        new("外", ColWidth.Narrow, AlignRight),
         new("勝率", ColWidth.Percent, AlignRight),
         new("連率", ColWidth.Percent, AlignRight),
         new("複率", ColWidth.Percent, AlignRight),

@@ -70,9 +70,9 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         var btnSameCondition = Button("同条件", ToolIcons.SameCondition(icon),
             "このレースと同じ条件（競馬場・距離・クラス・牝馬限定）の、このレースの日から2年前までの" +
             "レースを、レース検索の画面に表示します（馬場が確定していなければ馬場は条件に含めない）",
-            () => _main.ShowRaceSearch(RaceSearchCondition.SameCondition(_denma!.Race!, _denma.Race!.RaceDate)));
+            () => _main.ShowRaceSearch(RaceSearchCondition.SameAs(_denma!.Race!)));
         _btnSameName = Button("同レース", ToolIcons.SameName(icon), SameNameTip,
-            () => _main.ShowRaceSearch(RaceSearchCondition.SameName(_denma!.Race!, _denma.Race!.RaceDate)!));
+            () => _main.ShowRaceSearch(RaceSearchCondition.SameName(_denma!.Race!)!));
         var btnHistory = Button("戦歴", ToolIcons.History(icon), "出走馬すべての、このレースの日より前の戦歴を、レース馬検索の画面に表示します" +
                                                "（馬番順に、馬ごとに新しいレースから）", ShowPastRaces);
         var btnTaisen = Button("対戦", ToolIcons.Taisen(icon),

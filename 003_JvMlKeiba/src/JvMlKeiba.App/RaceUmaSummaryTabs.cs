@@ -124,9 +124,9 @@ internal sealed class RaceUmaSummaryTabs
     internal static GridColumn[] ColumnsOf(string caption, ColWidth width) =>
     [
         new(caption, width, AlignLeft) { LeftHeader = true },
-        new("1着", ColWidth.Count, AlignRight) { Grow = true },
-        new("2着", ColWidth.Count, AlignRight) { Grow = true },
-        new("3着", ColWidth.Count, AlignRight) { Grow = true },
+        new("1着", ColWidth.Narrow, AlignRight) { Grow = true },
+        new("2着", ColWidth.Narrow, AlignRight) { Grow = true },
+        new("3着", ColWidth.Narrow, AlignRight) { Grow = true },
         new("着外", ColWidth.Wide, AlignRight) { Grow = true },
         new("計", ColWidth.Wide, AlignRight) { Grow = true },
         new("勝率", ColWidth.Wide, AlignRight),

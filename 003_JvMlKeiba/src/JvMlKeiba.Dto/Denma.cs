@@ -10,4 +10,7 @@ public sealed class Denma
     public List<RaceUma> RaceUmaList = new();
     public RaceCode RaceCode;
     public HaraimodoshiData? Haraimodoshi;
+
+    /// <summary>出走馬（<see cref="RaceUmaList"/>）。</summary>
+    public List<RaceUma> Uma => RaceUmaList;
 }

@@ -58,9 +58,9 @@ public sealed class RaceSearchCondition
             Hinba = race.Kigo.IsHinba,
         };
         condition.PlaceCodes.Add(race.RaceCode.Place.Code);
-        var group = RaceUmaSearchCondition.JoukenGroups.FirstOrDefault(g => race.Joken.JokenCode == g.Code
-            && (g.GradeCodes == null || g.GradeCodes.Contains(race.Joken.GradeCode)));
-        if (group.Caption != null) condition.Joukens.Add(group.Caption);
+        var group = RaceUmaSearchCondition.JoukenGroups.FirstOrDefault(g => race.Joken.JokenCode == g.Joken
+            && (g.Grade == null || g.Grade.Contains(race.Joken.GradeCode)));
+        if (group.Name != null) condition.Joukens.Add(group.Name);
         return condition;
     }
 
@@ -139,7 +139,7 @@ public sealed class RaceSearchCondition
             items.Add("距離＝" + KyoriFrom?.ToString(CultureInfo.InvariantCulture) + "〜" + KyoriTo?.ToString(CultureInfo.InvariantCulture));
         Codes("種別", ShubetsuCodes, c => new Shubetsu(c).ToS());
         if (Joukens.Count > 0)
-            items.Add("条件＝" + string.Join("・", RaceUmaSearchCondition.JoukenGroups.Select(g => g.Caption).Where(Joukens.Contains)));
+            items.Add("条件＝" + string.Join("・", RaceUmaSearchCondition.JoukenGroups.Select(g => g.Name).Where(Joukens.Contains)));
         if (Hinba) items.Add("牝馬限定");
         return items;
     }
@@ -168,9 +168,9 @@ public sealed class RaceSearchCondition
         if (KyoriTo is { } kt && race.Kyori.ToI > kt) return false;
         if (Hinba && !race.Kigo.IsHinba) return false;
         if (PlaceCodes.Count > 0 && !PlaceCodes.Contains(race.RaceCode.Place.Code)) return false;
-        if (Joukens.Count > 0 && !RaceUmaSearchCondition.JoukenGroups.Any(g => Joukens.Contains(g.Caption)
-            && race.Joken.JokenCode == g.Code
-            && (g.GradeCodes == null || g.GradeCodes.Contains(race.Joken.GradeCode))))
+        if (Joukens.Count > 0 && !RaceUmaSearchCondition.JoukenGroups.Any(g => Joukens.Contains(g.Name)
+            && race.Joken.JokenCode == g.Joken
+            && (g.Grade == null || g.Grade.Contains(race.Joken.GradeCode))))
             return false;
         if (ShubetsuCodes.Count > 0 && !ShubetsuCodes.Contains(race.Shubetsu.Code)) return false;
         return true;

@@ -30,7 +30,7 @@ namespace JvMlKeiba.Domain.Yosou;
 /// </summary>
 public static class YosouLogicItems
 {
-    public static readonly IReadOnlyList<(string code, string label)> Models = new[]
+    public static readonly IReadOnlyList<(string Key, string Label)> Models = new[]
     {
         ("tansho", "1着モデル"),
         ("rentai", "1-2着モデル"),
@@ -123,7 +123,7 @@ public static class YosouLogicItems
         if (key.StartsWith("m:", StringComparison.Ordinal))
         {
             var p = key.Split(':');
-            if (p.Length == 3 && Models.FirstOrDefault(x => x.code == p[1]).label is { } name)
+            if (p.Length == 3 && Models.FirstOrDefault(x => x.Key == p[1]).Label is { } name)
                 return p[2] switch
                 {
                     "hensachi" => name + "の予測の、そのレースの出走馬の中での偏差値（平均50・標準偏差10）。大きいほど上。",

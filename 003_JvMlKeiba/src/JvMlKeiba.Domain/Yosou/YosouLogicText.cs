@@ -5,20 +5,20 @@ namespace JvMlKeiba.Domain.Yosou;
 /// <summary>論理の機械名 ⇄ 人間の言葉の写し。</summary>
 public static class YosouLogicText
 {
-    public static readonly IReadOnlyList<(LogicAction A, string N)> Actions =
+    public static readonly IReadOnlyList<(LogicAction Action, string Label)> Actions =
     [
         (LogicAction.Add, "加点"), (LogicAction.Subtract, "減点"),
         (LogicAction.Kiri, "切り"), (LogicAction.NotJiku, "軸にしない"),
     ];
 
-    public static readonly IReadOnlyList<(ValueMode M, string N)> Modes =
+    public static readonly IReadOnlyList<(ValueMode Mode, string Text)> Modes =
     [
         (ValueMode.Value, "値"), (ValueMode.Rank, "順位（大きい順）"),
         (ValueMode.RankAsc, "順位（小さい順）"), (ValueMode.RankRatio, "順位比率（順位÷頭数×10）"),
         (ValueMode.RankMinusHalf, "順位−頭数の半分"),
     ];
 
-    public static readonly IReadOnlyList<(CompareOp O, string N)> Ops =
+    public static readonly IReadOnlyList<(CompareOp Op, string Text)> Ops =
     [
         (CompareOp.Ge, "以上（≥）"), (CompareOp.Gt, "より大きい（>）"),
         (CompareOp.Le, "以下（≤）"), (CompareOp.Lt, "未満（<）"),
@@ -27,27 +27,27 @@ public static class YosouLogicText
         (CompareOp.IsNull, "値が無い"), (CompareOp.NotNull, "値がある"),
     ];
 
-    public static readonly IReadOnlyList<(GroupKind K, string N)> Kinds =
+    public static readonly IReadOnlyList<(GroupKind Kind, string Text)> Kinds =
     [
         (GroupKind.All, "すべて満たす（かつ）"),
         (GroupKind.Any, "どれかを満たす（または）"),
         (GroupKind.AtLeast, "n 個以上満たす"),
     ];
 
-    public static string NameOf(LogicAction a) => Actions.First(x => x.A == a).N;
+    public static string NameOf(LogicAction a) => Actions.First(x => x.Action == a).Label;
 
     /// <summary>項目の種類で絞った比較条件（二値の項目に「以上」などは不要なので並べない）。</summary>
-    public static IReadOnlyList<(CompareOp O, string N)> OpsFor(ValueChoices? choices, CompareOp current)
+    public static IReadOnlyList<(CompareOp Op, string Text)> OpsFor(ValueChoices? choices, CompareOp current)
     {
         if (choices is null) return Ops;                    // 数値（小数）は何でも比べる
         var allowed = AllowedOps(choices);
         // 今の値が選択肢から外れていても、設定済みの行を壊さないよう残しておく
-        return Ops.Where(o => allowed.Contains(o.O) || o.O == current).ToList();
+        return Ops.Where(o => allowed.Contains(o.Op) || o.Op == current).ToList();
     }
 
     public static IReadOnlyList<CompareOp> AllowedOps(ValueChoices? choices)
     {
-        if (choices is null) return Ops.Select(o => o.O).ToList();
+        if (choices is null) return Ops.Select(o => o.Op).ToList();
         if (ReferenceEquals(choices, ValueChoices.Flag)) return [CompareOp.Eq, CompareOp.Ne, CompareOp.IsNull, CompareOp.NotNull];
         return choices.Ordered
             ? [CompareOp.Ge, CompareOp.Gt, CompareOp.Le, CompareOp.Lt, CompareOp.Eq, CompareOp.Ne, CompareOp.In, CompareOp.IsNull, CompareOp.NotNull]
@@ -94,7 +94,7 @@ public static class YosouLogicText
     /// <summary>グループの結び方を一行に。</summary>
     public static string DescribeKind(ConditionGroup g) => g.Kind is GroupKind.AtLeast
         ? $"{g.AtLeast} 個以上満たす"
-        : Kinds.First(k => k.K == g.Kind).N;
+        : Kinds.First(k => k.Kind == g.Kind).Text;
 
     /// <summary>条件式全体を読む日本語にしたもの。</summary>
     public static string Describe(ConditionGroup g)

@@ -9,7 +9,7 @@ public readonly record struct TunerScore(double FukushoRate, double TanshoReturn
 {
     public static TunerScore Of(YosouLogic logic, IReadOnlyList<YosouBacktestRace> races)
     {
-        var report = YosouBacktestReport.Build(logic, races, withCurve: false);
+        var report = YosouBacktestReport.Build(logic, races, withMark: false);
         var first = logic.Marks.FirstOrDefault() ?? "";
         var stats = report.Marks.FirstOrDefault(m => m.Label == first) ?? new YosouBacktestStats();
         return new(stats.FukushoRate ?? 0, stats.TanshoReturn ?? 0, stats.FukushoReturn ?? 0, report.JudgedCount, stats.Count);

@@ -117,6 +117,7 @@ public enum PercentileMetric
     PageRank,
     Rating,
     Ri,
+    Pagerank = PageRank,
 }
 
 internal enum RaceHistoryCol
@@ -192,4 +193,6 @@ internal enum UmaPage
     IndexGraph,
     Analysis,
     ChokyoGraph,
+    /// <summary>馬詳細（Detail の別名）。</summary>
+    Uma = Detail,
 }

@@ -10,6 +10,9 @@ public readonly struct ColWidth
 
     private ColWidth(string sample, int count) { Sample = sample ?? ""; Count = count; }
 
+    /// <summary>半角 <paramref name="halfChars"/> 文字の幅。</summary>
+    public ColWidth(int halfChars) : this("0", halfChars) { }
+
     public static implicit operator ColWidth(int halfChars) => Half(halfChars);
 
     public static ColWidth Half(int chars) => new("0", chars);
@@ -21,6 +24,9 @@ public readonly struct ColWidth
     public static ColWidth Text(string text) => new(text, 1);
 
     public static ColWidth Percent => Text("100.0");
+
+    /// <summary>着数・平均など数字の狭い列（半角5文字）。</summary>
+    public static ColWidth Narrow => Half(5);
 
     public static ColWidth Hidden => new("", 0);
 

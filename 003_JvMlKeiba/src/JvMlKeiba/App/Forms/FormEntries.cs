@@ -351,7 +351,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
 
     private StatsBlockValue KishuBlockValue(RaceUma h, KishuBlock block)
     {
-        if (block == KishuBlock.SamePlaceTrackClass)
+        if (block == KishuBlock.SamePlaceTrackKyori)
         {
             var d = h.Derived;
 

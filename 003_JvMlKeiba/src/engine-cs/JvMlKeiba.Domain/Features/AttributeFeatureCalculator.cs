@@ -166,9 +166,9 @@ public static class AttributeFeatureCalculator
         int n = Math.Min(past.Count, 10);
         if (n == 0)
         {
-            f.Set("past10_deokure_ratio", null);
-            f.Set("past10_slow_start_ratio", null);
-            f.Set("past10_start_trouble_ratio", null);
+            f.Set("past10_deokure_ratio", (double?)null);
+            f.Set("past10_slow_start_ratio", (double?)null);
+            f.Set("past10_start_trouble_ratio", (double?)null);
             return;
         }
 
@@ -217,7 +217,7 @@ public static class AttributeFeatureCalculator
             f.Set("yasumiake_2sou", diff12 >= 100 && prev <= 50 ? 1 : 0);
         }
         else
-            f.Set("yasumiake_2sou", null);
+            f.Set("yasumiake_2sou", (double?)null);
 
         if (filtered.Count >= 3)
         {
@@ -226,7 +226,7 @@ public static class AttributeFeatureCalculator
             f.Set("yasumiake_3sou", diff23 >= 100 && diff12 <= 50 && prev <= 50 ? 1 : 0);
         }
         else
-            f.Set("yasumiake_3sou", null);
+            f.Set("yasumiake_3sou", (double?)null);
     }
 
     /// <summary>当日出走馬の過去走（脚質あり・最大 5 走）の脚質比率と、逃げ+先行の合計比率。</summary>
