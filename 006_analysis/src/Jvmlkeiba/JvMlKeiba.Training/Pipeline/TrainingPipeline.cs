@@ -47,6 +47,11 @@ public sealed class TrainingPipeline
         Validate(models);
 
         _steps = 1 + models.Count * Tracks.Length + 1;
+        Console.WriteLine(TrainingProgress.FormatPlan(
+            [new TrainingStepInfo { Text = "学習データを読む" },
+             .. models.SelectMany(m => Tracks.Select((track, t) => new TrainingStepInfo
+                 { Text = $"{m.Definition.DisplayName}・{(t == 0 ? "芝" : "ダート")}を学習", Model = m.Definition.Name, Track = track })),
+             new TrainingStepInfo { Text = "世代のフォルダに書く" }]));
         Step("学習データを読む");
 
         // 1段目の出力の列は学習データから読まない。
@@ -68,7 +73,7 @@ public sealed class TrainingPipeline
             new TrainingDataFolder(_job.DataFolder),
             _job.Years(),
             featureColumns,
-            log: _log,
+            progress: _log,
             pythonRounding: _job.PythonRounding);
         _log($"{table.RowCount:N0} 行・{featureColumns.Count:N0} 列（{clock.Elapsed.TotalSeconds:F0} 秒）");
 
@@ -129,7 +134,7 @@ public sealed class TrainingPipeline
                     ValidRows = validRows.Count,
                     TestRows = testRows.Count,
                     Seconds = (clock.Elapsed - trainClock).TotalSeconds,
-                    Importance = Enumerable.Zip(job.Features, model.Booster.FeatureImportanceGain(model.BestIteration))
+                    Importance = Enumerable.Zip(job.Features, model.Booster.FeatureImportanceGain(model.BestIteration), (First, Second) => (First, Second))
                         .OrderByDescending(x => x.Second)
                         .Take(50)
                         .ToDictionary(x => x.First, x => x.Second),
@@ -147,6 +152,11 @@ public sealed class TrainingPipeline
                 }
 
                 result.Add(definition, Tracks[t], trackResult);
+                Console.WriteLine(TrainingProgress.FormatResult(new TrainingStepResult
+                {
+                    Step = _step, Model = definition.Name, Track = Tracks[t], Trees = model.BestIteration, Seconds = trackResult.Seconds,
+                    TrainRows = trainRows.Count, TestRows = testRows.Count, Test = trackResult.Test ?? [],
+                }));
 
                 // 次の段の特徴量
                 if (stage1 is not null)

@@ -62,6 +62,53 @@ public sealed class LgbmBooster : IDisposable
         return Encoding.UTF8.GetString(buffer, 0, (int)bufferLength - 1);
     }
 
+    /// <summary>行優先の行列を予測する。分類は確率、<paramref name="raw"/> なら変換前の値。</summary>
+    public unsafe double[] Predict(double[] values, int rows, int columns, bool raw = false, int numIteration = -1)
+    {
+        var result = new double[rows];
+        if (rows == 0)
+        {
+            return result;
+        }
+
+        fixed (double* data = values)
+        fixed (double* output = result)
+        {
+            LgbmNative.Check(LgbmNative.LGBM_BoosterPredictForMat(
+                _handle, data, LgbmNative.DtypeFloat64, rows, columns, 1,
+                raw ? LgbmNative.PredictRawScore : LgbmNative.PredictNormal,
+                0, numIteration, "", out _, output));
+        }
+
+        return result;
+    }
+
+    /// <summary>特徴量ごとの gain（分岐で減らした損失の合計）。並びは学習した特徴量の順。</summary>
+    public unsafe double[] FeatureImportanceGain(int numIteration = -1)
+    {
+        LgbmNative.Check(LgbmNative.LGBM_BoosterGetNumFeature(_handle, out var count));
+        var result = new double[count];
+        fixed (double* output = result)
+        {
+            LgbmNative.Check(LgbmNative.LGBM_BoosterFeatureImportance(_handle, numIteration, 1, output));
+        }
+
+        return result;
+    }
+
+    /// <summary>データ（0 が学習、1 からが検証）の評価指標の値（パラメータの metric の順）。</summary>
+    public unsafe double[] Evaluate(int dataIndex)
+    {
+        LgbmNative.Check(LgbmNative.LGBM_BoosterGetEvalCounts(_handle, out var count));
+        var result = new double[count];
+        fixed (double* output = result)
+        {
+            LgbmNative.Check(LgbmNative.LGBM_BoosterGetEval(_handle, dataIndex, out _, output));
+        }
+
+        return result;
+    }
+
     public void Dispose()
     {
         if (_handle == 0)
