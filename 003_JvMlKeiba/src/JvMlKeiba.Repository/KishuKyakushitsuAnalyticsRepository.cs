@@ -31,16 +31,16 @@ public sealed class KishuKyakushitsuAnalyticsRepository
     private static KishuKyakushitsuAnalyticsRecord ToRecord(KishuKyakushitsuAnalytics e)
     {
         var r = new KishuKyakushitsuAnalyticsRecord();
-        FixedAscii.Write(r.RaceDate, e.RaceDate);
-        FixedAscii.Write(r.KishuCode, e.KishuCode);
-        e.Values.AsSpan().CopyTo(r.Values);
+        FixedAscii.Write(r.RaceDate.AsSpan(), e.RaceDate);
+        FixedAscii.Write(r.KishuCode.AsSpan(), e.KishuCode);
+        e.Values.AsSpan().CopyTo(r.Values.AsSpan());
         return r;
     }
 
     private static KishuKyakushitsuAnalytics ToEntity(in KishuKyakushitsuAnalyticsRecord r)
     {
         var e = new KishuKyakushitsuAnalytics { RaceDate = r.RaceDateS, KishuCode = r.KishuCodeS };
-        ((ReadOnlySpan<int>)r.Values).CopyTo(e.Values);
+        ((ReadOnlySpan<int>)r.Values.AsSpan()).CopyTo(e.Values);
         return e;
     }
 }

@@ -32,8 +32,8 @@ public sealed class KishuRecentAnalyticsRepository
     private static KishuRecentAnalyticsRecord ToRecord(KishuRecentAnalytics e)
     {
         var r = new KishuRecentAnalyticsRecord();
-        FixedAscii.Write(r.RaceDate, e.RaceDate);
-        FixedAscii.Write(r.KishuCode, e.KishuCode);
+        FixedAscii.Write(r.RaceDate.AsSpan(), e.RaceDate);
+        FixedAscii.Write(r.KishuCode.AsSpan(), e.KishuCode);
         for (int g = 0; g < KishuRecentAnalytics.Names.Length; g++)
         {
             var c = e.Groups[g];

@@ -116,20 +116,20 @@ public sealed class RaceUmaDerivedRepository
             KinryoAvg = D(e.KinryoAvg),
             KinryoAvgDiff = D(e.KinryoAvgDiff)
         };
-        FixedAscii.Write(rec.RaceCode, e.RaceCode.Value);
-        FixedAscii.Write(rec.UmaCode, e.UmaCode);
-        FixedAscii.Write(rec.RaceDate, e.RaceDate);
-        FixedAscii.Write(rec.PrevChakujun, e.PrevChakujun);
-        FixedAscii.Write(rec.PrevNinki, e.PrevNinki);
-        FixedAscii.Write(rec.PrevOdds, e.PrevOdds);
-        FixedAscii.Write(rec.PrevTime, e.PrevTime);
-        FixedAscii.Write(rec.PrevAgari, e.PrevAgari);
-        FixedAscii.Write(rec.PrevTimeDiff, e.PrevTimeDiff);
-        FixedAscii.Write(rec.PrevCorner3, e.PrevCorner3);
-        FixedAscii.Write(rec.PrevCorner4, e.PrevCorner4);
-        FixedAscii.Write(rec.PrevJoukenCode, e.PrevJoukenCode);
-        FixedAscii.Write(rec.PrevGradeCode, e.PrevGradeCode);
-        FixedAscii.Write(rec.PrevRaceCode, e.PrevRaceCode);
+        FixedAscii.Write(rec.RaceCode.AsSpan(), e.RaceCode.Value);
+        FixedAscii.Write(rec.UmaCode.AsSpan(), e.UmaCode);
+        FixedAscii.Write(rec.RaceDate.AsSpan(), e.RaceDate);
+        FixedAscii.Write(rec.PrevChakujun.AsSpan(), e.PrevChakujun);
+        FixedAscii.Write(rec.PrevNinki.AsSpan(), e.PrevNinki);
+        FixedAscii.Write(rec.PrevOdds.AsSpan(), e.PrevOdds);
+        FixedAscii.Write(rec.PrevTime.AsSpan(), e.PrevTime);
+        FixedAscii.Write(rec.PrevAgari.AsSpan(), e.PrevAgari);
+        FixedAscii.Write(rec.PrevTimeDiff.AsSpan(), e.PrevTimeDiff);
+        FixedAscii.Write(rec.PrevCorner3.AsSpan(), e.PrevCorner3);
+        FixedAscii.Write(rec.PrevCorner4.AsSpan(), e.PrevCorner4);
+        FixedAscii.Write(rec.PrevJoukenCode.AsSpan(), e.PrevJoukenCode);
+        FixedAscii.Write(rec.PrevGradeCode.AsSpan(), e.PrevGradeCode);
+        FixedAscii.Write(rec.PrevRaceCode.AsSpan(), e.PrevRaceCode);
         return rec;
     }
 
@@ -141,7 +141,7 @@ public sealed class RaceUmaDerivedRepository
         {
             RaceCode = new RaceCode(r.RaceCodeS),
             UmaCode = r.UmaCodeS,
-            RaceDate = FixedAscii.Read(r.RaceDate),
+            RaceDate = FixedAscii.Read(r.RaceDate.AsSpan()),
             DaysSinceLastRace = I(r.DaysSinceLastRace),
             Yasumiake = F(r.Yasumiake),
             YasumiakeLong = F(r.YasumiakeLong),
@@ -161,17 +161,17 @@ public sealed class RaceUmaDerivedRepository
             Pci = D(r.Pci),
             Pci3 = D(r.Pci3),
             Rpci = D(r.Rpci),
-            PrevChakujun = P(FixedAscii.Read(r.PrevChakujun)),
-            PrevNinki = P(FixedAscii.Read(r.PrevNinki)),
-            PrevOdds = P(FixedAscii.Read(r.PrevOdds)),
-            PrevTime = P(FixedAscii.Read(r.PrevTime)),
-            PrevAgari = P(FixedAscii.Read(r.PrevAgari)),
-            PrevTimeDiff = P(FixedAscii.Read(r.PrevTimeDiff)),
-            PrevCorner3 = P(FixedAscii.Read(r.PrevCorner3)),
-            PrevCorner4 = P(FixedAscii.Read(r.PrevCorner4)),
+            PrevChakujun = P(FixedAscii.Read(r.PrevChakujun.AsSpan())),
+            PrevNinki = P(FixedAscii.Read(r.PrevNinki.AsSpan())),
+            PrevOdds = P(FixedAscii.Read(r.PrevOdds.AsSpan())),
+            PrevTime = P(FixedAscii.Read(r.PrevTime.AsSpan())),
+            PrevAgari = P(FixedAscii.Read(r.PrevAgari.AsSpan())),
+            PrevTimeDiff = P(FixedAscii.Read(r.PrevTimeDiff.AsSpan())),
+            PrevCorner3 = P(FixedAscii.Read(r.PrevCorner3.AsSpan())),
+            PrevCorner4 = P(FixedAscii.Read(r.PrevCorner4.AsSpan())),
             PrevKyakushitsu = F(r.PrevKyakushitsu),
-            PrevJoukenCode = P(FixedAscii.Read(r.PrevJoukenCode)),
-            PrevGradeCode = P(FixedAscii.Read(r.PrevGradeCode)),
+            PrevJoukenCode = P(FixedAscii.Read(r.PrevJoukenCode.AsSpan())),
+            PrevGradeCode = P(FixedAscii.Read(r.PrevGradeCode.AsSpan())),
             TotalRaceCount = r.TotalRaceCount,
             TotalWinCount = r.TotalWinCount,
             TotalRentaiCount = r.TotalRentaiCount,
@@ -203,7 +203,7 @@ public sealed class RaceUmaDerivedRepository
             KishuSamePlaceTrackKyoriChaku2 = I(r.KishuSamePlaceTrackKyoriChaku2),
             KishuSamePlaceTrackKyoriChaku3 = I(r.KishuSamePlaceTrackKyoriChaku3),
             KishuSamePlaceTrackKyoriChakugai = I(r.KishuSamePlaceTrackKyoriChakugai),
-            PrevRaceCode = FixedAscii.Read(r.PrevRaceCode),
+            PrevRaceCode = FixedAscii.Read(r.PrevRaceCode.AsSpan()),
             Corner1InnerOrder = F(r.Corner1InnerOrder),
             Corner2InnerOrder = F(r.Corner2InnerOrder),
             Corner3InnerOrder = F(r.Corner3InnerOrder),

@@ -44,9 +44,9 @@ public sealed class RaceUmaLapRepository
     static RaceUmaLapRecord ToRecord(RaceUmaLap e)
     {
         var rec = default(RaceUmaLapRecord);
-        FixedAscii.Write(rec.RaceCode, e.RaceCode.Value);
-        FixedAscii.Write(rec.UmaCode, e.UmaCode);
-        Span<double> values = rec.Values;
+        FixedAscii.Write(rec.RaceCode.AsSpan(), e.RaceCode.Value);
+        FixedAscii.Write(rec.UmaCode.AsSpan(), e.UmaCode);
+        Span<double> values = rec.Values.AsSpan();
         for (var i = 0; i < LapCount; i++)
             values[i] = e.Laps[i] ?? double.NaN;
         values[IdxHoseiLap01] = e.HoseiLap01 ?? double.NaN;
@@ -61,7 +61,7 @@ public sealed class RaceUmaLapRepository
     static RaceUmaLap ToEntity(RaceUmaLapRecord r)
     {
         static double? N(double x) => double.IsNaN(x) ? null : x;
-        ReadOnlySpan<double> values = r.Values;
+        ReadOnlySpan<double> values = r.Values.AsSpan();
         var lap = new RaceUmaLap
         {
             RaceCode = new RaceCode(r.RaceCodeS),

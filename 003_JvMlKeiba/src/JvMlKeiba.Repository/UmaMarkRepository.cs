@@ -38,9 +38,9 @@ public sealed class UmaMarkRepository
         _computed.RaceUmaMark.Put(marks.Select(m =>
         {
             var r = new RaceUmaMarkRecord();
-            FixedAscii.Write(r.RaceCode, m.RaceCode.Value);
-            FixedAscii.Write(r.UmaCode, m.UmaCode);
-            FixedUtf8.Write(r.Mark, m.Mark);
+            FixedAscii.Write(r.RaceCode.AsSpan(), m.RaceCode.Value);
+            FixedAscii.Write(r.UmaCode.AsSpan(), m.UmaCode);
+            FixedUtf8.Write(r.Mark.AsSpan(), m.Mark);
             return r;
         }));
 

@@ -43,23 +43,23 @@ public sealed partial class CourseAnalyticsRepository
     private static CourseAnalyticsRecord ToRecord(CourseAnalytics e)
     {
         var r = new CourseAnalyticsRecord();
-        FixedAscii.Write(r.RaceDate, e.RaceDate);
-        FixedAscii.Write(r.JyoCD, e.JyoCD);
-        FixedAscii.Write(r.TrackCD, e.TrackCD);
-        FixedAscii.Write(r.Kyori, e.Kyori);
+        FixedAscii.Write(r.RaceDate.AsSpan(), e.RaceDate);
+        FixedAscii.Write(r.JyoCD.AsSpan(), e.JyoCD);
+        FixedAscii.Write(r.TrackCD.AsSpan(), e.TrackCD);
+        FixedAscii.Write(r.Kyori.AsSpan(), e.Kyori);
 
-        Span<CourseSlot> umaban = r.Umaban;
+        Span<CourseSlot> umaban = r.Umaban.AsSpan();
         r.UmabanCount = WriteSlots(umaban,
             e.Umaban.Select(x => (Key1: Digits(x.Code), Key2: 0, x.Count)).ToList(), "馬番");
-        Span<CourseSlot> kyaku = r.Kyakushitsu;
+        Span<CourseSlot> kyaku = r.Kyakushitsu.AsSpan();
         r.KyakushitsuCount = WriteSlots(kyaku,
             e.Kyakushitsu.Select(x => (Key1: x.Kyakushitsu, Key2: 0, x.Count)).ToList(), "脚質");
-        Span<CourseSlot> wakuKyaku = r.WakubanKyakushitsu;
+        Span<CourseSlot> wakuKyaku = r.WakubanKyakushitsu.AsSpan();
         r.WakubanKyakushitsuCount = WriteSlots(wakuKyaku,
             e.WakubanKyakushitsu.Select(x => (Key1: Digits(x.Wakuban), Key2: x.Kyakushitsu, x.Count)).ToList(), "枠番＋脚質");
 
         r.CornerPositionRaceCount = e.CornerPositionRaceCount;
-        Span<ushort> c = r.CornerPosition;
+        Span<ushort> c = r.CornerPosition.AsSpan();
         for (var i = 0; i < e.CornerPosition.Length; i++)
         {
             ChakuCount x = e.CornerPosition[i];

@@ -50,7 +50,7 @@ public sealed class DataStateRepository
     /// </summary>
     public string? FindOldestRaceDate()
     {
-        string? key = _store.NeighborKey(RecordKinds.RA, "!", nameLeaf: true);
+        string? key = _store.NeighborKey(RecordKinds.RA, "!", forward: true);
         while (key is not null && key.Length >= 8)
         {
             string raceDate = key[..8];
@@ -58,7 +58,7 @@ public sealed class DataStateRepository
             {
                 return raceDate;
             }
-            key = _store.NeighborKey(RecordKinds.RA, raceDate + "~", nameLeaf: true);
+            key = _store.NeighborKey(RecordKinds.RA, raceDate + "~", forward: true);
         }
         return null;
     }

@@ -46,8 +46,8 @@ public sealed class GraphPagerankRepository
     private static GraphPagerankRecord ToRecord(GraphPagerank e)
     {
         var r = new GraphPagerankRecord { Score = e.Score };
-        FixedAscii.Write(r.RaceCode, e.RaceCode.Value);
-        FixedAscii.Write(r.UmaCode, e.UmaCode);
+        FixedAscii.Write(r.RaceCode.AsSpan(), e.RaceCode.Value);
+        FixedAscii.Write(r.UmaCode.AsSpan(), e.UmaCode);
         return r;
     }
 

@@ -55,7 +55,7 @@ public sealed class RaceLevelRepository
             ResultRi = D(e.ResultRi),
             ResultLevel = D(e.ResultLevel),
         };
-        FixedAscii.Write(r.RaceCode, e.RaceCode.Value);
+        FixedAscii.Write(r.RaceCode.AsSpan(), e.RaceCode.Value);
         return r;
     }
 

@@ -328,7 +328,7 @@ public sealed class JvDataStore : IDisposable
     }
 
     /// <summary>キー（の前方一致）で引く。</summary>
-    public List<byte[]> Scan(RecordKind kind, string prefix) => ScanCore(kind, kind.Id, prefix);
+    public List<byte[]> Scan(RecordKind kind, string prefix = "") => ScanCore(kind, kind.Id, prefix);
 
     public List<byte[]> Scan(SecondaryIndex idx, string prefix) => ScanCore(idx.Kind, idx.DbName, prefix);
 

@@ -1,5 +1,3 @@
-using Microsoft.Win32.SafeHandles;
-
 namespace JvMlKeiba.Store;
 
 /// <summary>
@@ -12,7 +10,8 @@ public sealed class RecordFile : IDisposable
     private readonly FileStream? _fs;
     private readonly int _length;
     private bool _dirty;
-    private readonly SafeFileHandle _readHandle;
+    // net48/Mono には File.OpenHandle/RandomAccess が無いので、共有読みの FileStream を lock して読む
+    private readonly FileStream _readHandle;
 
     public string Path { get; }
     public int Length => _length;
@@ -32,9 +31,8 @@ public sealed class RecordFile : IDisposable
         if (readOnly && File.Exists(Path))
         {
             // 読むだけのときは書き込み用のストリームを開かず、読み専用のハンドルだけを持つ。
-            _readHandle = File.OpenHandle(Path, FileMode.Open, FileAccess.Read,
-                FileShare.ReadWrite, FileOptions.None, 0);
-            len = RandomAccess.GetLength(_readHandle) / length;
+            _readHandle = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            len = _readHandle.Length / length;
         }
         else
         {
@@ -42,8 +40,7 @@ public sealed class RecordFile : IDisposable
             len = _fs.Length / _length;
             if (len * _length != _fs.Length) _fs.SetLength(len * _length);
             // 読み専用のハンドル
-            _readHandle = File.OpenHandle(Path, FileMode.Open, FileAccess.Read,
-                FileShare.ReadWrite, FileOptions.None, 0);
+            _readHandle = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
         }
         if (len > int.MaxValue)
             throw new InvalidDataException(Path + " のレコード数が多すぎます");
@@ -115,7 +112,12 @@ public sealed class RecordFile : IDisposable
         int total = 0;
         while (total < buffer.Length)
         {
-            int n = RandomAccess.Read(_readHandle, buffer[total..], offset + total);
+            int n;
+            lock (_readHandle)
+            {
+                _readHandle.Position = offset + total;
+                n = _readHandle.Read(buffer[total..]);
+            }
             if (n == 0) throw new EndOfStreamException($"{Path} offset={offset + total}");
             total += n;
         }

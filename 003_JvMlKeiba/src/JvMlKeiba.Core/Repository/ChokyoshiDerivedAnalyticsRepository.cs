@@ -36,9 +36,9 @@ namespace JvMlKeiba.Repository
         private static ChokyoshiDerivedAnalyticsRecord ToRecord(ChokyoshiDerivedAnalytics e)
         {
             var r = new ChokyoshiDerivedAnalyticsRecord();
-            FixedAscii.Write(r.RaceDate, e.RaceDate);
-            FixedAscii.Write(r.ChokyoshiCode, e.ChokyoshiCode);
-            CountsCopy.Write(e.Groups, r.Counts);
+            FixedAscii.Write(r.RaceDate.AsSpan(), e.RaceDate);
+            FixedAscii.Write(r.ChokyoshiCode.AsSpan(), e.ChokyoshiCode);
+            CountsCopy.Write(e.Groups, r.Counts.AsSpan());
             return r;
         }
 
@@ -49,7 +49,7 @@ namespace JvMlKeiba.Repository
                 RaceDate = r.RaceDateS,
                 ChokyoshiCode = r.ChokyoshiCodeS,
             };
-            CountsCopy.Read(r.Counts, e.Groups);
+            CountsCopy.Read(r.Counts.AsSpan(), e.Groups);
             return e;
         }
     }

@@ -36,10 +36,10 @@ namespace JvMlKeiba.Repository
         private static ChokyoshiKishuAnalyticsRecord ToRecord(ChokyoshiKishuAnalytics e)
         {
             var r = new ChokyoshiKishuAnalyticsRecord();
-            FixedAscii.Write(r.RaceDate, e.RaceDate);
-            FixedAscii.Write(r.ChokyoshiCode, e.ChokyoshiCode);
-            FixedAscii.Write(r.KishuCode, e.KishuCode);
-            CountsCopy.Write(e.Groups, r.Counts);
+            FixedAscii.Write(r.RaceDate.AsSpan(), e.RaceDate);
+            FixedAscii.Write(r.ChokyoshiCode.AsSpan(), e.ChokyoshiCode);
+            FixedAscii.Write(r.KishuCode.AsSpan(), e.KishuCode);
+            CountsCopy.Write(e.Groups, r.Counts.AsSpan());
             return r;
         }
 
@@ -51,7 +51,7 @@ namespace JvMlKeiba.Repository
                 ChokyoshiCode = r.ChokyoshiCodeS,
                 KishuCode = r.KishuCodeS,
             };
-            CountsCopy.Read(r.Counts, e.Groups);
+            CountsCopy.Read(r.Counts.AsSpan(), e.Groups);
             return e;
         }
     }

@@ -36,7 +36,7 @@ public sealed class RaceCommentRepository
                 Length = encoded[i].Length,
                 Offset = encoded[i].Length != 0 ? offsets[o++] : 0,
             };
-            FixedAscii.Write(r.RaceCode, list[i].RaceCode.Value);
+            FixedAscii.Write(r.RaceCode.AsSpan(), list[i].RaceCode.Value);
             records.Add(r);
         }
         return _computed.RaceComment.Put(records);

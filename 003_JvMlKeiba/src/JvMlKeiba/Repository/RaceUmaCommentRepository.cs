@@ -44,8 +44,8 @@ public sealed class RaceUmaCommentRepository
                 Length = encoded[i].Length,
                 Offset = encoded[i].Length != 0 ? offsets[o++] : 0,
             };
-            FixedAscii.Write(r.RaceCode, list[i].RaceCode.Value);
-            FixedAscii.Write(r.UmaCode, list[i].UmaCode);
+            FixedAscii.Write(r.RaceCode.AsSpan(), list[i].RaceCode.Value);
+            FixedAscii.Write(r.UmaCode.AsSpan(), list[i].UmaCode);
             records.Add(r);
         }
         return _computed.RaceUmaComment.Put(records);

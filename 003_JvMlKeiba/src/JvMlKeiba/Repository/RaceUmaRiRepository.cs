@@ -46,8 +46,8 @@ public sealed class RaceUmaRiRepository {
             SdAfter = e.After.Sd,
             Runs = e.After.Runs
         };
-        FixedAscii.Write(r.RaceCode, e.RaceCode.Value);
-        FixedAscii.Write(r.UmaCode, e.UmaCode);
+        FixedAscii.Write(r.RaceCode.AsSpan(), e.RaceCode.Value);
+        FixedAscii.Write(r.UmaCode.AsSpan(), e.UmaCode);
         return r;
     }
 

@@ -33,8 +33,8 @@ public sealed class UmaRatingRepository {
             MaxSigma = e.MaxSigma,
             TotalRaces = e.TotalRaces
         };
-        FixedAscii.Write(r.RaceCode, e.RaceCode.Value);
-        FixedAscii.Write(r.UmaCode, e.UmaCode);
+        FixedAscii.Write(r.RaceCode.AsSpan(), e.RaceCode.Value);
+        FixedAscii.Write(r.UmaCode.AsSpan(), e.UmaCode);
         return r;
     }
 

@@ -39,8 +39,8 @@ public sealed class UmaRepository
     public (string Min, string Max) FindUmaCodeRange()
     {
         return (
-            _store.NeighborKey(RecordKinds.UM, "!", above: true),
-            _store.NeighborKey(RecordKinds.UM, "~", above: false)
+            _store.NeighborKey(RecordKinds.UM, "!", forward: true),
+            _store.NeighborKey(RecordKinds.UM, "~", forward: false)
         );
     }
 

@@ -45,10 +45,10 @@ public sealed class WoodDailyStatsRepository
     private static WoodDailyStatsRecord ToRecord(WoodDailyStats e)
     {
         var record = new WoodDailyStatsRecord { SampleCount = e.SampleCount };
-        FixedAscii.Write(record.ChokyoDate, e.ChokyoDate);
-        FixedAscii.Write(record.TcKubun, e.TcKubun);
-        FixedAscii.Write(record.Course, e.Course);
-        Span<double> values = record.Values;
+        FixedAscii.Write(record.ChokyoDate.AsSpan(), e.ChokyoDate);
+        FixedAscii.Write(record.TcKubun.AsSpan(), e.TcKubun);
+        FixedAscii.Write(record.Course.AsSpan(), e.Course);
+        Span<double> values = record.Values.AsSpan();
         for (var i = 0; i < e.Stats.Length; i++)
         {
             values[i * 3] = e.Stats[i].Mean ?? double.NaN;
@@ -65,7 +65,7 @@ public sealed class WoodDailyStatsRepository
     private static WoodDailyStats ToEntity(WoodDailyStatsRecord r)
     {
         static double? N(double x) => double.IsNaN(x) ? null : x;
-        ReadOnlySpan<double> values = r.Values;
+        ReadOnlySpan<double> values = r.Values.AsSpan();
         var e = new WoodDailyStats
         {
             ChokyoDate = r.ChokyoDateS,

@@ -19,9 +19,9 @@ public sealed class HanroDailyStatsRepository
     private static HanroDailyStatsRecord ToRecord(HanroDailyStats e)
     {
         var r = new HanroDailyStatsRecord { SampleCount = e.SampleCount };
-        FixedAscii.Write(r.ChokyoDate, e.ChokyoDate);
-        FixedAscii.Write(r.TcKubun, e.TcKubun);
-        Span<double> v = r.Values;
+        FixedAscii.Write(r.ChokyoDate.AsSpan(), e.ChokyoDate);
+        FixedAscii.Write(r.TcKubun.AsSpan(), e.TcKubun);
+        Span<double> v = r.Values.AsSpan();
         for (var i = 0; i < e.Stats.Length; i++)
         {
             v[i * 3] = e.Stats[i].Mean ?? double.NaN;
@@ -35,7 +35,7 @@ public sealed class HanroDailyStatsRepository
     private static HanroDailyStats ToEntity(HanroDailyStatsRecord r)
     {
         static double? N(double x) => double.IsNaN(x) ? null : x;
-        var v = r.Values;
+        var v = r.Values.AsSpan();
         var e = new HanroDailyStats { ChokyoDate = r.ChokyoDateS, TcKubun = r.TcKubunS, SampleCount = r.SampleCount };
         for (var i = 0; i < e.Stats.Length; i++)
             e.Stats[i] = new ChokyoMetricStats(N(v[i * 3]), N(v[i * 3 + 1]), N(v[i * 3 + 2]));

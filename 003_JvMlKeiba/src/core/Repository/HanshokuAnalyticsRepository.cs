@@ -35,18 +35,18 @@ public sealed class HanshokuAnalyticsRepository
     private static HanshokuAnalyticsRecord ToRecord(HanshokuAnalytics e)
     {
         var r = new HanshokuAnalyticsRecord();
-        FixedAscii.Write(r.RaceDate, e.RaceDate);
-        FixedAscii.Write(r.HanshokuNum, e.HanshokuNum);
-        CountsCopy.Write(e.Groups, r.Counts);
-        e.KyoriSums.AsSpan().CopyTo(r.KyoriSums);
+        FixedAscii.Write(r.RaceDate.AsSpan(), e.RaceDate);
+        FixedAscii.Write(r.HanshokuNum.AsSpan(), e.HanshokuNum);
+        CountsCopy.Write(e.Groups, r.Counts.AsSpan());
+        e.KyoriSums.AsSpan().CopyTo(r.KyoriSums.AsSpan());
         return r;
     }
 
     private static HanshokuAnalytics ToEntity(HanshokuAnalyticsRecord r)
     {
         var e = new HanshokuAnalytics { RaceDate = r.RaceDateS, HanshokuNum = r.HanshokuNumS };
-        CountsCopy.Read(r.Counts, e.Groups);
-        ((ReadOnlySpan<int>)r.KyoriSums).CopyTo(e.KyoriSums);
+        CountsCopy.Read(r.Counts.AsSpan(), e.Groups);
+        ((ReadOnlySpan<int>)r.KyoriSums.AsSpan()).CopyTo(e.KyoriSums);
         return e;
     }
 }

@@ -47,8 +47,8 @@ public sealed class KishuAnalyticsRepository
     private static KishuAnalyticsRecord ToRecord(KishuAnalytics e)
     {
         var r = new KishuAnalyticsRecord();
-        FixedAscii.Write(r.RaceDate, e.RaceDate);
-        FixedAscii.Write(r.KishuCode, e.KishuCode);
+        FixedAscii.Write(r.RaceDate.AsSpan(), e.RaceDate);
+        FixedAscii.Write(r.KishuCode.AsSpan(), e.KishuCode);
         for (var i = 0; i < AnalyticsGroups.Count; i++)
         {
             var c = e.Groups[i];

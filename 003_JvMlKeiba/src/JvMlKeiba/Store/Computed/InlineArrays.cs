@@ -1,84 +1,116 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace JvMlKeiba.Store.Computed;
 
-[InlineArray(485)]
-public struct AnalyticsCounts
+// net48 では [InlineArray] が使えない（CS9171）ため、同じ型名・同じバイト配置の固定長バッファで持つ。
+// 要素は ref インデクサで読み書きし、Span が要るところは AsSpan() で取る
+// （AsSpan はポインタから作るので、スタック上の値か呼び出しの間だけ使うこと）。
+// 構造体は固定長バッファに置けないので、Course…Slots は CourseSlot の大きさのバイト列を読み替える。
+
+public unsafe struct AnalyticsCounts
 {
-    private ushort _e;
+    public const int Length = 485;
+    private fixed ushort _e[Length];
+    [UnscopedRef] public ref ushort this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<ushort> AsSpan() { fixed (ushort* p = _e) return new Span<ushort>(p, Length); }
 }
 
-[InlineArray(1)]
-public struct Ascii1
+public unsafe struct Ascii1
 {
-    private byte _e;
+    public const int Length = 1;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(10)]
-public struct Ascii10
+public unsafe struct Ascii10
 {
-    private byte _e;
+    public const int Length = 10;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(16)]
-public struct Ascii16
+public unsafe struct Ascii16
 {
-    private byte _e;
+    public const int Length = 16;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(2)]
-public struct Ascii2
+public unsafe struct Ascii2
 {
-    private byte _e;
+    public const int Length = 2;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(3)]
-public struct Ascii3
+public unsafe struct Ascii3
 {
-    private byte _e;
+    public const int Length = 3;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(4)]
-public struct Ascii4
+public unsafe struct Ascii4
 {
-    private byte _e;
+    public const int Length = 4;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(5)]
-public struct Ascii5
+public unsafe struct Ascii5
 {
-    private byte _e;
+    public const int Length = 5;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(8)]
-public struct Ascii8
+public unsafe struct Ascii8
 {
-    private byte _e;
+    public const int Length = 8;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(365)]
-public struct ChokyoshiCounts
+public unsafe struct ChokyoshiCounts
 {
-    private ushort _e;
+    public const int Length = 365;
+    private fixed ushort _e[Length];
+    [UnscopedRef] public ref ushort this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<ushort> AsSpan() { fixed (ushort* p = _e) return new Span<ushort>(p, Length); }
 }
 
-[InlineArray(155)]
-public struct ChokyoshiDerivedCounts
+public unsafe struct ChokyoshiDerivedCounts
 {
-    private ushort _e;
+    public const int Length = 155;
+    private fixed ushort _e[Length];
+    [UnscopedRef] public ref ushort this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<ushort> AsSpan() { fixed (ushort* p = _e) return new Span<ushort>(p, Length); }
 }
 
-[InlineArray(35)]
-public struct CourseCornerPositionCounts
+public unsafe struct CourseCornerPositionCounts
 {
-    private ushort _e;
+    public const int Length = 35;
+    private fixed ushort _e[Length];
+    [UnscopedRef] public ref ushort this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<ushort> AsSpan() { fixed (ushort* p = _e) return new Span<ushort>(p, Length); }
 }
 
-[InlineArray(6)]
-public struct CourseKyakushitsuSlots
+public unsafe struct CourseKyakushitsuSlots
 {
-    private CourseSlot _e;
+    public const int Length = 6;
+    private fixed byte _e[Length * CourseSlot.Size];
+    [UnscopedRef] public ref CourseSlot this[int i] => ref Unsafe.As<byte, CourseSlot>(ref _e[((uint)i < Length ? i : throw new IndexOutOfRangeException()) * CourseSlot.Size]);
+    public readonly Span<CourseSlot> AsSpan() { fixed (byte* p = _e) return new Span<CourseSlot>(p, Length); }
 }
 
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -91,64 +123,87 @@ public struct CourseSlot
     public ushort Chaku2;
     public ushort Chaku3;
     public ushort Chakugai;
+
+    /// <summary>1枠のバイト数</summary>
+    public const int Size = 12;
 }
 
-[InlineArray(18)]
-public struct CourseUmabanSlots
+public unsafe struct CourseUmabanSlots
 {
-    private CourseSlot _e;
+    public const int Length = 18;
+    private fixed byte _e[Length * CourseSlot.Size];
+    [UnscopedRef] public ref CourseSlot this[int i] => ref Unsafe.As<byte, CourseSlot>(ref _e[((uint)i < Length ? i : throw new IndexOutOfRangeException()) * CourseSlot.Size]);
+    public readonly Span<CourseSlot> AsSpan() { fixed (byte* p = _e) return new Span<CourseSlot>(p, Length); }
 }
 
-[InlineArray(60)]
-public struct CourseWakubanKyakushitsuSlots
+public unsafe struct CourseWakubanKyakushitsuSlots
 {
-    private CourseSlot _e;
+    public const int Length = 60;
+    private fixed byte _e[Length * CourseSlot.Size];
+    [UnscopedRef] public ref CourseSlot this[int i] => ref Unsafe.As<byte, CourseSlot>(ref _e[((uint)i < Length ? i : throw new IndexOutOfRangeException()) * CourseSlot.Size]);
+    public readonly Span<CourseSlot> AsSpan() { fixed (byte* p = _e) return new Span<CourseSlot>(p, Length); }
 }
 
-[InlineArray(21)]
-public struct HanroDailyStatsValues
+public unsafe struct HanroDailyStatsValues
 {
-    private double _e;
+    public const int Length = 21;
+    private fixed double _e[Length];
+    [UnscopedRef] public ref double this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<double> AsSpan() { fixed (double* p = _e) return new Span<double>(p, Length); }
 }
 
-[InlineArray(355)]
-public struct HanshokuCounts
+public unsafe struct HanshokuCounts
 {
-    private ushort _e;
+    public const int Length = 355;
+    private fixed ushort _e[Length];
+    [UnscopedRef] public ref ushort this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<ushort> AsSpan() { fixed (ushort* p = _e) return new Span<ushort>(p, Length); }
 }
 
-[InlineArray(213)]
-public struct HanshokuKyoriSums
+public unsafe struct HanshokuKyoriSums
 {
-    private int _e;
+    public const int Length = 213;
+    private fixed int _e[Length];
+    [UnscopedRef] public ref int this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<int> AsSpan() { fixed (int* p = _e) return new Span<int>(p, Length); }
 }
 
-[InlineArray(108)]
-public struct KishuKyakushitsuValues
+public unsafe struct KishuKyakushitsuValues
 {
-    private int _e;
+    public const int Length = 108;
+    private fixed int _e[Length];
+    [UnscopedRef] public ref int this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<int> AsSpan() { fixed (int* p = _e) return new Span<int>(p, Length); }
 }
 
-[InlineArray(26)]
-public struct RaceUmaLapValues
+public unsafe struct RaceUmaLapValues
 {
-    private double _e;
+    public const int Length = 26;
+    private fixed double _e[Length];
+    [UnscopedRef] public ref double this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<double> AsSpan() { fixed (double* p = _e) return new Span<double>(p, Length); }
 }
 
-[InlineArray(40)]
-public struct RecentCounts
+public unsafe struct RecentCounts
 {
-    private ushort _e;
+    public const int Length = 40;
+    private fixed ushort _e[Length];
+    [UnscopedRef] public ref ushort this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<ushort> AsSpan() { fixed (ushort* p = _e) return new Span<ushort>(p, Length); }
 }
 
-[InlineArray(16)]
-public struct Utf8Mark
+public unsafe struct Utf8Mark
 {
-    private byte _e;
+    public const int Length = 16;
+    private fixed byte _e[Length];
+    [UnscopedRef] public ref byte this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<byte> AsSpan() { fixed (byte* p = _e) return new Span<byte>(p, Length); }
 }
 
-[InlineArray(57)]
-public struct WoodDailyStatsValues
+public unsafe struct WoodDailyStatsValues
 {
-    private double _e;
+    public const int Length = 57;
+    private fixed double _e[Length];
+    [UnscopedRef] public ref double this[int i] => ref _e[(uint)i < Length ? i : throw new IndexOutOfRangeException()];
+    public readonly Span<double> AsSpan() { fixed (double* p = _e) return new Span<double>(p, Length); }
 }
