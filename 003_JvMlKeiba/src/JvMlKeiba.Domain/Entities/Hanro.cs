@@ -1,5 +1,4 @@
 using System.Globalization;
-using JvMlKeiba.Domain.Decoding;
 
 namespace JvMlKeiba.Domain.Entities;
 

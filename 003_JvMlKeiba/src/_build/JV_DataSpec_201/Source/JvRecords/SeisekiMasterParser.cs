@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Store;
 
