@@ -1277,7 +1277,7 @@ public sealed partial class FormModelTraining : Form
         if (generation == null || generation.IsBundled || generation.Job == null)
             return;
         string? note = TextPrompt.Show(this, "メモの編集", "世代 " + generation.Label + " のメモ",
-            generation.Note, null, multiline: true, width: 640);
+            generation.Note, null, width: 640);
         if (note == null || note == generation.Note)
             return;
         try
@@ -1404,14 +1404,14 @@ public sealed partial class FormModelTraining : Form
             foreach (var row in MetricRowsOf(g))
                 metrics.Add(new[] { g.Label }.Concat(
                     Enumerable.Range(0, MetricColumns.Length).Select(c => MetricText(row, c))).ToArray());
-        GridExport.Save(this, _main, allowFreeText: true, ExportTitle,
+        GridExport.Save(this, _main, excel: true, ExportTitle,
             [Text, ExportTitle], $"{ExportTitle}_{DateTime.Today:yyyyMMdd}",
-            new TableExport.Table("世代の一覧", generations),
-            new TableExport.Table("世代の成績", metrics));
+            new TableExport.Table("世代の一覧", generations, 1),
+            new TableExport.Table("世代の成績", metrics, 1));
     }
 
     private void ExportGenerationsCsv() =>
-        GridExport.Save(this, _main, allowFreeText: false, "世代の一覧",
+        GridExport.Save(this, _main, excel: false, "世代の一覧",
             [Text, "世代の一覧"], $"{ExportTitle}_一覧_{DateTime.Today:yyyyMMdd}",
             ("世代の一覧", _generationGrid));
 
@@ -1423,7 +1423,7 @@ public sealed partial class FormModelTraining : Form
             _main.SetStatus("世代を選択してください");
             return;
         }
-        GridExport.Save(this, _main, allowFreeText: false, "世代の成績",
+        GridExport.Save(this, _main, excel: false, "世代の成績",
             [Text, "世代の成績", generation.Label],
             "モデルの世代_成績_" + generation.Name,
             ("世代の成績", _metricGrid));

@@ -308,7 +308,7 @@ public sealed class ModelTrainingService
 	/// <summary>モデルの列と、その中でも category として扱われているものの名。</summary>
 	private static (List<string> Names, List<string> Categorical) ReadModelFeatures(string path)
 	{
-		var model = JvMlKeiba.Domain.Ml.LightGbmModel.Load(path, strict: false);
+		var model = JvMlKeiba.Domain.Ml.LightGbmModel.Load(path);
 		var names = model.FeatureNames.ToList();
 
 		var categorical = new List<string>();
