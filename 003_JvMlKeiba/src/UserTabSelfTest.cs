@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using JvMlKeiba.Domain;
-using JvMlKeiba.Domain.Index;
 using JvMlKeiba.Store;
 using JvMlKeiba.Domain.Ri;
 using JvMlKeiba.Domain.Yosou;

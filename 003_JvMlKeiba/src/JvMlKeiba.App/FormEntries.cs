@@ -1,23 +1,16 @@
 using System;
 using System.Globalization;
-using JvMlKeiba.I18n;
 using ClosedXML.Excel;
 using JvMlKeiba.Controls;
-using JvMlKeiba.Data;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Analytics;
 using JvMlKeiba.Domain.Derived;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Domain.Features;
-using JvMlKeiba.Domain.Misc;
 using JvMlKeiba.Domain.Ri;
-using JvMlKeiba.Domain.Service;
 using JvMlKeiba.Services;
 using Dto = JvMlKeiba.Dto;
 using JvMlKeiba.Plugin;
-using JvMlKeiba.Plugin.Api;
-using JvMlKeiba.Plugin.Contracts;
-using JvMlKeiba.Plugin.Insight;
 
 namespace JvMlKeiba.App;
 

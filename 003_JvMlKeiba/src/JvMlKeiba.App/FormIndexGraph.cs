@@ -3,7 +3,6 @@ using JvMlKeiba.Dto;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Analytics;
 using JvMlKeiba.Domain.Entities;
-using JvMlKeiba.Domain.Types;
 using ScottPlot;
 using ScottPlot.Plottables;
 using ScottPlot.WinForms;

@@ -3,7 +3,6 @@ using JvMlKeiba.Dto;
 using JvMlKeiba.Jv;
 using JvMlKeiba.Ml;
 using JvMlKeiba.Ml.Training;
-using JvMlKeiba.Ml.Training.Splitters;
 using JvMlKeiba.Services;
 using JvMlKeiba.Store;
 

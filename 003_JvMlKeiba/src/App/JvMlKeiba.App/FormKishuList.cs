@@ -3,7 +3,6 @@ using JvMlKeiba.Controls;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Dto;
-using JvMlKeiba.UseCase;
 
 namespace JvMlKeiba.App;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using JvMlKeiba.Controls;
-using JvMlKeiba.Database;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Analytics;
 using JvMlKeiba.Domain.Entities;

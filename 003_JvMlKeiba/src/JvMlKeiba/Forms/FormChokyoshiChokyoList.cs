@@ -1,5 +1,4 @@
 using JvMlKeiba.Controls;
-using JvMlKeiba.Database;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Chokyo;
 using JvMlKeiba.Domain.Entities;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using JvMlKeiba.Common;
 using JvMlKeiba.Controls;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Analytics;

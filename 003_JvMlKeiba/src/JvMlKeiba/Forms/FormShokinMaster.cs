@@ -1,4 +1,3 @@
-using JvMlKeiba.Common;
 using JvMlKeiba.Controls;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Entities;

@@ -1,16 +1,12 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Windows.Forms;
-using JvMlKeiba.Benchmarking;
 using JvMlKeiba.Controls;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Analytics;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Domain.Features;
-using JvMlKeiba.Domain.Reports;
-using JvMlKeiba.Domain.Verdicts;
 using JvMlKeiba.Dto;
-using JvMlKeiba.Model;
 using JvMlKeiba.Services;
 using JvMlKeiba.Store;
 

@@ -5,7 +5,6 @@ using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Domain.Features;
 using JvMlKeiba.Domain.Ml;
 using JvMlKeiba.Domain.Rating;
-using JvMlKeiba.Domain.Rules;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 
