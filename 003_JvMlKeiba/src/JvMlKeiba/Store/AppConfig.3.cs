@@ -1,0 +1,10 @@
+using JvMlKeiba.App;
+
+namespace JvMlKeiba.Store;
+
+// 出馬表の利用者定義タブ（EntriesUserTab）の設定（その型と一緒にビルドに入る）。
+public sealed partial class AppConfig
+{
+    /// <summary>「一覧」画面の利用者定義タブ</summary>
+    public List<EntriesUserTab>? EntriesUserTabs { get; set; } = new();
+}
