@@ -105,7 +105,7 @@ public partial class FormMain : Form
             if (_services.DataStore.FindPendingBackfill() is { } pending)
             {
                 (FormRunProgress.Outcome outcome, string message)? result =
-                    RunBackfillIfAccepted(pending.kind, pending.from);
+                    RunBackfillIfAccepted(pending.Kind, pending.Oldest);
                 if (result is { } backfill)
                 {
                     outcome = backfill.outcome;

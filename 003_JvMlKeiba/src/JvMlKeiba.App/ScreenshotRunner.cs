@@ -5,7 +5,7 @@ namespace JvMlKeiba.App;
 
 /// <summary>
 /// 画面資料を撮る（起動引数 <c>--shot フォルダ</c>）。親の窓を撮ったあと、[表示]・[設定] メニューの画面を
-/// 1 つずつ開いて PNG に保存して閉じ、作業の窓の姿も撮って、最後にアプリを終える。
+/// 1 つずつ開いて画面から写し取って PNG に保存して閉じ、作業の窓の姿も撮って、最後にアプリを終える。
 /// 開いた画面が問い合わせ（モーダルの画面）を出したら、それも撮ってから閉じる。
 /// </summary>
 internal sealed class ScreenshotRunner
@@ -79,7 +79,8 @@ internal sealed class ScreenshotRunner
         var watch = new System.Windows.Forms.Timer { Interval = SettleMs };
         watch.Tick += (s, e) =>
         {
-            if (Form.ActiveForm is not { Modal: true } dialog) return;
+            // 窓の管理が無い画面（Xvfb など）では ActiveForm が決まらないので、開いている窓から探す
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible) is not { } dialog) return;
             Save(dialog, name);
             dialog.DialogResult = DialogResult.Cancel;
             dialog.Close();
@@ -108,13 +109,18 @@ internal sealed class ScreenshotRunner
         _main.CloseProgressForShot();
     }
 
-    /// <summary>窓を Control.DrawToBitmap で PNG に保存する（番号_名前.png）。</summary>
+    /// <summary>
+    /// 窓を PNG に保存する（番号_名前.png）。画面に映っている姿を写し取る: Mono の Control.DrawToBitmap は
+    /// 窓の地しか描かず、子のコントロールを描かない（確かめた）ので使わない。
+    /// </summary>
     private void Save(Form form, string name)
     {
         if (form.IsDisposed || form.Width <= 0 || form.Height <= 0) return;
         form.Refresh();
-        using var bitmap = new Bitmap(form.Width, form.Height);
-        form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+        Application.DoEvents();
+        var bounds = form.Parent?.RectangleToScreen(form.Bounds) ?? form.Bounds;     // MDI の子は親の中の位置
+        using var bitmap = new Bitmap(bounds.Width, bounds.Height);
+        using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
         _number++;
         var file = string.Format(CultureInfo.InvariantCulture, "{0:000}_{1}.png", _number, FileNames.Safe(name));
         bitmap.Save(Path.Combine(_dir, file), ImageFormat.Png);
