@@ -52,7 +52,7 @@ public sealed class FormRaceResultList : Form
 
         _tool.Items.AddRange([_prev, _title, _next, _placeSeparator, new ToolStripSeparator(), raceList, kaisaiButton, columns, export]);
 
-        _table = new RaceResultTabs(main, readOnly: false, sourceId: "race_result_list");
+        _table = new RaceResultTabs(main, withDate: false, columnsKey: "race_result_list");
         var tables = _table.Tabs;
         if (_lastTab < tables.TabCount) tables.SelectedIndex = _lastTab;
         tables.SelectedIndexChanged += (_, _) =>

@@ -40,7 +40,7 @@ public sealed class FormRaceSearch : Form
         Text = "レース検索";
         AppIcon.Apply(this);
 
-        _table = new RaceResultTabs(main, readOnly: true, sourceId: "race_search");
+        _table = new RaceResultTabs(main, withDate: true, columnsKey: "race_search");
         var tables = _table.Tabs;
         if (_lastTab < tables.TabCount) tables.SelectedIndex = _lastTab;
         tables.SelectedIndexChanged += (_, _) =>

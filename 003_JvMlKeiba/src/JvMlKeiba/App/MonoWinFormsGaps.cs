@@ -49,6 +49,15 @@ public static class MonoWinFormsGaps
         }
     }
 
+    extension(TabControl.TabPageCollection pages)
+    {
+        /// <summary>Mono の AddRange は配列 1 つだけを受ける: params で並べて渡せるようにする。</summary>
+        public void AddRange(params TabPage[] items)
+        {
+            foreach (var item in items) pages.Add(item);
+        }
+    }
+
     extension(FolderBrowserDialog d)
     {
         /// <summary>Mono のダイアログは Description を本文に出す: 値だけ持つ。</summary>

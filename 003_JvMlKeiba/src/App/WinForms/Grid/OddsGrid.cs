@@ -204,7 +204,11 @@ public class OddsGrid : Control
 
     // ---------- 選択 ----------
 
-    public int CurrentRow => _currentRow;
+    public int CurrentRow
+    {
+        get => _currentRow;
+        set => SelectAt(_currentCol, value);
+    }
 
     public int CurrentCol => _currentCol;
 
