@@ -10,7 +10,7 @@ public static class TrainingDataExportProgress
 
     public static string FormatDay(string date, int races, int rows) => string.Create(CultureInfo.InvariantCulture, $"{DayPrefix}{date} {races} {rows}");
 
-    public static string FormatDone(int races, int rows) => string.Create(CultureInfo.InvariantCulture, $"{DonePrefix}{races} {rows}");
+    public static string FormatDone(long races, long rows) => string.Create(CultureInfo.InvariantCulture, $"{DonePrefix}{races} {rows}");
 
     public static bool TryParseDay(string line, out string? date, out int races, out int rows)
     {

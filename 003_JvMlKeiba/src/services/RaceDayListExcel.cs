@@ -190,8 +190,8 @@ public static class RaceDayListExport
 
         public ExcelBook.Sheet Build(string name) => new(name, _rows)
         {
-            BoldRows = [0, 3, 4],
-            CenterRows = [3],
+            BoldRows = new HashSet<int> { 0, 3, 4 },
+            CenterRows = new HashSet<int> { 3 },
             NoWidthRows = ExportHeader.NoWidthRows,
             CenterColumns = _center,
             FreezeRows = 5,   // 見出しの行まで

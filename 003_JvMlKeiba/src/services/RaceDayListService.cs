@@ -155,6 +155,6 @@ public sealed class DayWorkStatus
     /// <summary>入口要素は素材が差し替わるため、固定の素材名では実態を表せない。</summary>
     public string MaterialOf(WorkStep step) => StaleMaterials.GetValueOrDefault(RaceDayWorkService.Key(step), step.Material);
     /// <summary>一括実行の対象。前提を満たせるときだけ数に入れる。</summary>
-    public bool Needs(WorkPhase phase, IEnumerable<WorkStep> steps) => (phase != WorkPhase.Input || !IsEntryListOnly)
+    public bool Needs(WorkPhase phase, IEnumerable<WorkStep> steps) => (phase != WorkPhase.Before || !IsEntryListOnly)
         && steps.Where(s => s.Phase == phase).Any(s => Of(s) is WorkStatus.Missing or WorkStatus.Stale);
 }

@@ -219,7 +219,7 @@ public sealed class DenmaService
         raceTimer.Dispose();
         if (race != null && Jogais != null)
         {
-            race.JogaiTosu = Jogais.FindByRaceCode(raceCode).CountJogaiTosu();
+            race.JogaiTosu = Jogai.CountJogaiTosu(Jogais.FindByRaceCode(raceCode));
         }
         // コースの特性テキストと説明
         raceTimer = StageTimer.Measure("course-characteristics");

@@ -27,8 +27,8 @@ public sealed class IpatService
     {
         _baken = baken;
         _voteDir = voteDir;
-        _readCredential = readCredential ?? ReadCurrentCredential;
-        _readAccountCredential = readAccountCredential ?? IpatCredentialStore.Read;
+        _readCredential = readCredential ?? (() => ReadCurrentCredential());
+        _readAccountCredential = readAccountCredential ?? (id => IpatCredentialStore.Read(id));
         _enabled = enabled ?? (() => Config.IpatEnabled);
         _goPath = goPath ?? (() => Config.IpatGoPath);
     }

@@ -10,6 +10,9 @@ public static class ExcelBook
     // 行の高さ（ポイント）。
     private const double RowHeight = 18.75;
 
+    /// <summary>1枚のシートのxlsxを作る。</summary>
+    public static void Write(string path, Sheet sheet) => Write(path, [sheet]);
+
     /// <summary>シートごとに書き込んでxlsxを作る。</summary>
     public static void Write(string path, IEnumerable<Sheet> sheets)
     {

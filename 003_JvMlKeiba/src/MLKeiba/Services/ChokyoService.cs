@@ -104,14 +104,14 @@ public sealed class ChokyoService
             // 全馬
             if (!builders.TryGetValue((chokyoDate, umaKbn), out HanroDailyStatsBuilder? b))
             {
-                builders[(chokyoDate, umaKbn)] = b = new HanroDailyStatsBuilder(chokyoDate, umaKbn, isOikiri: false);
+                builders[(chokyoDate, umaKbn)] = b = new HanroDailyStatsBuilder(chokyoDate, umaKbn, oikiriOnly: false);
             }
             b.Add(metrics);
 
             // 追い切り
             if (!oikiriBuilders.TryGetValue((chokyoDate, umaKbn), out HanroDailyStatsBuilder? ob))
             {
-                oikiriBuilders[(chokyoDate, umaKbn)] = ob = new HanroDailyStatsBuilder(chokyoDate, umaKbn, isOikiri: true);
+                oikiriBuilders[(chokyoDate, umaKbn)] = ob = new HanroDailyStatsBuilder(chokyoDate, umaKbn, oikiriOnly: true);
             }
             ob.Add(metrics);
 

@@ -37,7 +37,7 @@ public sealed class UmaRaceRecords
         var past = current.PastRaces ?? [];
         if (race is null) return rec;
 
-        var stats = TrackPerformanceCalculator.Aggregate(past, race);
+        var stats = TrackPerformanceCalculator.Aggregate(past, race, null);
         rec.SamePlaceTrack = Of(stats["same_place_same_track"]);
         rec.SameJoukenOrAbove = Of(stats["same_jouken"]);
 

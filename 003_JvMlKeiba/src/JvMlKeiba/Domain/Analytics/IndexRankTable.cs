@@ -29,7 +29,7 @@ public sealed class IndexRankTable
         {
             var rank = value is not { } v ? 0 : 1 + rows.Count(o => o.Time > v);
             var cond = new int[ConditionKeys.Length];
-            for (var i = 0; i < ConditionKeys.Length; i++) cond[i] = IndexOf(i, ConditionKeys[i].Of(ru));
+            for (var i = 0; i < ConditionKeys.Length; i++) cond[i] = IndexOf(i, ConditionKeys[i].Of(ru, null));
             _runs.Add(new IndexRankRun(rank, Math.Max(ru.Chakujun.ToI, 0), HaraimodoshiItem.PayOf(haraimodoshi?.Tansho, ru.Umaban.ToI), HaraimodoshiItem.PayOf(haraimodoshi?.Fukusho, ru.Umaban.ToI), cond));
         }
     }

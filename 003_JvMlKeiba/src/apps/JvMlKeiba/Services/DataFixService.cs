@@ -45,7 +45,7 @@ public sealed class DataFixService
                 "印の丸の文字をそろえる",
                 () => app.UmaMark.Count() > 0 || app.RaceComment.Count() > 0,
                 progress => ReplaceMaru(app, progress),
-                Repair: true),
+                Silent: true),
         ];
     }
 

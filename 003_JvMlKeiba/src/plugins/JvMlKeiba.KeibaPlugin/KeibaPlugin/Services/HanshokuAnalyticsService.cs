@@ -97,8 +97,8 @@ public sealed class HanshokuAnalyticsService
     HanshokuAnalyticsSaveResult Run(string startDate, string endDate, Action<List<Domain.Entities.HanshokuAnalytics>, List<Domain.Entities.HanshokuAnalytics>> sink, Action<string>? progress, Func<bool>? cancelled)
     {
         var result = new HanshokuAnalyticsSaveResult();
-        var sire = new AnalyticsWindow(WindowDays, HanshokuGroups.Count, useKyori: true);
-        var bms = new AnalyticsWindow(WindowDays, HanshokuGroups.Count, useKyori: true);
+        var sire = new AnalyticsWindow(WindowDays, HanshokuGroups.Count, withKyori: true);
+        var bms = new AnalyticsWindow(WindowDays, HanshokuGroups.Count, withKyori: true);
         // 馬ごとの血統を覚えておく。
         var pedigree = new Dictionary<string, (string F, string Mf)?>(StringComparer.Ordinal);
 
