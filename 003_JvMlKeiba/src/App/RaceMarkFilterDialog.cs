@@ -10,7 +10,7 @@ using JvMlKeiba.Domain;
 public static class RaceMarkFilterDialog
 {
     /// <summary>選択チェック式のフィルター条件ダイアログ。確定すると選んだ印の一覧を返し、キャンセルなら <see langword="null"/>。</summary>
-    public static List<string> Show(IWin32Window owner, IReadOnlySet<string> selected)
+    public static List<string> Show(IWin32Window owner, ISet<string> selected)
     {
         using Form dlg = new()
         {

@@ -88,8 +88,8 @@ public sealed class TrainingDataExportRunner(string program, string dataRoot)
         var done = parts.Count(p => p.Done);
         var busy = parts.Where(p => !p.Done && p.Worker != null)
             .Select(p => p.Day is { Length: 8 } d
-                ? string.Create(CultureInfo.InvariantCulture, $"{p.Spec.Label} {d[..4]}/{d.Substring(4, 2)}/{d[6..]}まで {p.Races:#,0}レース")
+                ? FormattableString.Invariant($"{p.Spec.Label} {d[..4]}/{d.Substring(4, 2)}/{d[6..]}まで {p.Races:#,0}レース")
                 : $"{p.Spec.Label} 準備中");
-        return string.Create(CultureInfo.InvariantCulture, $"学習データを作成しています（{done}/{parts.Count} 済み）: ") + string.Join("・", busy);
+        return FormattableString.Invariant($"学習データを作成しています（{done}/{parts.Count} 済み）: ") + string.Join("・", busy);
     }
 }

@@ -9,9 +9,9 @@ public static class BacktestWorkerProgress
     private const string DonePrefix = "@@done ";
 
     /// <summary>渡されたレースのうち <paramref name="count"/> 件目まで済んだ。</summary>
-    public static string FormatRace(int count) => string.Create(CultureInfo.InvariantCulture, $"{RacePrefix}{count}");
+    public static string FormatRace(int count) => FormattableString.Invariant($"{RacePrefix}{count}");
 
-    public static string FormatDone(int count) => string.Create(CultureInfo.InvariantCulture, $"{DonePrefix}{count}");
+    public static string FormatDone(int count) => FormattableString.Invariant($"{DonePrefix}{count}");
 
     public static bool TryParseRace(string? line, out int count) => TryParse(line, RacePrefix, out count);
 

@@ -28,7 +28,7 @@ public sealed class RaceMarkFilter
     /// <summary>印で絞り込みを行うか</summary>
     public bool Enabled { get; }
 
-    public IReadOnlySet<string> Marks { get; }
+    public ISet<string> Marks { get; }
 
     /// <summary>印が選択した印に含まれるか（OFF なら true）</summary>
     public bool Matches(string? mark) => !Enabled || Marks.Contains(mark ?? NoMark);

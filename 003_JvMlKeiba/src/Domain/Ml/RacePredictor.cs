@@ -10,7 +10,7 @@ namespace JvMlKeiba.Domain.Ml;
 public static class RacePredictor
 {
     /// <summary>名前でそのモデル一式の推論を省く。</summary>
-    public static readonly IReadOnlySet<string> Unsupported = new HashSet<string> { "stable_comment" };
+    public static readonly ISet<string> Unsupported = new HashSet<string> { "stable_comment" };
 
     public static void Predict(ModelCatalog catalog, Race race, IReadOnlyList<RaceUma> entries)
     {

@@ -1,5 +1,4 @@
 using System.Globalization;
-using JvMlKeiba.Domain.Common;
 
 namespace JvMlKeiba.Domain.Backtest;
 

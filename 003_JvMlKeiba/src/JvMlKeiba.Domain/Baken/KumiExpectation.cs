@@ -1,4 +1,3 @@
-using JvMlKeiba.Domain.Common;
 using JvMlKeiba.Domain.Ml;
 
 namespace JvMlKeiba.Domain.Baken;

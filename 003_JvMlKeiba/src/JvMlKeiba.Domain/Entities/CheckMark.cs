@@ -1,5 +1,4 @@
 using System.Drawing;
-using JvMlKeiba.Domain.Decoding;
 
 namespace JvMlKeiba.Domain.Entities;
 

@@ -7,7 +7,6 @@ using JvMlKeiba.Domain.Ml;
 using JvMlKeiba.Domain.Ri;
 using JvMlKeiba.Dto;
 using JvMlKeiba.Jv;
-using JvMlKeiba.Models;
 
 namespace JvMlKeiba.Services;
 

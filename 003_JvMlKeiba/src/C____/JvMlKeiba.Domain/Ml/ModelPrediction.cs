@@ -102,5 +102,5 @@ public sealed class ModelPrediction
     /// 順位を昇順（生スコアの小さい順）で付けるモデル。
     /// <see cref="IsDimmed"/>/<see cref="CalculateMetrics"/> が使う。
     /// </summary>
-    public static readonly IReadOnlySet<string> AscendingRankModels = new HashSet<string>();
+    public static readonly ISet<string> AscendingRankModels = new HashSet<string>();
 }

@@ -1,5 +1,4 @@
 using JvMlKeiba.Domain.Entities;
-using JvMlKeiba.Domain.Masters;
 
 namespace JvMlKeiba.Domain.Analytics;
 

@@ -1,4 +1,3 @@
-using JvMlKeiba.Domain.Core;
 
 namespace JvMlKeiba.Domain.Backtest;
 

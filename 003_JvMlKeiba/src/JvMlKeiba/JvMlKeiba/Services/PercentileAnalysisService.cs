@@ -2,8 +2,6 @@ using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Analytics;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Domain.Ri;
-using JvMlKeiba.Domain.TypeConverters;
-using JvMlKeiba.Domain.ValueObjects;
 using JvMlKeiba.Repository;
 
 namespace JvMlKeiba.Services;

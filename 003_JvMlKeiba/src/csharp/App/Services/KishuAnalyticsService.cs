@@ -1,6 +1,5 @@
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Analytics;
-using JvMlKeiba.Domain.Constants;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Repository;
 

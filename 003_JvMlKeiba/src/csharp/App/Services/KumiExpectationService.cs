@@ -1,6 +1,5 @@
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Baken;
-using JvMlKeiba.Domain.Constants;
 using JvMlKeiba.Dto;
 using JvMlKeiba.Store;
 

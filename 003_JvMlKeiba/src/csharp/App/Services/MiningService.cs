@@ -1,4 +1,3 @@
-using JvMlKeiba.Domain.Constants;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Repository;
 using JvMlKeiba.Store;
