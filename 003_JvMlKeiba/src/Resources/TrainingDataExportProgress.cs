@@ -8,9 +8,9 @@ public static class TrainingDataExportProgress
     private const string DayPrefix = "@@day ";
     private const string DonePrefix = "@@done ";
 
-    public static string FormatDay(string date, int races, int rows) => FormattableString.Invariant($"{DayPrefix}{date} {races} {rows}");
+    public static string FormatDay(string date, int races, int rows) => string.Create(CultureInfo.InvariantCulture, $"{DayPrefix}{date} {races} {rows}");
 
-    public static string FormatDone(long races, long rows) => FormattableString.Invariant($"{DonePrefix}{races} {rows}");
+    public static string FormatDone(long races, long rows) => string.Create(CultureInfo.InvariantCulture, $"{DonePrefix}{races} {rows}");
 
     public static bool TryParseDay(string line, out string? date, out int races, out int rows)
     {

@@ -65,8 +65,8 @@ public static class ShapDependence
         double num = 0, va = 0, vb = 0;
         for (var i = 0; i < a.Count; i++)
         {
-            var da = a[i] - ma;
-            var db = b[i] - mb;
+            var da = a.Array![a.Offset + i] - ma;
+            var db = b.Array![b.Offset + i] - mb;
             num += da * db;
             va += da * da;
             vb += db * db;

@@ -103,6 +103,8 @@ internal static class BitOperationsGaps
             while ((value & 1) == 0) { value >>= 1; n++; }
             return n;
         }
+
+        public static int TrailingZeroCount(long value) => TrailingZeroCount((ulong)value);
     }
 }
 

@@ -192,9 +192,9 @@ public sealed class CourseAnalyticsService
             }
         }
 
-        row.Umaban = umaban.Items.Select(x => (x.Key.ToString("00", System.Globalization.CultureInfo.InvariantCulture), x.Value)).ToList();
-        row.Kyakushitsu = kyakushitsu.Items.Select(x => (x.Key, x.Value)).ToList();
-        row.WakubanKyakushitsu = gateKyakushitsu.Items.Select(x => (x.Key.Gate, x.Key.Kyakushitsu, x.Value)).ToList();
+        row.Umaban = umaban.Items.Select(x => (x.Key.ToString("00", System.Globalization.CultureInfo.InvariantCulture), x.Count)).ToList();
+        row.Kyakushitsu = kyakushitsu.Items.Select(x => (x.Key, x.Count)).ToList();
+        row.WakubanKyakushitsu = gateKyakushitsu.Items.Select(x => (x.Key.Gate, x.Key.Kyakushitsu, x.Count)).ToList();
 
         var pos = new int[CoursePositionGroups.Names.Count * 5];
         var fields = new HashSet<string>(StringComparer.Ordinal);

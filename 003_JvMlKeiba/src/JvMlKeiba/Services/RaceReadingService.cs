@@ -177,7 +177,7 @@ public sealed class RaceReadingService
                 ["条件"] = denma.Race?.Joken.ToS(),
                 ["距離"] = denma.Race?.Course,
             },
-            ["モデル"] = chosen.TsvName,
+            ["モデル"] = chosen.DisplayName,
             ["偏差値1位と2位の差"] = hs.Count < 2 ? null : R(hs[0]!.Value - hs[1]!.Value, 2),
             ["読み方"] = "値は SHAP 値（モデルの raw score の単位）の、出走馬の平均からの差。"
                          + "正はこの馬の予測を上げている、負は下げている。"
@@ -356,7 +356,7 @@ public sealed class RaceReadingService
         if (data.HenkanUmaban.Count > 0)
             output["返還の馬番"] = new JsonArray(data.HenkanUmaban.OrderBy(u => u).Select(u => (JsonNode?)u).ToArray());
 
-        var groups = data.Groups().Select(g => g.Type).ToList();
+        var groups = data.Groups().Select(g => g.type).ToList();
         var fusei = groups.Where(data.IsFuseiritsu).Select(t => (JsonNode?)t.Name).ToArray();
         if (fusei.Length > 0) output["不成立"] = new JsonArray(fusei);
 

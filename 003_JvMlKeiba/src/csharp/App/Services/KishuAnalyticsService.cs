@@ -202,11 +202,11 @@ public sealed class KishuAnalyticsService
                 var chakujun = AnalyticsWindow.ResultOf(r.Chakujun);
                 indices.Clear();
                 AnalyticsGroups.Match(new AnalyticsSource(
-                    Track: track,
-                    JyoCode: race.RaceCode.Place.Code,
-                    JokenCode: race.Joken.JokenCode.Trim(),
-                    GradeCode: race.Joken.GradeCode.Trim(),
-                    WakubanCode: r.Wakuban.Code.Trim()), indices);
+                    TrackCD: track,
+                    JyoCD: race.RaceCode.Place.Code,
+                    JyokenCD5: race.Joken.JokenCode.Trim(),
+                    GradeCD: race.Joken.GradeCode.Trim(),
+                    Wakuban: r.Wakuban.Code.Trim()), indices);
                 yearEntries.Add(new AnalyticsEntry(r.KishuCode, [.. indices], chakujun));
                 if (trackGroups.Length > 0)
                 {

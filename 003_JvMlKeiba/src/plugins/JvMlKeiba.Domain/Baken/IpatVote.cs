@@ -66,7 +66,7 @@ public static class IpatVote
     /// <summary>購入できない理由</summary>
     public static string? DeadlineReason(Race? race, DateTime now)
     {
-        if (race is not { HassoTime: not null })
+        if (race is not { HassoTime.HasValue: true })
         {
             return null;
         }
@@ -89,7 +89,7 @@ public static class IpatVote
             return "中央のレースのみ購入できます";
         }
 
-        if (race is not { HassoTime: not null })
+        if (race is not { HassoTime.HasValue: true })
         {
             return "発走時刻が不明です";
         }

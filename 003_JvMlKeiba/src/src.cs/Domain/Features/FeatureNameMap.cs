@@ -36,7 +36,7 @@ public static class FeatureNameMap
     /// <summary>Stage1 Label を前置した拡張版。</summary>
     public static Dictionary<string, string> Build(IEnumerable<(string Key, string Label)> stage1Models)
     {
-        var map = new Dictionary<string, string>(Static);
+        var map = Static.ToDictionary(p => p.Key, p => p.Value);
         foreach (var (key, label) in stage1Models)
             foreach (var d in FeatureDefinitions.Stage1)
                 map[key + "_" + d.Name] = label.Replace("モデル", "") + d.Label;

@@ -1,0 +1,48 @@
+// net48 の BCL に無く Polyfill にも無い .NET のメンバーを、C# 14 の拡張メンバーとして補う（MonoWinFormsGaps の BCL 版）。
+// 書式の付いた補間文字列は FormattableString として受け、指定の書式で文字列にする。
+using System.Text;
+
+// どのファイルからも見えるよう大域名前空間に置く（BitOperationsGaps と同じ）。
+internal static class BclGaps
+{
+    extension(string)
+    {
+        /// <summary>.NET 6 の <c>string.Create(IFormatProvider, ref DefaultInterpolatedStringHandler)</c>。</summary>
+        public static string Create(IFormatProvider? provider, FormattableString text) => text.ToString(provider);
+    }
+
+    extension(string s)
+    {
+        /// <summary>.NET Core 2.0 の比較方法つき <c>Replace</c>。</summary>
+        public string Replace(string oldValue, string? newValue, StringComparison comparison)
+        {
+            if (comparison == StringComparison.Ordinal) return s.Replace(oldValue, newValue);
+            var sb = new StringBuilder();
+            var start = 0;
+            for (var i = s.IndexOf(oldValue, comparison); i >= 0; i = s.IndexOf(oldValue, start, comparison))
+            {
+                sb.Append(s, start, i - start).Append(newValue);
+                start = i + oldValue.Length;
+            }
+            return sb.Append(s, start, s.Length - start).ToString();
+        }
+    }
+
+    extension(StringBuilder sb)
+    {
+        /// <summary>.NET 6 の書式つき <c>Append</c>。</summary>
+        public StringBuilder Append(IFormatProvider? provider, FormattableString text) => sb.Append(text.ToString(provider));
+
+        /// <summary>.NET 6 の書式つき <c>AppendLine</c>。</summary>
+        public StringBuilder AppendLine(IFormatProvider? provider, FormattableString text) => sb.AppendLine(text.ToString(provider));
+    }
+
+    extension(Array)
+    {
+        /// <summary>.NET Core 2.0 の <c>Array.Fill</c>。</summary>
+        public static void Fill<T>(T[] array, T value)
+        {
+            for (var i = 0; i < array.Length; i++) array[i] = value;
+        }
+    }
+}
