@@ -159,8 +159,7 @@ public sealed class FormClassStay : Form
         base.OnLoad(e);
         _main.FitChild(this,
             _grid.GetGridWidth() + SystemInformation.VerticalScrollBarWidth + (Width - ClientSize.Width) + 4,
-            _grid.RowHeight * 20 + 200,
-            fitHeight: true);
+            _grid.RowHeight * 20 + 200);
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)

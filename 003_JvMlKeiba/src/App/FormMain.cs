@@ -449,7 +449,7 @@ namespace JvMlKeiba.App
         {
             ToolStripMenuItem parent = menu switch
             {
-                JvMlKeiba.Plugin.PluginMenu.Comment => menuComment,
+                JvMlKeiba.Plugin.PluginMenu.DataComment => menuComment,
                 JvMlKeiba.Plugin.PluginMenu.View => menuView,
                 JvMlKeiba.Plugin.PluginMenu.Settings => menuSettings,
                 _ => menuData,

@@ -239,7 +239,7 @@ public sealed class FormTokubetsu : Form
         var onLeft = _raceGrid.GetGridWidth();
         _main.FitChild(this, onLeft + SystemInformation.VerticalScrollBarWidth + 4
             + _split.SplitterWidth + _umaGrid.GetGridWidth() + SystemInformation.VerticalScrollBarWidth
-            + (Width - ClientSize.Width) + 8, int.MaxValue, fillHeight: true);
+            + (Width - ClientSize.Width) + 8, int.MaxValue);
         Reload();
     }
 

@@ -114,7 +114,7 @@ public sealed class FormBacktest : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        _main.FitChild(this, LogicalToDeviceUnits(1500), LogicalToDeviceUnits(950), center: true);
+        _main.FitChild(this, LogicalToDeviceUnits(1500), LogicalToDeviceUnits(950));
         PlaceSplitter();
         _loading = false; // 読み込み中に反映した値で集計し直さない
     }

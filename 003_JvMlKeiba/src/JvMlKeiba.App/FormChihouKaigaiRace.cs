@@ -111,7 +111,7 @@ public sealed class FormChihouKaigaiRace : WinForms.Form
             _grid.GetGridWidth() + WinForms.SystemInformation.VerticalScrollBarWidth + chromeW + 4,
             _tool.Height + _header.Height + _times.NeededHeight(ClientSize.Width)
                 + _grid.RowHeight * (Math.Max(_rows.Count, 1) + 3)
-                + WinForms.SystemInformation.HorizontalScrollBarHeight + chromeH, sizeGrip: true);
+                + WinForms.SystemInformation.HorizontalScrollBarHeight + chromeH);
         ActiveControl = _grid;
     }
 

@@ -68,7 +68,7 @@ public sealed class FormChokyoGraph : Form
     {
         base.OnLoad(e);
         Reload();
-        _main.FitChild(this, LogicalToDeviceUnits(900), LogicalToDeviceUnits(600), centerVertically: true);
+        _main.FitChild(this, LogicalToDeviceUnits(900), LogicalToDeviceUnits(600));
     }
 
     protected override void OnFormClosed(System.Windows.Forms.FormClosedEventArgs e)

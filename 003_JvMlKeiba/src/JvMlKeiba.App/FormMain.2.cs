@@ -90,7 +90,7 @@ public partial class FormMain : Form
         try
         {
             if (!RunJv("差分取得", im => im.Update(
-                    _services.RaceDayWork.FindRaceDateRange()?.from8
+                    _services.RaceDayWork.FindRaceDateRange()?.From
                     ?? $"{DateTime.Today.Year - 6}0101")))
             {
                 outcome = _cancelRequested

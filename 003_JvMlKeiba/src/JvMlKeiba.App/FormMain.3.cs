@@ -147,7 +147,7 @@ public partial class FormMain : Form
     private void OpenRacesForTiming()
     {
         if (!TimingLog.Enabled || Environment.GetEnvironmentVariable("JVMLKEIBA_OPEN_RACE") is not { Length: > 0 } codes) return;
-        var queue = new Queue<string>(codes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        var queue = new Queue<string>(codes.Split(',').Select(c => c.Trim()).Where(c => c != "")); // net48: TrimEntries がない
         // 全部開き終えたか、メインウィンドウが破棄されたらタイマーを止める。
         var timer = new System.Windows.Forms.Timer { Interval = 3000 };
         timer.Tick += (_, _) => {
@@ -196,7 +196,7 @@ public partial class FormMain : Form
     /// 子画面を開く大きさを決める。覚えた大きさがあればそれを使い、MDI の領域に収める。
     /// <paramref name="remember"/> が false なら大きさを覚えない。
     /// </summary>
-    public void FitChild(Form child, int width, int height, bool remember = true)
+    public void FitChild(Form child, int width, int height = int.MaxValue, bool remember = true)
     {
         var type = child.GetType().Name;
         if (remember && HasRememberedSize(child) && AppConfig.Instance.ChildWindowSizes.TryGetValue(type, out var size)) { width = size.Width; height = size.Height; }

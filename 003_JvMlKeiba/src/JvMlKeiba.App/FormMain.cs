@@ -26,7 +26,7 @@ public partial class FormMain : Form
     {
         if (InvokeRequired)
         {
-            try { return Invoke(() => run(_services!)); }
+            try { return (T)Invoke(() => run(_services!)); }
             catch (ObjectDisposedException) { throw new InvalidOperationException("Jv ML Keiba を閉じているところです"); }
         }
         return run(_services!);

@@ -273,7 +273,7 @@ public sealed class FormYosouLogic : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        _main.FitChild(this, LogicalToDeviceUnits(1340), LogicalToDeviceUnits(760), reset: true);
+        _main.FitChild(this, LogicalToDeviceUnits(1340), LogicalToDeviceUnits(760));
     }
 
     protected override void OnShown(EventArgs e)

@@ -148,7 +148,7 @@ public sealed class FormYosouBacktest : Form
   {
     base.OnLoad(e);
     _main.FitChild(this, _ruleGrid.GetGridWidth() + SystemInformation.VerticalScrollBarWidth
-      + (Width - ClientSize.Width) + 8, LogicalToDeviceUnits(720), allowUpward: true);
+      + (Width - ClientSize.Width) + 8, LogicalToDeviceUnits(720));
   }
 
   protected override void OnFormClosing(FormClosingEventArgs e)

@@ -52,8 +52,8 @@ public partial class FormMain : Form
         using var dlg = new FormDateRange("全期間の計算",
             "期間のすべての計算（レース前の準備・レース後の更新の手順）を、手順ごとに期間全体に流します。セットアップのあとと同じです。" + Environment.NewLine
             + "RI・レーティングのように前のレースから積み上げる計算は、期間の初めから連続して計算しないと歯抜けになります。長い期間は時間がかかります。",
-            range.Value.latest);
-        dlg.SetRange(range.Value.earliest, range.Value.latest);
+            range.Value.To);
+        dlg.SetRange(range.Value.From, range.Value.To);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         RunAllWork(dlg.FromDate8, dlg.ToDate8);
     }

@@ -107,7 +107,7 @@ public abstract class FormMasterProfile : Form
         _main.FitChild(this,
             _grid.GetGridWidth() + SystemInformation.VerticalScrollBarWidth + chromeW + 8,
             _tool.Height + _profile.Height + _grid.RowHeight * (_grid.RowCount + 1)
-                + SystemInformation.HorizontalScrollBarHeight + chromeH + 8, shrinkOnly: true);
+                + SystemInformation.HorizontalScrollBarHeight + chromeH + 8);
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)

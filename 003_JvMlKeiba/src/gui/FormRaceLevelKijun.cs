@@ -42,7 +42,7 @@ public sealed class FormRaceLevelKijun : Form
         _grid.RowCount = _rows.Count + 1;
         _main.FitChild(this, _grid.GetGridWidth()
             + SystemInformation.VerticalScrollBarWidth + (Width - ClientSize.Width) + 4,
-            LogicalToDeviceUnits(900), fitHeight: true);
+            LogicalToDeviceUnits(900));
     }
 
     private void Export(bool excel) =>

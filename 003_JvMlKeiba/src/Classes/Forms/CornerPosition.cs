@@ -61,6 +61,6 @@ public sealed class FormCornerPosition : Form
         var frame = Width - ClientSize.Width;
         var frameH = Height - ClientSize.Height;
         var view = _view.PreferredViewSize();
-        _main.FitChild(this, view.Width + frame, view.Height + _info.Height + frameH, enlarge: true);
+        _main.FitChild(this, view.Width + frame, view.Height + _info.Height + frameH);
     }
 }

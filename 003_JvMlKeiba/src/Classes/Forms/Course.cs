@@ -105,7 +105,7 @@ public sealed class FormCourse : Form
         var frame = Width - ClientSize.Width;
         var want = Math.Max(LogicalToDeviceUnits(760),
             _header.GetPreferredSize(Size.Empty).Width + frame + LogicalToDeviceUnits(8));
-        _main.FitChild(this, want, LogicalToDeviceUnits(420), enlarge: true);
+        _main.FitChild(this, want, LogicalToDeviceUnits(420));
 
         _description.Select(0, 0);
     }

@@ -227,7 +227,7 @@ public sealed class FormOdds : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        _main.FitChild(this, LogicalToDeviceUnits(1400), LogicalToDeviceUnits(900), load: true);
+        _main.FitChild(this, LogicalToDeviceUnits(1400), LogicalToDeviceUnits(900));
         Reload();
         _raceNav.Reload(RaceCode);
     }

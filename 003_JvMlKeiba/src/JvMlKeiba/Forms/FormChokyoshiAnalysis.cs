@@ -113,7 +113,7 @@ public sealed class FormChokyoshiAnalysis : Form
             + _tabs.Tabs.ItemSize.Height
             + _tabs.RowHeight * 26
             + extraHeight + 12;
-        _main.FitChild(this, width + extra, height, fit: true);
+        _main.FitChild(this, width + extra, height);
         ActiveControl = _tabs.ActiveGrid;
     }
 

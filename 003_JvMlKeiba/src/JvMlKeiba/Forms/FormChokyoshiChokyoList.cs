@@ -89,7 +89,7 @@ public sealed class FormChokyoshiChokyoList : Form
         Reload();
         var extra = Width - ClientSize.Width;
         _main.FitChild(this, _list.Grid.GetGridWidth() + SystemInformation.VerticalScrollBarWidth + extra + 4,
-            int.MaxValue, fit: true);
+            int.MaxValue);
         ActiveControl = _list.Grid;
     }
 

@@ -91,7 +91,7 @@ public sealed class FormCourseStats : Form
         int leftWidth = Math.Max(_corner.GetGridWidth(), _umaban.GetGridWidth()) + scroll + 16;
         _table.ColumnStyles[0] = new ColumnStyle(SizeType.Absolute, leftWidth);
         int rightWidth = Math.Max(_kyakushitsu.GetGridWidth(), _wakuban.GetGridWidth()) + scroll + 16;
-        _main.FitChild(this, leftWidth + rightWidth + (Width - ClientSize.Width) + 16, LogicalToDeviceUnits(900), showEvenIfEmpty: true);
+        _main.FitChild(this, leftWidth + rightWidth + (Width - ClientSize.Width) + 16, LogicalToDeviceUnits(900));
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)

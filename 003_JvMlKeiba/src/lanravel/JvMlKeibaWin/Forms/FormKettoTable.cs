@@ -81,7 +81,7 @@ public sealed class FormKettoTable : Form
         _main.FitChild(this,
             _view.Width + SystemInformation.VerticalScrollBarWidth + insetX + 4,
             (_nav.Visible ? _nav.Height : 0) + _profile.Height + _view.Height
-                + SystemInformation.HorizontalScrollBarHeight + insetY, fillWorkingArea: true);
+                + SystemInformation.HorizontalScrollBarHeight + insetY);
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)

@@ -99,7 +99,7 @@ public sealed class FormKishuAnalysis : Form
         int insetY = Height - ClientSize.Height;
         _main.FitChild(this,
             _tabs.MaxGridWidth + SystemInformation.VerticalScrollBarWidth + 12 + insetX,
-            _tool.Height + _tabs.Tabs.ItemSize.Height + _tabs.RowHeight * 26 + insetY + 12, fillWorkingArea: true);
+            _tool.Height + _tabs.Tabs.ItemSize.Height + _tabs.RowHeight * 26 + insetY + 12);
         ActiveControl = _tabs.ActiveGrid;
     }
 

@@ -127,7 +127,7 @@ internal sealed class PluginHost : IPluginHost
 	{
 		if (_main.Services == null) throw new InvalidOperationException("Jv ML Keiba のデータが開かれていません（アプリを起動して、データフォルダを開いてください）");
 		if (!_main.InvokeRequired) return run();
-		try { return _main.Invoke(run); }
+		try { return (T)_main.Invoke(run); }
 		catch (ObjectDisposedException) { throw new InvalidOperationException("Jv ML Keiba を閉じているところです"); }
 	}
 
