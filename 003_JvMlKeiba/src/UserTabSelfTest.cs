@@ -325,7 +325,7 @@ internal static class UserTabSelfTest
                 d.ClickForTest("削除");
                 var before4 = EntriesUserTabFile.ToJson([d.BuildForTest()]);
                 confirmAnswer = false;
-                d.ImportForTest(filePath, replace: true);
+                d.ImportForTest(filePath, confirm: true);
                 confirmAnswer = true;
                 Check(EntriesUserTabFile.ToJson([d.BuildForTest()]) == before4, "置き換えの確認でキャンセルなら変わらない");
                 d.ClickForTest("キャンセル");
@@ -334,7 +334,7 @@ internal static class UserTabSelfTest
 
             // 設定の「表示」の一覧にもユーザー定義タブが出る。
             var config = AppConfig.Instance;
-            var page = new EntriesOptionsPage(form!, config.HiddenEntriesTabs ?? [], config.EntriesTabOrder, userOnly: false, dpi: false);
+            var page = new EntriesOptionsPage(form!, config.HiddenEntriesTabs ?? [], config.EntriesTabOrder, currentRowLine: false, umarenJiku: false);
             Check(page.ShownLabelsForTest.Contains("テストA（ユーザー定義）"), "オプションの一覧に「テストA（ユーザー定義）」");
 
             // RI に隠した列（±）は、開き直しても隠れている。

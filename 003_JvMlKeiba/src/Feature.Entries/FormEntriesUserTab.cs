@@ -324,9 +324,9 @@ sealed class FormEntriesUserTab : Form
 		ShowProperties();
 	}
 
-	internal bool DropForTest(TreeNode moving, TreeNode target, bool after)
+	internal bool DropForTest(TreeNode moving, TreeNode target, bool dropAfter)
 	{
-		if (DropTarget(moving, target, after) is not { } to) return false;
+		if (DropTarget(moving, target, dropAfter) is not { } to) return false;
 		MoveNode(moving, to);
 		return true;
 	}
@@ -484,15 +484,15 @@ sealed class FormEntriesUserTab : Form
 			GroupNode(features, _featureGroups?.GroupOf(column) ?? "（グループ外）")
 				.Nodes.Add(new TreeNode(label) { Tag = new LeftFeature(column, label, false), ToolTipText = column });
 		}
-		var past = new TreeNode("過去走");
+		var pastNode = new TreeNode("過去走");
 		foreach (var (column, label) in EntriesFeatureColumns.PastFeatures())
 		{
 			if (!Matches(label, filter) && !Matches(column, filter)) continue;
 			// 過去走の特徴量は、1走前のキーが入っているグループに並べる。
-			GroupNode(past, _featureGroups?.GroupOf(EntriesUserTabLayout.PastFeatureKey(1, column)) ?? "（グループ外）")
+			GroupNode(pastNode, _featureGroups?.GroupOf(EntriesUserTabLayout.PastFeatureKey(1, column)) ?? "（グループ外）")
 				.Nodes.Add(new TreeNode(label) { Tag = new LeftFeature(column, label, true), ToolTipText = column });
 		}
-		if (past.Nodes.Count > 0) features.Nodes.Add(past);
+		if (pastNode.Nodes.Count > 0) features.Nodes.Add(pastNode);
 
 		// ルールを書いて表示する列。空のひな形（ルールを自分でゼロから作る）と、よくあるルールを
 		// 入れてあるテンプレートを並べる。どちらも、ここに置いて「追加 >」で持ってくる。
@@ -579,7 +579,7 @@ sealed class FormEntriesUserTab : Form
 			if (groups.Count == 0) return null;
 			group = groups[0].Group;
 		}
-		else group = EntriesUserTabLayout.FindGroup(source, item.GroupId);
+		else group = EntriesUserTabLayout.FindGroup(source, item.GroupId, null);
 		if (group < 0) return null;
 		var id = source.ColumnIds(group).ToList().IndexOf(item.ColumnId);
 		var columns = source.TabColumns(group);
@@ -1395,6 +1395,18 @@ sealed class FormEntriesUserTab : Form
 		FillLeft(filter);
 		if (index < _right.Nodes.Count) Select(_right.Nodes[index]);
 	}
+
+	/// <summary>画面の見本用：左を指定の特徴量で絞り込んでその特徴量を選び、右に入っていればその項目も選ぶ。</summary>
+	internal void ShowFeaturePickerForShot(string feature)
+	{
+		_filter.Text = feature;
+		FillLeft(feature);
+		_left.SelectedNode = FindNode(_left.Nodes, n => n.Tag is LeftFeature f && f.Feature == feature);
+		SelectFeatureForShot(feature);
+	}
+
+	/// <summary>画面の見本用：ルールの列を選び、ルールの編集（別の窓）を開く。</summary>
+	internal void ShowFloatingPages() => SelectRuleColumnForShot(true);
 
 	/// <summary>部品を縦に並べるパネル。</summary>
 	FlowLayoutPanel Stack(params Control[] controls)

@@ -35,7 +35,7 @@ internal sealed class EntriesStatsTab
         _hasData = hasData;
         _valueOf = valueOf;
         _tab = new EntriesTab(grid, ColumnGroups(blockIds), CellText, openUma,
-            left: EntriesLeft.Basic, canModel: true) { TabId = tabId };
+            left: EntriesLeft.Basic, commonModels: true) { TabId = tabId };
     }
 
     internal static EntriesColumnGroup[] ColumnGroups(string[] blockIds) =>

@@ -60,13 +60,13 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         var btnBaken = Button("馬券", ToolIcons.Baken(icon), "このレースの馬券（買い目）を入力する画面を別ウィンドウで開きます（発走のあとでも入力できます）",
             () => _main.ShowBaken(RaceCode));
         var btnCourse = Button("コース", ToolIcons.Course(icon), "このレースのコースの説明と競馬場特徴量（直線・高低差など）を別ウィンドウで開きます",
-            () => _main.ShowCourse(RaceCode));
+            () => _main.ShowCourse(_denma!));
         var btnCourseStats = Button("統計", ToolIcons.CourseStats(icon),
             "このレースのコースの統計（4角通過・脚質別・枠番＋脚質・馬番別）を別ウィンドウで開きます",
             () => _main.ShowCourseStats(RaceCode));
         var btnKaisai = Button("開催", ToolIcons.KaisaiAnalysis(icon),
             "この競馬場の当日・今開催の傾向（枠・脚質・位置取り、勝っている騎手・種牡馬）を別ウィンドウで開きます",
-            () => _main.ShowKaisaiAnalysis(RaceCode));
+            () => _main.ShowKaisaiAnalysis(RaceCode.RaceDate, RaceCode.Place.Code, _denma?.Race?.Track.IsDirt == true));
         var btnSameCondition = Button("同条件", ToolIcons.SameCondition(icon),
             "このレースと同じ条件（競馬場・距離・クラス・牝馬限定）の、このレースの日から2年前までの" +
             "レースを、レース検索の画面に表示します（馬場が確定していなければ馬場は条件に含めない）",
@@ -77,10 +77,10 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                                                "（馬番順に、馬ごとに新しいレースから）", ShowPastRaces);
         var btnTaisen = Button("対戦", ToolIcons.Taisen(icon),
             "出走馬のうち2頭以上が一緒に走った過去のレースと、そのときの着順を別ウィンドウで開きます",
-            () => _main.ShowTaisen(RaceCode));
+            () => _main.ShowTaisen(_denma!));
         _btnPosition = Button("位置取り", ToolIcons.CornerPosition(icon),
             "コーナーごとの位置取り（先頭からの馬身差・内から何頭目）を図にして別ウィンドウで開きます",
-            () => _main.ShowCornerPosition(RaceCode));
+            () => _main.ShowCornerPosition(_denma!));
         _btnNextRace = Button("次走成績", ToolIcons.NextRace(icon),
             "出走馬すべての次走（このレースの次に出走したレース）とその結果を別ウィンドウで開きます（次走で好走した馬が多ければレベルの高いレース）",
             () => _main.ShowNextRaces(RaceCode));
@@ -90,8 +90,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         var btnKetto = Button("血統", ToolIcons.Ketto(icon), "1番の馬の血統表（5代）を別ウィンドウで開きます（前の馬・次の馬で同じレースの出走馬へ移れます）",
             () =>
             {
-                var first = _denma?.Uma.FirstOrDefault();
-                if (first?.Ketto is { } k)
+                var first = _denma?.RaceUmaList.FirstOrDefault();
+                if (first is { FCode: not "" })
                 {
                     _main.ShowKettou(first.UmaCode, KettouPedigreeMode.Offspring, RaceCode);
                 }
@@ -144,9 +144,9 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         web.DropDownOpening += (_, _) => BuildWebItems();
         _raceNav = new RaceNavButtons(_main, _nav, icon, NavigateTo);
         var excelMenu = ToolBars.ExportMenu(_nav, "出馬表をファイルに保存します・JSON にしてクリップボードにコピーします",
-            ("Excel（全タブ）", ToolIcons.Excel, () => SaveExcel(true)),
-            ("Excel（このタブ）", ToolIcons.Excel, () => SaveExcel(false)),
-            ("CSV（このタブ）", ToolIcons.Csv, () => SaveCsv()),
+            ("Excel（全タブ）", ToolIcons.Excel, () => Export(true, true)),
+            ("Excel（このタブ）", ToolIcons.Excel, () => Export(true, false)),
+            ("CSV（このタブ）", ToolIcons.Csv, () => Export(false, false)),
             ("JSON（クリップボードへ）", ToolIcons.Clipboard, CopyJson),
             ("JSON（ファイルへ）", ToolIcons.Json, SaveJson),
             ("競馬新聞（PDF）", ToolIcons.Pdf, () => SaveShinbun(false)),

@@ -286,7 +286,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         {
             var tab = new EntriesTab(AddPage(kind.Tab), CheckCommentColumnGroups(kind),
                 (h, _, _, ref _) => kind.CommentOf(h), OpenUma,
-                EntriesLeft.Basic, onMarkEdit: h => EditUmaMark(h, kind.Marks)) { TabId = CheckCommentTabId(kind) };
+                EntriesLeft.Basic, activate: h => EditUmaMark(h, kind.Marks)) { TabId = CheckCommentTabId(kind) };
             tab.RightToolTip = kind.CommentOf;
             _checkCommentTabs.Add(tab);
         }

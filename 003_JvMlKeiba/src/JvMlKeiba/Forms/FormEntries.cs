@@ -96,9 +96,9 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         var page = (TabPage)grid.Parent;
         page.Name = def.Id;        // タブの識別名は安定 ID（名前で引くのは title の領分）
         grid.ShowCurrentRowLine = () => AppConfig.Instance.EntriesCurrentRowLine;
-        var colGroups = groups.Select(g => new EntriesColumnGroup(g.Kind == EntriesUserTabLayout.GroupKind.UmarenJiku ? GridColumnGroup.Kind.Umaren : GridColumnGroup.Kind.None, g.Columns.Select(ColumnOf).ToArray())).ToList();
-        var view = new EntriesTab(grid, colGroups, new EntriesCellText(
-                row => grid.Rows.Count == 0 ? null : (grid.Rows[row].Tag as RaceUma)?.Umaban.ToS()),
+        var colGroups = groups.Select(g => new EntriesColumnGroup(g.Name, g.Columns.Select(ColumnOf).ToArray())).ToList();
+        var view = new EntriesTab(grid, colGroups,
+                (RaceUma h, int g, int c, ref CellStyle style) => UserTabCellText(groups[g].Columns[c], h, ref style),
                 OpenUma, EntriesLeft.None)
             {
                 TabCheckTarget = (h, g, c) => ColumnsMg.CheckTargetOf(this, h,
@@ -116,6 +116,19 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         // ユーザー定義タブは列定義が最終形。固定とグループの仕切りを重ねて出さない
         view.FrozenColumns = groups.Take(EntriesUserTabLayout.FrozenDisplayGroups(groups, def)).Sum(g => g.Columns.Length);
         return new UserTabView(page, view, groups);
+    }
+
+    /// <summary>ユーザー定義タブのセル：参照先のタブの列か特徴量の値に、表示ルールを当てた文字。</summary>
+    private string UserTabCellText(EntriesUserTabLayout.Column column, RaceUma h, ref CellStyle style)
+    {
+        var before = style;
+        var text = column switch
+        {
+            EntriesUserTabLayout.TabColumn tc when SourceTab(tc.Tab) is { } src => src.TabCellText(h, tc.SourceGroup, tc.Item, ref style) ?? "",
+            EntriesUserTabLayout.FeatureColumn fc => EntriesFeatureColumns.Text(UserTabFeaturesOf(h), fc.Key, fc.Style, UserTabFeatureValues(fc.Key), ref style),
+            _ => "",
+        };
+        return EntriesDisplayRules.Apply(column, UserTabRuleOf(column, h), text, before, ref style);
     }
 
     private GridColumn ColumnOf(EntriesUserTabLayout.Column column) => column switch

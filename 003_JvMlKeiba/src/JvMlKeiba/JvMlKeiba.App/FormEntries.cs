@@ -234,7 +234,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
     /// <summary>対戦成績タブを作る。</summary>
     EntriesTab AddTaisenTab() =>
         _taisenTab = new EntriesTab(AddPage("対戦成績"), TaisenColumnGroups(), TaisenCellText, OpenUma,
-            shares: true, order: (int group, int _) => EntriesSortKey.Desc(h => RecordOf(h, group)?.WinRate))
+            commonModels: true, sortKey: (int group, int _) => EntriesSortKey.Desc(h => RecordOf(h, group)?.WinRate))
         {
             GroupChoice = static g => g == 0 ? EntriesGroupChoice.Columns : EntriesGroupChoice.None,
             TabId = TaisenTabId,
@@ -251,7 +251,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         for (var a = 0; a < n; a++) for (var b = 0; b < n; b++)
             if (a != b) _taisenRecords[a, b] = Taisen.RecordOf(a, b, taisen.Races);
         var captions = new[] { "計" }.Concat(Enumerable.Range(0, TaisenMax)
-            .Select(i => i < n && entries[i].Umaban is not null ? entries[i].Umaban.ToS() : "")).ToArray();
+            .Select(i => i < n && entries[i].Umaban.HasValue ? entries[i].Umaban.ToS() : "")).ToArray();
         _taisenTab.Reload(_entries!, captions);
         _taisenTab.SetCaptions((g, _) => g == 0 ? "計" : g - 1 < n ? TaisenShortName(entries[g - 1].UmaName) : "");
         _taisenTab.SetVisible((g, _) => g == 0 || g - 1 < n);

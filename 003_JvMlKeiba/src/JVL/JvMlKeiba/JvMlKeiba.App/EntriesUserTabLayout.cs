@@ -35,7 +35,7 @@ internal static class EntriesUserTabLayout
                 foreach (var item in g.Items ?? [])
                     cols.AddRange(ColumnsOf(item, run, sourceOf, featureLabel));
                 if (cols.Count > 0)
-                    groups.Add(new Group(d, g.Name ?? "", run, [.. cols]));
+                    groups.Add(new Group(d, g.Name ?? "", run, [.. cols]) { LeftLine = g.LeftLine && !groups.Any(x => x.Def == d) });
             }
         }
 
@@ -184,5 +184,18 @@ internal static class EntriesUserTabLayout
     {
         /// <summary>このグループで最初の、他のタブを参照する列(なければ null)</summary>
         public TabColumn? Auto => Columns.OfType<TabColumn>().FirstOrDefault();
+
+        /// <summary>走を持つ(過去走の)グループか</summary>
+        public GroupKind Kind => Run is null ? GroupKind.Plain : GroupKind.PastRun;
+
+        /// <summary>左に仕切り線を引く(定義の <see cref="EntriesUserGroup.LeftLine"/>。走ごとに分かれたときは最初の走だけ)</summary>
+        public bool LeftLine { get; init; }
+    }
+
+    /// <summary>表示グループの種類</summary>
+    internal enum GroupKind
+    {
+        Plain,
+        PastRun,
     }
 }

@@ -114,12 +114,12 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                 new("馬主", ColWidth.Full(12), HorizontalAlignment.Left),
                 new("生産者", ColWidth.Full(18), HorizontalAlignment.Left),
             ],
-            taisen: "zt5v6cmi",
-            kaikatsuShared: EntriesColumnGroup.Ids("m0s8ek0c", "all17wtu")),
+            Id: "zt5v6cmi",
+            ColumnIds: EntriesColumnGroup.Ids("m0s8ek0c", "all17wtu")),
         new("馬名の意味",
             [new("馬名の意味", ColWidth.Full(24), HorizontalAlignment.Left)],
-            taisen: "lku7dv51",
-            kaikatsuShared: EntriesColumnGroup.Ids("ngn8e8fi")),
+            Id: "lku7dv51",
+            ColumnIds: EntriesColumnGroup.Ids("ngn8e8fi")),
         new("市場取引（いちばん新しい取引）",
             [
                 new("市場", ColWidth.Full(12), HorizontalAlignment.Left),
@@ -128,12 +128,12 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                 new("価格(万)", (ColWidth)8, HorizontalAlignment.Right),
                 new("取引数", (ColWidth)5, HorizontalAlignment.Right),
             ],
-            taisen: "vfxkf077",
-            kaikatsuShared: EntriesColumnGroup.Ids("vfxkf077", "v95mcp43", "qa53vam8", "bigkqcij", "uad7szph")),
+            Id: "vfxkf077",
+            ColumnIds: EntriesColumnGroup.Ids("vfxkf077", "v95mcp43", "qa53vam8", "bigkqcij", "uad7szph")),
     ];
 
     private EntriesTab AddInfoTab() => new(AddPage("情報"), InfoColumnGroups(),
-        InfoCellText, OpenUma, EntriesLeft.Basic, sortKeyOf: InfoSortKey,
+        InfoCellText, OpenUma, EntriesLeft.Basic, sortKey: InfoSortKey,
         openCell: OpenInfoCell) { TabId = InfoTabId, TabShokinTarget = InfoShokinTarget };
 
     private UmaInfo? InfoOf(RaceUma h) =>
@@ -218,11 +218,11 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("母父", ColWidth.Full(9), HorizontalAlignment.Left),
                     new("母父系統", ColWidth.Full(10), HorizontalAlignment.Left),
                 ],
-                taisen: KettoTabId,
-                kaikatsuShared: EntriesColumnGroup.Ids("zch613gh", "b508alrk", "f7kvd74q", "xe2izmss", "yo6x55ng", "n352qhz3")),
-            new("", Stats(), taisen: "zch613gh", kaikatsuShared: kaikatsu),
-            new("", Stats(), taisen: "oyern96y", kaikatsuShared: kaikatsu),
-            new("", Stats(), taisen: "nl128c77", kaikatsuShared: kaikatsu),
+                Id: KettoTabId,
+                ColumnIds: EntriesColumnGroup.Ids("zch613gh", "b508alrk", "f7kvd74q", "xe2izmss", "yo6x55ng", "n352qhz3")),
+            new("", Stats(), Id: "zch613gh", ColumnIds: kaikatsu),
+            new("", Stats(), Id: "oyern96y", ColumnIds: kaikatsu),
+            new("", Stats(), Id: "nl128c77", ColumnIds: kaikatsu),
         ];
     }
 
@@ -435,8 +435,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         for (var i = 0; i < groups.Length; i++)
         {
             groups[i] = new EntriesColumnGroup("", Columns(),
-                taisen: taisen[i],
-                kaikatsuShared: EntriesColumnGroup.Ids(
+                Id: taisen[i],
+                ColumnIds: EntriesColumnGroup.Ids(
                     "uad7szph", "dgziisrf", "nuh3vek2", "xcdy2qxd", "j24tldez", "q0u4lsz2", "zzx41t7b", "slk67npp"));
         }
 

@@ -100,6 +100,13 @@ internal static class InfoLabels
         return v;
     }
 
+    /// <summary>折り返すラベルを幅 width に収める(行の中で前に並ぶ見出しの分を引いた幅で折り返す)。</summary>
+    public static void FitWrapped(Label label, int width)
+    {
+        var left = label.Parent is FlowLayoutPanel ? label.Left : 0;
+        label.MaximumSize = new Size(Math.Max(1, width - left - label.Margin.Horizontal), 0);
+    }
+
     /// <summary>値を開く操作にする(開けないときはただの文)。</summary>
     public static void AddLinkPair(FlowLayoutPanel flow, string key, string value,
         Action? open, bool boldValue = false)

@@ -74,28 +74,28 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("力", (ColWidth)5, HorizontalAlignment.Right),
                     new("±", (ColWidth)4, HorizontalAlignment.Right),
                     new("順", (ColWidth)2, HorizontalAlignment.Center),
-                ], null, fullId: "s4qeq92r",
-                sub: EntriesColumnGroup.Ids("jegi9323", "ugfafttv", "gj3il4zz")),
+                ], null, Id: "s4qeq92r",
+                ColumnIds: EntriesColumnGroup.Ids("jegi9323", "ugfafttv", "gj3il4zz")),
             new("補正" + name,
                 [
                     new(name, (ColWidth)5, HorizontalAlignment.Right),
                     new("補正", (ColWidth)5, HorizontalAlignment.Right),
                     new("順", (ColWidth)2, HorizontalAlignment.Center),
-                ], null, fullId: "ztv0q440",
-                sub: EntriesColumnGroup.Ids("jegi9323", "oucm3ju7", "gj3il4zz")),
+                ], null, Id: "ztv0q440",
+                ColumnIds: EntriesColumnGroup.Ids("jegi9323", "oucm3ju7", "gj3il4zz")),
             new("適性" + name,
                 [
                     new("適性", (ColWidth)5, HorizontalAlignment.Right),
                     new(name, (ColWidth)5, HorizontalAlignment.Right),
                     new("順", (ColWidth)2, HorizontalAlignment.Center),
-                ], "適性", fullId: "awotyju1",
-                sub: EntriesColumnGroup.Ids("jegi9323", "i7fqujd9", "gj3il4zz")),
+                ], "適性", Id: "awotyju1",
+                ColumnIds: EntriesColumnGroup.Ids("jegi9323", "i7fqujd9", "gj3il4zz")),
             new("前走平均/差", AvgDiffRank(), "前走", "ebwoibvb", riSub),
             new("前3走平均/前走差", AvgDiffRank(), "前3走", "vkj3ogdo", riSub),
             new("前3走最高" + name, AvgDiffRank(), "最高", "n6suc7wi", riSub),
             new("過去走",
-                pastRun, null, fullId: "zkg9v9cv",
-                sub: EntriesColumnGroup.PastRunColumnIds),
+                pastRun, null, Id: "zkg9v9cv",
+                ColumnIds: EntriesColumnGroup.PastRunColumnIds),
         ];
     }
 
@@ -104,7 +104,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         return new(AddPage(RiKinds.Name(kind)), RiColumnGroups(kind),
             (RaceUma h, int group, int item, ref CellStyle style) => RiCellText(kind, h, group, item, ref style),
             OpenUma, EntriesLeft.Basic,
-            sortKeyOf: (group, item) => RiSortKey(kind, group, item), pastRunOf: (h, group, item) => group == 6 ? PastRun(h, item) : null)
+            sortKey: (group, item) => RiSortKey(kind, group, item), pastRun: (h, group, item) => group == 6 ? PastRun(h, item) : null)
         {
             TabId = RiTabId(kind),
         };
@@ -188,15 +188,15 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                 new("ELV", (ColWidth)5, HorizontalAlignment.Right),
                 new("RLV", (ColWidth)5, HorizontalAlignment.Right),
             ],
-            null, fullId: "zkg9v9cv",
-            sub: EntriesColumnGroup.Ids(
+            null, Id: "zkg9v9cv",
+            ColumnIds: EntriesColumnGroup.Ids(
                 "k44wlfje",
                 "fw0lc5bd")))];
 
     private EntriesTab AddRiLevelTab()
     {
         return new(AddPage(RiLevelTab), RiLevelColumnGroups(), RiLevelCellText, OpenUma, EntriesLeft.Basic,
-            pastRunOf: (h, group, _) => PastRun(h, group))
+            pastRun: (h, group, _) => PastRun(h, group))
         {
             PastRunNumber = group => group + 1,
             TabId = RiLevelTabId,
@@ -229,8 +229,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                 [
                     new("連", (ColWidth)2, HorizontalAlignment.Right),
                     new("計", (ColWidth)3, HorizontalAlignment.Right),
-                ], null, fullId: KishuTabId,
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: KishuTabId,
+                ColumnIds: EntriesColumnGroup.Ids(
                     "qkkxwba8",
                     "u6op2e0m")),
             new("レース",
@@ -239,8 +239,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("計", (ColWidth)2, HorizontalAlignment.Right),
                     new("間", (ColWidth)3, HorizontalAlignment.Right),
                     new("叩", ColWidth.Full(1), HorizontalAlignment.Center),
-                ], null, fullId: "jg3et2jn",
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: "jg3et2jn",
+                ColumnIds: EntriesColumnGroup.Ids(
                     "tatf8mef",
                     "egdesjm4",
                     "eh72mzu1",
@@ -252,8 +252,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("ト", ColWidth.Full(1), HorizontalAlignment.Center),
                     new("変", ColWidth.Full(1), HorizontalAlignment.Center),
                     new("距", (ColWidth)5, HorizontalAlignment.Right),
-                ], null, fullId: "b8b1fwom",
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: "b8b1fwom",
+                ColumnIds: EntriesColumnGroup.Ids(
                     "eymdmtwi",
                     "pwh79exv",
                     "ol0fc3na",
@@ -264,8 +264,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("回", (ColWidth)2, HorizontalAlignment.Right),
                     new("人", (ColWidth)2, HorizontalAlignment.Right),
                     new("着", (ColWidth)2, HorizontalAlignment.Right),
-                ], null, fullId: "e876q56s",
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: "e876q56s",
+                ColumnIds: EntriesColumnGroup.Ids(
                     "uad7szph",
                     "vv6owu2t",
                     "pgmhbaui")),
@@ -273,13 +273,13 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                 [
                     new("3C", (ColWidth)4, HorizontalAlignment.Right),
                     new("4C", (ColWidth)4, HorizontalAlignment.Right),
-                ], null, fullId: "hoi7uz75",
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: "hoi7uz75",
+                ColumnIds: EntriesColumnGroup.Ids(
                     "eejf5mt8",
                     "fqw29740")),
             new("出遅",
-                [new("率", (ColWidth)4, HorizontalAlignment.Center)], null, fullId: "rbw2y942",
-                sub: EntriesColumnGroup.Ids("pq1sm10g")),
+                [new("率", (ColWidth)4, HorizontalAlignment.Center)], null, Id: "rbw2y942",
+                ColumnIds: EntriesColumnGroup.Ids("pq1sm10g")),
             new("脚質",
                 [
                     new("1", ColWidth.Full(1), HorizontalAlignment.Center),
@@ -287,8 +287,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("3", ColWidth.Full(1), HorizontalAlignment.Center),
                     new("4", ColWidth.Full(1), HorizontalAlignment.Center),
                     new("5", ColWidth.Full(1), HorizontalAlignment.Center),
-                ], null, fullId: "dinadz5w",
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: "dinadz5w",
+                ColumnIds: EntriesColumnGroup.Ids(
                     "a5a1sba9",
                     "viae7u6z",
                     "vcaw7p9m",
@@ -300,8 +300,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("順", (ColWidth)2, HorizontalAlignment.Center),
                     new("補正", (ColWidth)5, HorizontalAlignment.Right),
                     new("順", (ColWidth)2, HorizontalAlignment.Center),
-                ], null, fullId: "h0x9wjhp",
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: "h0x9wjhp",
+                ColumnIds: EntriesColumnGroup.Ids(
                     "s4qeq92r",
                     "f0bzpbs7",
                     "ztv0q440",
@@ -311,8 +311,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
                     new("ELV", (ColWidth)5, HorizontalAlignment.Right),
                     new("RLV", (ColWidth)5, HorizontalAlignment.Right),
                     new("ΔELV", (ColWidth)5, HorizontalAlignment.Right),
-                ], null, fullId: "we0snypx",
-                sub: EntriesColumnGroup.Ids(
+                ], null, Id: "we0snypx",
+                ColumnIds: EntriesColumnGroup.Ids(
                     "k44wlfje",
                     "fw0lc5bd",
                     "vw7f4awc")),
@@ -322,8 +322,8 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
     private EntriesTab AddSummaryTab()
     {
         return new(AddPage("サマリー"), SummaryColumnGroups(), SummaryCellText, OpenUma, EntriesLeft.Basic,
-            frozen: false,
-            sortKeyOf: SummarySortKey, pastRunOf: (h, group, item) => group == 12 ? PastRun(h, item) : null)
+            commonModels: false,
+            sortKey: SummarySortKey, pastRun: (h, group, item) => group == 12 ? PastRun(h, item) : null)
         {
             TabId = SummaryTabId,
         };
