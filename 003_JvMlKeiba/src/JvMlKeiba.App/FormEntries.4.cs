@@ -40,18 +40,18 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
 
         _btnOdds = Button("速報取得", ToolIcons.Reload(icon),
             "このレースの速報（オッズ・馬体重・開催情報・レース情報）を再取得します",
-            () => _main.FetchFlashReport());
+            () => _main.FetchSokuhouRace(RaceCode));
         _btnShowOdds = Button("オッズ", ToolIcons.OddsTable(icon),
             "このレースのオッズ（単複・枠連・馬連・馬単・ワイド・三連複・三連単と人気順）を別ウィンドウで開きます",
-            () => _main.ShowOddsTable(RaceCode));
+            () => _main.ShowOdds(RaceCode));
         _btnShowOddsSplit = new ToolStripSplitButton("オッズ", ToolIcons.OddsTable(icon))
         {
             DisplayStyle = ToolStripItemDisplayStyle.ImageAndText,
             ToolTipText = _btnShowOdds.ToolTipText + "（▼で Jv Odds Visualizer で開きます）",
         };
-        _btnShowOddsSplit.ButtonClick += (_, _) => _main.ShowOddsTable(RaceCode);
+        _btnShowOddsSplit.ButtonClick += (_, _) => _main.ShowOdds(RaceCode);
         _btnShowOddsSplit.DropDownItems.Add(With(
-            new ToolStripMenuItem("Jv Odds Visualizer で開く", null, (_, _) => _main.OpenInOddsVisualizer(RaceCode))
+            new ToolStripMenuItem("Jv Odds Visualizer で開く", null, (_, _) => JvOddsVisualizerLauncher.Open(this, RaceCode))
             {
                 ToolTipText = "このレースを Jv Odds Visualizer で開きます（オッズを取得してから開きます。起動していなければ起動します）",
             }, ToolIcons.OpenOddsVisualizer));
@@ -83,17 +83,17 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
             () => _main.ShowCornerPosition(_denma!));
         _btnNextRace = Button("次走成績", ToolIcons.NextRace(icon),
             "出走馬すべての次走（このレースの次に出走したレース）とその結果を別ウィンドウで開きます（次走で好走した馬が多ければレベルの高いレース）",
-            () => _main.ShowNextRaces(RaceCode));
+            () => _main.ShowNextRace(_denma!));
         var btnBreakdown = Button("内訳", ToolIcons.Breakdown(icon),
             "選択中の馬の予測の内訳（どの特徴量がどれだけ効いたか。SHAP 値）を別ウィンドウで開きます",
-            () => _main.ShowBreakdown(RaceCode));
+            () => _main.ShowPredictionBreakdown(_denma!, null));
         var btnKetto = Button("血統", ToolIcons.Ketto(icon), "1番の馬の血統表（5代）を別ウィンドウで開きます（前の馬・次の馬で同じレースの出走馬へ移れます）",
             () =>
             {
                 var first = _denma?.RaceUmaList.FirstOrDefault();
                 if (first is { FCode: not "" })
                 {
-                    _main.ShowKettou(first.UmaCode, KettouPedigreeMode.Offspring, RaceCode);
+                    _main.ShowKettoTable(_denma!);
                 }
             });
         var btnShoubufuku = Button("勝負服", ToolIcons.Shoubufuku(icon),
