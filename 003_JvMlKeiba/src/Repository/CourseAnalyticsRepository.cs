@@ -50,13 +50,13 @@ public sealed partial class CourseAnalyticsRepository
 
         Span<CourseSlot> umaban = r.Umaban.AsSpan();
         r.UmabanCount = WriteSlots(umaban,
-            e.Umaban.Select(x => (Key1: Digits(x.Code), Key2: 0, x.Count)).ToList(), "馬番");
+            e.Umaban.Select(x => (Key1: Digits(x.Umaban), Key2: 0, x.Counts)).ToList(), "馬番");
         Span<CourseSlot> kyaku = r.Kyakushitsu.AsSpan();
         r.KyakushitsuCount = WriteSlots(kyaku,
-            e.Kyakushitsu.Select(x => (Key1: x.Kyakushitsu, Key2: 0, x.Count)).ToList(), "脚質");
+            e.Kyakushitsu.Select(x => (Key1: x.Kyakushitsu, Key2: 0, x.Counts)).ToList(), "脚質");
         Span<CourseSlot> wakuKyaku = r.WakubanKyakushitsu.AsSpan();
         r.WakubanKyakushitsuCount = WriteSlots(wakuKyaku,
-            e.WakubanKyakushitsu.Select(x => (Key1: Digits(x.Wakuban), Key2: x.Kyakushitsu, x.Count)).ToList(), "枠番＋脚質");
+            e.WakubanKyakushitsu.Select(x => (Key1: Digits(x.Umaban), Key2: x.Kyakushitsu, x.Counts)).ToList(), "枠番＋脚質");
 
         r.CornerPositionRaceCount = e.CornerPositionRaceCount;
         Span<ushort> c = r.CornerPosition.AsSpan();

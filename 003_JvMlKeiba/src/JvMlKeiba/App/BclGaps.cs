@@ -44,5 +44,8 @@ internal static class BclGaps
         {
             for (var i = 0; i < array.Length; i++) array[i] = value;
         }
+
+        /// <summary>.NET 6 の全体を消す <c>Array.Clear</c>。</summary>
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
     }
 }

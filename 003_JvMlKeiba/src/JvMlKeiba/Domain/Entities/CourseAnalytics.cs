@@ -17,9 +17,9 @@ public sealed class CourseAnalytics
     public string Kyori = "";
 
     // キー別の1着数集計
-    public List<(string Code, ChakuCount Count)> Umaban = [];
-    public List<(int Kyakushitsu, ChakuCount Count)> Kyakushitsu = [];
-    public List<(string Wakuban, int Kyakushitsu, ChakuCount Count)> WakubanKyakushitsu = [];
+    public List<(string Umaban, ChakuCount Counts)> Umaban = [];
+    public List<(int Kyakushitsu, ChakuCount Counts)> Kyakushitsu = [];
+    public List<(string Umaban, int Kyakushitsu, ChakuCount Counts)> WakubanKyakushitsu = [];
 
     // 4角位置グループ別の1着数集計
     public int CornerPositionRaceCount;
