@@ -48,4 +48,17 @@ internal static class BclGaps
         /// <summary>.NET 6 の全体を消す <c>Array.Clear</c>。</summary>
         public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
     }
+
+    extension<T>(Span<T> span) where T : IEquatable<T>
+    {
+        /// <summary>.NET 5 の <c>MemoryExtensions.Trim(Span&lt;T&gt;, T)</c>：前後の <paramref name="value"/> を除く。</summary>
+        public Span<T> Trim(T value)
+        {
+            var start = 0;
+            var end = span.Length;
+            while (start < end && span[start].Equals(value)) start++;
+            while (end > start && span[end - 1].Equals(value)) end--;
+            return span.Slice(start, end - start);
+        }
+    }
 }

@@ -115,7 +115,7 @@ public sealed class RaceUmaSearchCondition
 
     /// <summary>馬コードの欄（カンマ・空白・全角空白・「、」区切り）を重複なしの一覧に直す</summary>
     public System.Collections.Generic.IReadOnlyList<string> UmaCodes =>
-        UmaCode.Split([',', ' ', '　', '、'], System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+        UmaCode.Split([',', ' ', '　', '、'], System.StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s != "")
             .Distinct()
             .ToList();
 
