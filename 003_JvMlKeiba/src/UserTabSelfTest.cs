@@ -30,12 +30,12 @@ internal static class UserTabSelfTest
     private static void Type(ComboBox box, string text)
     {
         var edit = FindWindowEx(box.Handle, IntPtr.Zero, "Edit", null);
-        foreach (var c in text) { SendMessageW(edit, WmChar, c, IntPtr.Zero); Application.DoEvents(); }
+        foreach (var c in text) { SendMessageW(edit, WmChar, (IntPtr)c, IntPtr.Zero); Application.DoEvents(); }
     }
     private static void Key(ComboBox box, int vk)
     {
         var edit = FindWindowEx(box.Handle, IntPtr.Zero, "Edit", null);
-        SendMessage(edit, WmKeyDown, vk, IntPtr.Zero);
+        SendMessage(edit, WmKeyDown, (IntPtr)vk, IntPtr.Zero);
         Application.DoEvents();
     }
     private static void Check(bool ok, string what)
@@ -229,7 +229,7 @@ internal static class UserTabSelfTest
                 var open = main.MdiChildren.Length;
                 userTabGrid.Focus();
                 userTabGrid.SelectAt(jockeyCol, userTabGrid.FixedRows);
-                SendMessage(userTabGrid.Handle, WmKeyDown, 13, IntPtr.Zero);
+                SendMessage(userTabGrid.Handle, WmKeyDown, (IntPtr)13, IntPtr.Zero);
                 Application.DoEvents();
                 var jockeyForm = main.MdiChildren.LastOrDefault(c => !ReferenceEquals(c, form));
                 Check(main.MdiChildren.Length > open, $"騎手の列で開くと騎手の画面（{jockeyForm?.GetType().Name}）");
@@ -247,7 +247,7 @@ internal static class UserTabSelfTest
                 {
                     userTabGrid.Focus();
                     userTabGrid.SelectAt(fin4, finDataRow);
-                    SendMessage(userTabGrid.Handle, WmKeyDown, 13, IntPtr.Zero);
+                    SendMessage(userTabGrid.Handle, WmKeyDown, (IntPtr)13, IntPtr.Zero);
                     Application.DoEvents();
                     var pastForm = main.MdiChildren.OfType<FormEntries>().FirstOrDefault(f => f != form);
                     Check(pastForm is { RaceCode: var rcode } && rcode.Value != raceCode.Value,

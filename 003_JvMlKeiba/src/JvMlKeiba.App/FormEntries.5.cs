@@ -170,4 +170,20 @@ public partial class FormEntries
         _workLabel.Text = needed.Count == 0 ? ""
             : $"このレース日の{RaceDayWorkService.PhaseName(WorkPhase.Before)}が済んでいません（{string.Join("・", needed)}）。クリックで実行します";
     }
+
+    /// <summary>撮影用のマイ出馬表の項目: 出馬表のタブの列。</summary>
+    private static EntriesUserItem ckd(string tabId, string? groupId, string columnId, string label = "") =>
+        new() { TabId = tabId, GroupId = groupId, ColumnId = columnId, Label = label };
+
+    /// <summary>撮影用のマイ出馬表の項目: 特徴量。</summary>
+    private static EntriesUserItem cke(string feature, string label, int? digits = null,
+        JvMlKeiba.Store.EntriesFeatureColor color = default, double? threshold = null) =>
+        new() { Feature = feature, Label = label, Digits = digits, Color = color, Threshold = threshold };
+}
+
+/// <summary>ユーザータブの馬名の列: 近走のグループの列を馬名として扱うか。</summary>
+internal static class EntriesUmaLayout
+{
+    public static bool ShowsPastUmaName(EntriesUserTab tab, EntriesUserTabLayout.GroupKind kind) =>
+        kind == EntriesUserTabLayout.GroupKind.PastRun;
 }

@@ -286,7 +286,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         {
             var tab = new EntriesTab(AddPage(kind.Tab), CheckCommentColumnGroups(kind),
                 (h, _, _, ref _) => kind.CommentOf(h), OpenUma,
-                EntriesLeft.Basic, activate: h => EditUmaMark(h, kind.Marks)) { TabId = CheckCommentTabId(kind) };
+                EntriesLeft.Basic, activate: h => { var (uid, name) = kind.TargetOf(h); Checks.Edit(this, kind.Kind, uid, name); }) { TabId = CheckCommentTabId(kind) };
             tab.RightToolTip = kind.CommentOf;
             _checkCommentTabs.Add(tab);
         }

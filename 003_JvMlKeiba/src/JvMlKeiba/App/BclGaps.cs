@@ -5,6 +5,16 @@ using System.Text;
 // どのファイルからも見えるよう大域名前空間に置く（BitOperationsGaps と同じ）。
 internal static class BclGaps
 {
+    extension<TKey, TValue>(System.Runtime.CompilerServices.ConditionalWeakTable<TKey, TValue> table) where TKey : class where TValue : class
+    {
+        /// <summary>.NET Core 2.0 の <c>ConditionalWeakTable.AddOrUpdate</c>。</summary>
+        public void AddOrUpdate(TKey key, TValue value)
+        {
+            table.Remove(key);
+            table.Add(key, value);
+        }
+    }
+
     extension(string)
     {
         /// <summary>.NET 6 の <c>string.Create(IFormatProvider, ref DefaultInterpolatedStringHandler)</c>。</summary>
@@ -60,5 +70,18 @@ internal static class BclGaps
             while (end > start && span[end - 1].Equals(value)) end--;
             return span.Slice(start, end - start);
         }
+    }
+}
+
+namespace System.Collections.Generic
+{
+    /// <summary>.NET 5 の <c>ReferenceEqualityComparer</c>（参照が同じかで比べる）。</summary>
+    internal sealed class ReferenceEqualityComparer : IEqualityComparer<object?>
+    {
+        public static ReferenceEqualityComparer Instance { get; } = new();
+
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+
+        public int GetHashCode(object? obj) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj!);
     }
 }
