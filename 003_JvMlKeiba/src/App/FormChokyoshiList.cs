@@ -66,7 +66,7 @@ public sealed class FormChokyoshiList : Form
 
             if (IsRaceCol(col) && RowAt(r) is { } row && RaceOf(col) is (var place, var raceNumber)
                 && row.FindEntry(place, raceNumber) is { } entry)
-                RaceMenu.ShowRace(_main, _grid, location, entry.RaceCode);
+                RaceMenu.ShowRace(_main, _grid, location, entry.RaceCode, null);
         };
         _grid.CellNoteToolTip = (col, r) => col == 0 && RowAt(r) is { } manager
             ? Checks.ToolTipOf(CheckKind.Chokyoshi, manager.ChokyoshiCode)

@@ -342,7 +342,7 @@ public sealed class FormPredictionBreakdown : Form
     ];
 
     private List<Table> ExportTables() => _tabs.TabPages.Cast<TabPage>().Select(page =>
-        new Table(page.Text, ((OddsGrid)page.Controls[0]).ToRows(true))).ToList();
+        new Table(page.Text, ((OddsGrid)page.Controls[0]).ToRows(true), 1)).ToList();
 
     /// <summary>
     /// Excel の全タブと、選択中のタブの CSV を同じ名前で指定フォルダへ保存する。

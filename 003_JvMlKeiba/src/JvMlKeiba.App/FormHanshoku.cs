@@ -115,7 +115,7 @@ namespace JvMlKeiba.App
             var st = set5?[Rows[row].Code];
             if (st == null || st.Total == 0)
             {
-                CellColors.PaintDim(ref style, dark: true);
+                CellColors.PaintDim(ref style, dim: true);
                 return item < ColTyokusetu ? "0" : "";
             }
             switch (item)

@@ -60,7 +60,7 @@ public sealed class FormKishuList : Form
         _grid.CellRightClicked += (col, r, location) =>
         {
             if (col == 0 && RowAt(r) is { } row) { Checks.ShowMenu(_grid, location, CheckKind.Kishu, row.KishuCode, row.KishuName); return; }
-            if (IsRaceCol(col) && RowAt(r)?.FindEntry(col - BasicCols + 1) is { } entry) RaceMenu.ShowRace(_main, _grid, location, entry.RaceCode);
+            if (IsRaceCol(col) && RowAt(r)?.FindEntry(col - BasicCols + 1) is { } entry) RaceMenu.ShowRace(_main, _grid, location, entry.RaceCode, null);
         };
         _grid.CellNoteToolTip = (col, r) => col == 0 && RowAt(r) is { } row ? Checks.ToolTipOf(CheckKind.Kishu, row.KishuCode) : null;
         _grid.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { OpenCell(_grid.CurrentCol, _grid.CurrentRow); e.Handled = true; } };

@@ -448,7 +448,7 @@ public partial class FormOptions : Form
     {
         _config.OddsAutoFetchSeconds = _oddsPage.Seconds;
         _config.RaceAutoMarkRule = _autoMarkPage.Rule;
-        _config.OddsBakenAmounts = JvMlKeiba.Domain.Baken.BakenAmountChoices.Parse(_bakenAmounts.Text).Values;
+        _config.OddsBakenAmounts = JvMlKeiba.Domain.Baken.BakenAmountChoices.Parse(_bakenAmounts.Text).Amounts;
         _config.ExpectedValueBands = _evColorsPage.Bands;
         _config.HiddenEntriesTabs = _entriesPage.Hidden;
         _config.EntriesTabOrder = _entriesPage.Order;

@@ -44,7 +44,7 @@ public sealed class PageTabControl : TabControl
     {
         if (m.Msg == TCM_ADJUSTRECT && !ShowTabs && !DesignMode)
         {
-            m.Result = 1; // 表示域 = クライアント全面
+            m.Result = (nint)1; // 表示域 = クライアント全面
             return;
         }
 
@@ -113,7 +113,7 @@ public sealed class PageTabControl : TabControl
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        SendMessage(Handle, TCM_SETMINTABWIDTH, nint.Zero, nint.Zero);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) SendMessage(Handle, TCM_SETMINTABWIDTH, nint.Zero, nint.Zero);
     }
 
     private Font _bold;

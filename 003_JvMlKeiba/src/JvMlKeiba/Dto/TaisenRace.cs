@@ -8,7 +8,7 @@ namespace JvMlKeiba.Dto;
 /// </summary>
 public sealed class TaisenRace
 {
-    public RaceCode RaceCode = null!;
+    public RaceCode RaceCode;
     public Race? Race;
     /// <summary>出走馬の並び順（<see cref="Taisen.Entries"/> の添字）をキーにした、そのレースでの各馬の走り。</summary>
     public Dictionary<int, RaceUma> Runs = [];

@@ -100,6 +100,13 @@ internal static class InfoLabels
         return v;
     }
 
+    /// <summary><see cref="AddWrappedPair"/> の値ラベルを、行が width に収まる幅で折り返す(キー見出しと行の余白を除く)。</summary>
+    public static void FitWrapped(Label value, int width)
+    {
+        var key = value.Parent is { } row && row.Controls.Count > 1 ? row.Controls[0].Width : 0;
+        value.MaximumSize = new Size(Math.Max(1, width - key - ItemMargin.Horizontal), 0);
+    }
+
     /// <summary>値を開く操作にする(開けないときはただの文)。</summary>
     public static void AddLinkPair(FlowLayoutPanel flow, string key, string value,
         Action? open, bool boldValue = false)
