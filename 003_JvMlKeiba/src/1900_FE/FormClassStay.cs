@@ -361,7 +361,7 @@ public sealed class FormClassStay : Form
             }
             cells.Add(line);
         }
-        var table = new Table("勝ち上がりの戦数", cells, HeaderCount: 1);
+        var table = new Table("勝ち上がりの戦数", cells, HeaderRows: 1);
         var stem = FileNames.Safe($"勝ち上がりの戦数_{_periodFile}_{FilterText()}");
         var file = excel
             ? ExcelSave.Run(this, "勝ち上がりの戦数を保存", stem + ".xlsx",

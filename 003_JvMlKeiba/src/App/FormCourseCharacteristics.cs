@@ -199,7 +199,7 @@ public sealed class FormCourseCharacteristics : Form
     {
         if (!_descriptions.TryGetValue(course, out var text))
         {
-            _descriptions[course] = text = _main.Services.CourseCharacteristics.GetDescription(course)?.ReplaceLineEndings(" ") ?? "";
+            _descriptions[course] = text = _main.Services.CourseCharacteristics.GetDescription(course, null)?.ReplaceLineEndings(" ") ?? "";
         }
         return text;
     }

@@ -76,7 +76,7 @@ public abstract class FormSeisekiMaster : FormMasterProfile
     protected override IReadOnlyList<string> GroupTitles() =>
     [
         YearTitle(_master?.ThisYear.Year, _thisYearRank, _master?.MakeDate),
-        YearTitle(_master?.LastYear.Year, _lastYearRank),
+        YearTitle(_master?.LastYear.Year, _lastYearRank, null),
         "通算",
     ];
 

@@ -62,8 +62,8 @@ internal sealed class RaceNavButtons
     public void Reload(RaceCode current)
     {
         _current = current;
-        _dayRaces = _main.Services.Race.GetByRaceDate(current.RaceDate, targetOnly: true)
-            .OrderBy(r => r.HassoTime is null ? 1 : 0).ThenBy(r => r.HassoAsDateTime)
+        _dayRaces = _main.Services.Race.GetByRaceDate(current.RaceDate, jraOnly: true)
+            .OrderBy(r => r.HassoTime.HasValue ? 0 : 1).ThenBy(r => r.HassoAsDateTime)
             .ThenBy(r => r.RaceCode.Value, System.StringComparer.Ordinal).ToList();
         int at = IndexOf(current);
         _prev.Enabled = at >= 0 && Find(_dayRaces[at].RaceCode.Place.Code, _dayRaces[at].RaceCode.RaceNumber - 1) >= 0;

@@ -309,7 +309,7 @@ public sealed class FormBacktest : Form
         _calibration = _service.BuildCalibration(_races, model);
         _calibrationNote.Text = _calibration == null
             ? "キャリブレーションは確率のモデル（メイン＝複勝・連対・単勝）のみです。上のモデルで選択してください"
-            : $"{Calibration.Models[model].Name}: 予測してあるレースの全馬で、予測確率と実際の的中率を比べます（取消・除外は対象外とし、中止は外れ）";
+            : $"{Calibration.Models[model].Label}: 予測してあるレースの全馬で、予測確率と実際の的中率を比べます（取消・除外は対象外とし、中止は外れ）";
         _metrics = _calibration == null ? [] :
         [
             ("対象レース数", _races.Count.ToString("0", CultureInfo.InvariantCulture)),
@@ -403,7 +403,7 @@ public sealed class FormBacktest : Form
 
     private static void Ideal(ScottPlot.Plot plot, double from, double to)
     {
-        var ideal = plot.Add.Scatter([from, to], [from, to]);
+        var ideal = plot.Add.Scatter(new[] { from, to }, new[] { from, to });
         ideal.Color = ChartStyle.Ideal;
         ideal.MarkerSize = 0;
         ideal.LineWidth = 2;

@@ -707,7 +707,7 @@ public sealed class FormBaken : Form
             list.Clear();
             _main.SetStatus($"軸を置ける着は{_plan.Size - 1}つまでです（1つは相手の着にします）");
         }
-        else if ((_plan.Mode is BakenMode.Box or BakenMode.WakurenBox) && !_plan.IsOrderedNagashi && p == 0 && list.Count > _plan.AxisLimit)
+        else if ((_plan.Mode is BakenMode.Nagashi or BakenMode.Multi) && !_plan.IsOrderedNagashi && p == 0 && list.Count > _plan.AxisLimit)
         {
             list.Remove(pickRow.Number);
             _main.SetStatus($"軸は{_plan.AxisLimit}頭までです");
@@ -725,7 +725,7 @@ public sealed class FormBaken : Form
                 _plan.Picks[_plan.Size - 1].Clear();  // 全部の着に軸があると相手を置けないので、最後の着を空ける
             }
         }
-        if ((_plan.Mode is BakenMode.Box or BakenMode.WakurenBox) && !_plan.IsOrderedNagashi)
+        if ((_plan.Mode is BakenMode.Nagashi or BakenMode.Multi) && !_plan.IsOrderedNagashi)
         {
             while (_plan.Picks[0].Count > _plan.AxisLimit)
             {

@@ -519,7 +519,7 @@ public sealed class FormYosouLogic : Form
     private string BaseSummary()
     {
         var baseText = _logic.Base == BaseKind.Model
-            ? $"{YosouLogicItems.Models.FirstOrDefault(m => m.Key == _logic.BaseModel).Label}の{(_logic.BaseMetric == "raw" ? "予測" : "偏差値")} × {_logic.BaseScale.Setting()}"
+            ? $"{YosouLogicItems.Models.FirstOrDefault(m => m.Key == _logic.BaseModel).Label}の{(_logic.BaseMetric == "raw" ? "予測" : "偏差値")} × {NumberText.Setting(_logic.BaseScale)}"
             : "0 から";
         return $"ベースライン: {baseText}　印: {string.Join(",", _logic.Marks)} 残り {_logic.RestMark}";
     }

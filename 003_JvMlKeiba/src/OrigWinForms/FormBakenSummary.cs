@@ -523,7 +523,7 @@ public sealed class FormBakenSummary : Form
         rows.Add(RaceColumns.Select(c => c.Caption).ToList());
         foreach (var r in _shownRaces)
             rows.Add(Enumerable.Range(0, RaceColumns.Length).Select(c => { var style = new CellStyle(); return RaceCell(r, c, ref style); }).ToList());
-        return new Table("レースごと", rows);
+        return new Table("レースごと", rows, 1);
     }
 
     Table StatTable(BakenSummaryKey key)
@@ -533,7 +533,7 @@ public sealed class FormBakenSummary : Form
             { new[] { BakenSummary.HeaderName(key), "レース", "的中", "点", "購入", "払戻", "収支", "回収率", "的中率", "最高払戻" } };
         foreach (var t in new[] { _total }.Concat(groups))
             rows.Add(Enumerable.Range(0, 10).Select(c => { var style = new CellStyle(); return StatCell(t, c, ref style); }).ToList());
-        return new Table(BakenSummary.KeyName(key), rows);
+        return new Table(BakenSummary.KeyName(key), rows, 1);
     }
 
     void SaveExcel(string file, List<string> condition) =>

@@ -23,7 +23,7 @@ public sealed class FormChokyoshiAnalysis : Form
         new("脚質", "脚質", "脚質", ColWidth.Full(2), SummaryRowOrder.Key),
         new("枠番", "枠番", "枠番", ColWidth.Full(2), SummaryRowOrder.Key),
         new("馬番", "馬番", "馬番", ColWidth.Full(3), SummaryRowOrder.Key),
-        new("トラック・距離", "距離", "距離", ColWidth.Text("芝0000"), SummaryRowOrder.Key, Pivot: true),
+        new("トラック・距離", "距離", "距離", ColWidth.Text("芝0000"), SummaryRowOrder.Key, TrackColor: true),
         new("性別", "性別", "性別", ColWidth.Full(2), SummaryRowOrder.Key),
         new("トラック・馬場状態", "馬場状態", "馬場状態", ColWidth.Full(4), SummaryRowOrder.Key),
         new("競馬場", "競馬場", "競馬場", ColWidth.Full(3), SummaryRowOrder.Key),
@@ -147,8 +147,8 @@ public sealed class FormChokyoshiAnalysis : Form
         try
         {
             (summary, cancelled) = _main.Services.RaceUmaSummary.Build(condition,
-                isCancelled: () => { Application.DoEvents(); return _cancel || IsDisposed; },
-                onProgress: (date, n) =>
+                cancel: () => { Application.DoEvents(); return _cancel || IsDisposed; },
+                progress: (date, n) =>
                 {
                     if (!IsDisposed) _status.Text = RaceHistoryColumns.FormatDate(date) + $" のデータを読み込んでいます（{n:0} 件）";
                 });

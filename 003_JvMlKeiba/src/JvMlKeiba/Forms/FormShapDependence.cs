@@ -111,8 +111,8 @@ public sealed class FormShapDependence : Form
         {
             (string kind, string label) = _models[_model.SelectedIndex];
             bool turf = _track.SelectedIndex == 0;
-            long from = Date8.ToDate8(_from.Value);
-            long to = Date8.ToDate8(_to.Value);
+            string from = Date8.ToDate8(_from.Value);
+            string to = Date8.ToDate8(_to.Value);
             var result = _service.Build(kind, turf, from, to, (int)_sampleSize.Value, (int)_topN.Value,
                 (races, rows) =>
                 {

@@ -115,8 +115,8 @@ public sealed class RaceUmaSearchCondition
 
     /// <summary>馬コードの欄（カンマ・空白・全角空白・「、」区切り）を重複なしの一覧に直す</summary>
     public System.Collections.Generic.IReadOnlyList<string> UmaCodes =>
-        UmaCode.Split([',', ' ', '　', '、'], System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
-            .Distinct()
+        UmaCode.Split([',', ' ', '　', '、'], System.StringSplitOptions.RemoveEmptyEntries)
+            .Select(s => s.Trim()).Where(s => s != "").Distinct()
             .ToList();
 
     /// <summary>指定の馬たちの過去走を探す条件（当日のレースは結果未確定なので除く）</summary>

@@ -20,7 +20,7 @@ public static class ToPost
     /// </summary>
     public static double? MinutesOf(Race? race, DateTime now)
     {
-        if (race is null || race.DataKubun!.HasResult || race.DataKubun.IsCancelled || race.HassoTime is null) return null;
+        if (race is null || race.DataKubun!.HasResult || race.DataKubun.IsCancelled || !race.HassoTime.HasValue) return null;
 
         var start = race.HassoAsDateTime;
         if (start == default) return null;

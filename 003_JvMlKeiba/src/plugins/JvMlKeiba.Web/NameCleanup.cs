@@ -39,12 +39,12 @@ public static class NameText
     }
 
     /// <summary>検索・一覧で引っかかる名前のキー（半角に直し、半角スペースを詰める）。</summary>
-    public static string ListName(string s)
+    public static string ListName(this string s)
     {
         return Normalize(s).Replace(" ", "").Trim();
     }
 
     /// <summary>カナ名のキー（半角に直したうえで、互換文字を NFKC でそろえる）。</summary>
-    public static string ListKana(string? s) =>
+    public static string ListKana(this string? s) =>
         string.IsNullOrEmpty(s) ? "" : Normalize(s).Normalize(NormalizationForm.FormKC).Trim();
 }

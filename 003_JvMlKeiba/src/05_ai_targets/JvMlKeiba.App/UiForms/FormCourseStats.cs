@@ -119,14 +119,14 @@ public sealed class FormCourseStats : Form
 
         _cornerStats = c == null ? [] : CourseStats.CalculateCornerPosition(c.CornerPosition);
         _kyakushitsuRows = c == null ? [] : c.Kyakushitsu.Zip(c.KyakushitsuStats)
-            .Select(x => (Kyakushitsu.CategoryName(x.First.Key), "", x.First.Key, x.Second))
+            .Select(x => (Kyakushitsu.CategoryName(x.First.Kyakushitsu), "", x.First.Kyakushitsu, x.Second))
             .OrderBy(r => r.Item3).ToList();
         _umabanRows = c == null ? [] : c.Umaban.Zip(c.UmabanStats)
-            .Select(x => (VoUtil.ToInt(x.First.Key).ToString(System.Globalization.CultureInfo.InvariantCulture), "", VoUtil.ToInt(x.First.Key), x.Second))
+            .Select(x => (VoUtil.ToInt(x.First.Code).ToString(System.Globalization.CultureInfo.InvariantCulture), "", VoUtil.ToInt(x.First.Code), x.Second))
             .OrderBy(r => r.Item3).ToList();
         _wakubanRows = c == null ? [] : c.WakubanKyakushitsu.Zip(c.WakubanKyakushitsuStats)
-            .Select(x => (x.First.Key.Item1 + "枠", Kyakushitsu.CategoryShortName(x.First.Key.Item2), VoUtil.ToInt(x.First.Key.Item1), x.Second,
-                VoUtil.ToInt(x.First.Key.Item1) * 10 + x.First.Key.Item2))
+            .Select(x => (x.First.Wakuban + "枠", Kyakushitsu.CategoryShortName(x.First.Kyakushitsu), VoUtil.ToInt(x.First.Wakuban), x.Second,
+                VoUtil.ToInt(x.First.Wakuban) * 10 + x.First.Kyakushitsu))
             .OrderBy(r => r.Item5).Select(r => (r.Item1, r.Item2, r.Item3, r.Item4)).ToList();
 
         foreach ((OddsGrid g, List<(string Name, string KyakushitsuShort, int Ban, CourseKeyStats S)> rows) in

@@ -194,7 +194,7 @@ public sealed class RaceHeader : TableLayoutPanel
         if (!gradeBack.IsEmpty) Add(row, new Chip { Text = race.Joken.GradeName, Fill = gradeBack, ForeColor = ChipColors.OnGrade, Font = Bold() }, LabelGap);
         EndSeries(row);
 
-        if (race.HassoTime != null)
+        if (race.HassoTime.HasValue)
         {
             var hasso = new Chip { Text = race.HassoTime.ToS(), Fill = Accent, Font = Bold() };
             if (race.HassoChanged) hasso.ForeColor = Theme.Warn;
@@ -235,7 +235,7 @@ public sealed class RaceHeader : TableLayoutPanel
         var row = _row2;
         AddCourse(row, race, analysis, analysis && CourseClick != null);
 
-        if (race.Tenko != null) Item(row, "天候", Plain(race.Tenko.ToS()));
+        if (race.Tenko.HasValue) Item(row, "天候", Plain(race.Tenko.ToS()));
         var baba = race.Track.IsDirt ? race.DirtBaba : race.ShibaBaba;
         if (baba.HasValue) Item(row, "馬場", new Chip { Text = baba.ToS(), Fill = baba.ChipBackColor, Font = Bold() });
         EndSeries(row);
@@ -261,7 +261,7 @@ public sealed class RaceHeader : TableLayoutPanel
             string fig = race.Track.DetailAt(race.RaceCode.Place);
             if (fig != null && fig.Length > 0) values.Add(Plain(fig));
             first = Item(row, "コース", values.ToArray());
-            if (race.CourseKubun != null) Item(row, "使用", new Chip { Text = race.CourseKubun.ToS(), Fill = Neutral, Font = Bold() });
+            if (race.CourseKubun.HasValue) Item(row, "使用", new Chip { Text = race.CourseKubun.ToS(), Fill = Neutral, Font = Bold() });
         }
         if (features)
         {

@@ -26,9 +26,9 @@ public sealed class CourseAnalytics
     public ChakuCount[] CornerPosition = new ChakuCount[CoursePositionGroups.Names.Count];
 
     // 各集計の統計値（初回参照時に計算して保持する）
-    public CourseKeyStats[] UmabanStats => _umabanStats ??= CourseStats.Calculate(Umaban.Select(u => u.Counts).ToList());
-    public CourseKeyStats[] KyakushitsuStats => _kyakushitsuStats ??= CourseStats.Calculate(Kyakushitsu.Select(k => k.Counts).ToList());
-    public CourseKeyStats[] WakubanKyakushitsuStats => _wakubanKyakushitsuStats ??= CourseStats.Calculate(WakubanKyakushitsu.Select(w => w.Counts).ToList());
+    public CourseKeyStats[] UmabanStats => _umabanStats ??= CourseStats.Calculate(Umaban.Select(u => u.Count).ToList());
+    public CourseKeyStats[] KyakushitsuStats => _kyakushitsuStats ??= CourseStats.Calculate(Kyakushitsu.Select(k => k.Count).ToList());
+    public CourseKeyStats[] WakubanKyakushitsuStats => _wakubanKyakushitsuStats ??= CourseStats.Calculate(WakubanKyakushitsu.Select(w => w.Count).ToList());
 
     private CourseKeyStats[]? _umabanStats;
     private CourseKeyStats[]? _kyakushitsuStats;

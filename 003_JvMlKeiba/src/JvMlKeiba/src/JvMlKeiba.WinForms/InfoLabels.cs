@@ -100,6 +100,17 @@ internal static class InfoLabels
         return v;
     }
 
+    /// <summary>
+    /// <see cref="AddWrappedPair"/> の値ラベルを幅 width の中で折り返す(見出しと行の余白の分を除いた幅にする)。
+    /// </summary>
+    public static void FitWrapped(Label value, int width)
+    {
+        int used = value.Parent is { } row
+            ? row.Margin.Horizontal + row.Controls.Cast<Control>().Where(c => c != value).Sum(c => c.Width + c.Margin.Horizontal)
+            : 0;
+        value.MaximumSize = new Size(Math.Max(1, width - used), 0);
+    }
+
     /// <summary>値を開く操作にする(開けないときはただの文)。</summary>
     public static void AddLinkPair(FlowLayoutPanel flow, string key, string value,
         Action? open, bool boldValue = false)

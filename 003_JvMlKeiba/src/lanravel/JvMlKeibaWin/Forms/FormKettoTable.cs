@@ -102,12 +102,12 @@ public sealed class FormKettoTable : Form
         string? name;
         if (HanshokuNum != null)
         {
-            _table = _main.Services.Ketto.BuildKettoTableOfHanshoku(HanshokuNum, 5, loadDb: true);
+            _table = _main.Services.Ketto.BuildKettoTableOfHanshoku(HanshokuNum, 5, withMareRecords: true);
             name = FillHanshokuProfile(_table?.Root);
         }
         else
         {
-            _table = _main.Services.Ketto.BuildKettoTable(UmaCode, 5, loadDb: true);
+            _table = _main.Services.Ketto.BuildKettoTable(UmaCode, 5, withMareRecords: true);
             name = UmaProfileLine.Fill(_profile, _main, _table?.Uma, UmaCode);
         }
         _umaName = name != UmaCode ? name : null;

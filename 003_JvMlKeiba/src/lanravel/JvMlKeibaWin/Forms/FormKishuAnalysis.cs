@@ -186,7 +186,7 @@ public sealed class FormKishuAnalysis : Form
         new("脚質",                         "脚質",   "脚質",     ColWidth.Full(2), SummaryRowOrder.Key),
         new("枠番",                         "枠番",   "枠番",     ColWidth.Full(2), SummaryRowOrder.Key),
         new("馬番",                         "馬番",   "馬番",     ColWidth.Full(3), SummaryRowOrder.Key),
-        new("トラック・距離",                "距離",   "距離",     ColWidth.Text("芝0000"), SummaryRowOrder.Key, DistanceOrdered: true),
+        new("トラック・距離",                "距離",   "距離",     ColWidth.Text("芝0000"), SummaryRowOrder.Key, TrackColor: true),
         new("性別",                         "性別",   "性別",     ColWidth.Full(2), SummaryRowOrder.Key),
         new("トラック・馬場状態",             "馬場状態", "馬場状態", ColWidth.Full(4), SummaryRowOrder.Key),
         new("競馬場",                       "競馬場", "競馬場",   ColWidth.Full(3), SummaryRowOrder.Key),

@@ -143,6 +143,48 @@ public sealed partial class FormYosouTune : Form
 
     private static string? D(DateTimePicker d) => Date8.ToDate8(d.Value);
 
+    // 調整の期間でロジックを調整し、調整前後を調整・検証の両方の期間で比べる
+    private void Run()
+    {
+        if (_running) return;
+        _running = true;
+        _cancel = false;
+        _start.Enabled = _save.Enabled = false;
+        _stop.Enabled = true;
+        UseWaitCursor = true;
+        try
+        {
+            var keys = YosouLogicItems.KeysOf([_logic]);
+            var tune = Run(D(_tuneFrom), D(_tuneTo), "調整の期間", keys);
+            var check = Cancelled() ? [] : Run(D(_checkFrom), D(_checkTo), "検証の期間", keys);
+            if (Cancelled())
+            {
+                if (!IsDisposed) _status.Text = "中止しました";
+                return;
+            }
+            _result = YosouLogicTuner.Tune(_logic, tune, Progress, Cancelled);
+            if (IsDisposed) return;
+            ShowResult(tune, check);
+            _save.Enabled = _result.Changes.Count > 0;
+            _status.Text = (_result.Cancelled ? "中止しました（それまでの調整）" : "調整しました")
+                + $" {tune.Count:0} レース・{_result.Evaluations:0} 通り";
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or LightningDB.LightningException)
+        {
+            if (!IsDisposed) _status.Text = "調整できませんでした: " + ex.Message;
+        }
+        finally
+        {
+            _running = false;
+            if (!IsDisposed)
+            {
+                _start.Enabled = true;
+                _stop.Enabled = false;
+                UseWaitCursor = false;
+            }
+        }
+    }
+
     private List<YosouBacktestRace> Run(string? from, string? to, string what, HashSet<string> keys)
         => _main.Services.YosouBacktest.Run(from, to, keys, _cache, (i, n) =>
         {

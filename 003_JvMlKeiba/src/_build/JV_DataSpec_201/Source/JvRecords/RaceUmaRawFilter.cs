@@ -40,6 +40,12 @@ namespace JvMlKeiba.Jv
         public static bool IsBeyondEntryList(byte[] raw) => raw[DataKubunOffset] is not (DeletedKubun or EntryListKubun);
         private static byte[] Code(string code) => code == "" ? null : Encoding.ASCII.GetBytes(code);
         private static bool Same(byte[] raw, int offset, int length, byte[] code)
-            => code == null || raw.AsSpan(offset, length).Trim(Space).SequenceEqual(code);
+        {
+            if (code == null) return true;
+            // 前後の空白を除いて比べる（net48 には Span<byte>.Trim がない）
+            while (length > 0 && raw[offset] == Space) { offset++; length--; }
+            while (length > 0 && raw[offset + length - 1] == Space) length--;
+            return raw.AsSpan(offset, length).SequenceEqual(code);
+        }
     }
 }

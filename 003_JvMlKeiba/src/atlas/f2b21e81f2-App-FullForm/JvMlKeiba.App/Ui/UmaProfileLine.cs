@@ -54,7 +54,7 @@ internal static class UmaProfileLine
             }
             if (origin is { Length: > 0 }) InfoLabels.AddPair(flow, "馬名の意味", origin);
             foreach (var sale in sales) InfoLabels.AddPair(flow, "市場", sale.ToS());
-            if (inbreeds != null) InfoLabels.AddPair(flow, "クロス", Inbreed.Join(inbreeds, commaSep: true));
+            if (inbreeds != null) InfoLabels.AddPair(flow, "クロス", Inbreed.Join(inbreeds, withBlood: true));
         }
         else
         {

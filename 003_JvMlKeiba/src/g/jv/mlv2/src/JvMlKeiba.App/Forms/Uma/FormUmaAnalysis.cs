@@ -117,7 +117,7 @@ public sealed class FormUmaAnalysis : Form
     private void FillProfile(int? count = null)
     {
         var uma = _main.Services.Uma.GetByUmaCode(UmaCode);
-        var name = UmaProfileLine.Fill(_profile, _main, uma, UmaCode, count: count is { } c ? $"{c:0}走" : null);
+        var name = UmaProfileLine.Fill(_profile, _main, uma, UmaCode, beforeUmaCode: count is { } c ? $"{c:0}走" : null);
         _umaName = name == UmaCode ? null : name;
         Text = WindowTitle.Of("", name);
     }
