@@ -151,24 +151,6 @@ public class ServiceTests
     }
 
     [Fact]
-    public void RiService_PreRaceFromLastEarlierRunAndExpectedWithAdjustment()
-    {
-        var table = Table(drift: 0.5);
-        table.Hinba = -0.3;
-        var raceCode = new RaceCode("2025010106010101");
-        RaceUmaRi Ri(string code, RiState after) => new() { RaceCode = new RaceCode(code), UmaCode = "A", After = after };
-        var pre = RiService.PreRace(table, [Ri("2024010106010101", new RiState(60, 5, 3)), Ri("2025010106010101", new RiState(70, 5, 4))], raceCode);
-        Assert.Equal(RiCalculator.Prior(table, new RiState(60, 5, 3), 366), pre);   // 同じレース以降の走りは見ない
-        Assert.Equal(new RiState(50, 10, 0), RiService.PreRace(table, [], raceCode));
-
-        var uma = new RaceUma { UmaCode = "A", Kinryo = new Kinryo("550"), Barei = new Barei("3"), Sex = new Sex("2") };
-        var (expected, offset) = RiService.Expected(table, pre, uma, raceCode);
-        Assert.Equal(-3, offset!.Value, 9);          // 牝馬 −0.3 × 尺度 10
-        Assert.Equal(57, expected!.Value, 9);
-        Assert.Null(RiService.Expected(table, new RiState(50, 10, 0), uma, raceCode).Expected);   // 未出走は出さない
-    }
-
-    [Fact]
     public void BacktestRunner_SplitsRacesOverWorkersAndCollectsTheirFiles()
     {
         if (Path.DirectorySeparatorChar != '/') return;   // ワーカーの代わりに sh のスクリプトを使う
@@ -186,6 +168,24 @@ public class ServiceTests
         Assert.Equal((10, 10), last);
         Assert.False(runner.Run(codes, "g", 2, 4, _ => seen.Clear(), null, () => true));
         Assert.NotEmpty(seen);   // 止めたので出力は受け取っていない
+    }
+
+    [Fact]
+    public void RiService_PreRaceFromLastEarlierRunAndExpectedWithAdjustment()
+    {
+        var table = Table(drift: 0.5);
+        table.Hinba = -0.3;
+        var raceCode = new RaceCode("2025010106010101");
+        RaceUmaRi Ri(string code, RiState after) => new() { RaceCode = new RaceCode(code), UmaCode = "A", After = after };
+        var pre = RiService.PreRace(table, [Ri("2024010106010101", new RiState(60, 5, 3)), Ri("2025010106010101", new RiState(70, 5, 4))], raceCode);
+        Assert.Equal(RiCalculator.Prior(table, new RiState(60, 5, 3), 366), pre);   // 同じレース以降の走りは見ない
+        Assert.Equal(new RiState(50, 10, 0), RiService.PreRace(table, [], raceCode));
+
+        var uma = new RaceUma { UmaCode = "A", Kinryo = new Kinryo("550"), Barei = new Barei("3"), Sex = new Sex("2") };
+        var (expected, offset) = RiService.Expected(table, pre, uma, raceCode);
+        Assert.Equal(-3, offset!.Value, 9);          // 牝馬 −0.3 × 尺度 10
+        Assert.Equal(57, expected!.Value, 9);
+        Assert.Null(RiService.Expected(table, new RiState(50, 10, 0), uma, raceCode).Expected);   // 未出走は出さない
     }
 
     [Fact]

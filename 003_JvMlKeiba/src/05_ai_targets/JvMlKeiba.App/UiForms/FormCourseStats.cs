@@ -91,7 +91,7 @@ public sealed class FormCourseStats : Form
         int leftWidth = Math.Max(_corner.GetGridWidth(), _umaban.GetGridWidth()) + scroll + 16;
         _table.ColumnStyles[0] = new ColumnStyle(SizeType.Absolute, leftWidth);
         int rightWidth = Math.Max(_kyakushitsu.GetGridWidth(), _wakuban.GetGridWidth()) + scroll + 16;
-        _main.FitChild(this, leftWidth + rightWidth + (Width - ClientSize.Width) + 16, LogicalToDeviceUnits(900), showEvenIfEmpty: true);
+        _main.FitChild(this, leftWidth + rightWidth + (Width - ClientSize.Width) + 16, LogicalToDeviceUnits(900));
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)
@@ -122,11 +122,11 @@ public sealed class FormCourseStats : Form
             .Select(x => (Kyakushitsu.CategoryName(x.First.Kyakushitsu), "", x.First.Kyakushitsu, x.Second))
             .OrderBy(r => r.Item3).ToList();
         _umabanRows = c == null ? [] : c.Umaban.Zip(c.UmabanStats)
-            .Select(x => (VoUtil.ToInt(x.First.Code).ToString(System.Globalization.CultureInfo.InvariantCulture), "", VoUtil.ToInt(x.First.Code), x.Second))
+            .Select(x => (VoUtil.ToInt(x.First.Umaban).ToString(System.Globalization.CultureInfo.InvariantCulture), "", VoUtil.ToInt(x.First.Umaban), x.Second))
             .OrderBy(r => r.Item3).ToList();
         _wakubanRows = c == null ? [] : c.WakubanKyakushitsu.Zip(c.WakubanKyakushitsuStats)
-            .Select(x => (x.First.Wakuban + "枠", Kyakushitsu.CategoryShortName(x.First.Kyakushitsu), VoUtil.ToInt(x.First.Wakuban), x.Second,
-                VoUtil.ToInt(x.First.Wakuban) * 10 + x.First.Kyakushitsu))
+            .Select(x => (x.First.Umaban + "枠", Kyakushitsu.CategoryShortName(x.First.Kyakushitsu), VoUtil.ToInt(x.First.Umaban), x.Second,
+                VoUtil.ToInt(x.First.Umaban) * 10 + x.First.Kyakushitsu))
             .OrderBy(r => r.Item5).Select(r => (r.Item1, r.Item2, r.Item3, r.Item4)).ToList();
 
         foreach ((OddsGrid g, List<(string Name, string KyakushitsuShort, int Ban, CourseKeyStats S)> rows) in

@@ -17,18 +17,18 @@ public sealed class CourseAnalytics
     public string Kyori = "";
 
     // キー別の1着数集計
-    public List<(string Code, ChakuCount Count)> Umaban = [];
-    public List<(int Kyakushitsu, ChakuCount Count)> Kyakushitsu = [];
-    public List<(string Wakuban, int Kyakushitsu, ChakuCount Count)> WakubanKyakushitsu = [];
+    public List<(string Umaban, ChakuCount Counts)> Umaban = [];
+    public List<(int Kyakushitsu, ChakuCount Counts)> Kyakushitsu = [];
+    public List<(string Umaban, int Kyakushitsu, ChakuCount Counts)> WakubanKyakushitsu = [];
 
     // 4角位置グループ別の1着数集計
     public int CornerPositionRaceCount;
     public ChakuCount[] CornerPosition = new ChakuCount[CoursePositionGroups.Names.Count];
 
     // 各集計の統計値（初回参照時に計算して保持する）
-    public CourseKeyStats[] UmabanStats => _umabanStats ??= CourseStats.Calculate(Umaban.Select(u => u.Count).ToList());
-    public CourseKeyStats[] KyakushitsuStats => _kyakushitsuStats ??= CourseStats.Calculate(Kyakushitsu.Select(k => k.Count).ToList());
-    public CourseKeyStats[] WakubanKyakushitsuStats => _wakubanKyakushitsuStats ??= CourseStats.Calculate(WakubanKyakushitsu.Select(w => w.Count).ToList());
+    public CourseKeyStats[] UmabanStats => _umabanStats ??= CourseStats.Calculate(Umaban.Select(u => u.Counts).ToList());
+    public CourseKeyStats[] KyakushitsuStats => _kyakushitsuStats ??= CourseStats.Calculate(Kyakushitsu.Select(k => k.Counts).ToList());
+    public CourseKeyStats[] WakubanKyakushitsuStats => _wakubanKyakushitsuStats ??= CourseStats.Calculate(WakubanKyakushitsu.Select(w => w.Counts).ToList());
 
     private CourseKeyStats[]? _umabanStats;
     private CourseKeyStats[]? _kyakushitsuStats;

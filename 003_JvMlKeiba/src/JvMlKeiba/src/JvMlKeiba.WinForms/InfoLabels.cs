@@ -100,15 +100,11 @@ internal static class InfoLabels
         return v;
     }
 
-    /// <summary>
-    /// <see cref="AddWrappedPair"/> の値ラベルを幅 width の中で折り返す(見出しと行の余白の分を除いた幅にする)。
-    /// </summary>
-    public static void FitWrapped(Label value, int width)
+    /// <summary>折り返すラベルを幅 width に収める(行の中で前に並ぶ見出しの分を引いた幅で折り返す)。</summary>
+    public static void FitWrapped(Label label, int width)
     {
-        int used = value.Parent is { } row
-            ? row.Margin.Horizontal + row.Controls.Cast<Control>().Where(c => c != value).Sum(c => c.Width + c.Margin.Horizontal)
-            : 0;
-        value.MaximumSize = new Size(Math.Max(1, width - used), 0);
+        var left = label.Parent is FlowLayoutPanel ? label.Left : 0;
+        label.MaximumSize = new Size(Math.Max(1, width - left - label.Margin.Horizontal), 0);
     }
 
     /// <summary>値を開く操作にする(開けないときはただの文)。</summary>
