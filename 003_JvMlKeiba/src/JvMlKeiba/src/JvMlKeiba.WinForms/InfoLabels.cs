@@ -100,11 +100,11 @@ internal static class InfoLabels
         return v;
     }
 
-    /// <summary>折り返すラベルを幅 width に収める(行の中で前に並ぶ見出しの分を引いた幅で折り返す)。</summary>
-    public static void FitWrapped(Label label, int width)
+    /// <summary><see cref="AddWrappedPair"/> の値ラベルを、行が width に収まる幅で折り返す(キー見出しと行の余白を除く)。</summary>
+    public static void FitWrapped(Label value, int width)
     {
-        var left = label.Parent is FlowLayoutPanel ? label.Left : 0;
-        label.MaximumSize = new Size(Math.Max(1, width - left - label.Margin.Horizontal), 0);
+        var key = value.Parent is { } row && row.Controls.Count > 1 ? row.Controls[0].Width : 0;
+        value.MaximumSize = new Size(Math.Max(1, width - key - ItemMargin.Horizontal), 0);
     }
 
     /// <summary>値を開く操作にする(開けないときはただの文)。</summary>
