@@ -20,6 +20,13 @@ public sealed class JvLinkStandIn : IJVLink
 
     public JvLinkStandIn(string root) => _root = root;
 
+    /// <summary>JV-Link の ActiveX が登録されているか（Mono は COM を作れず NotImplementedException）。</summary>
+    public static bool IsComRegistered()
+    {
+        try { return Type.GetTypeFromProgID("JVDTLab.JVLink") != null; }
+        catch (NotImplementedException) { return false; }
+    }
+
     public string m_JVLinkVersion => "0100";
 
     public int ParentHWnd { set { } }

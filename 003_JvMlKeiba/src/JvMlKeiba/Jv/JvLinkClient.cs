@@ -126,7 +126,7 @@ public sealed class JvLinkClient : IDisposable
         if (_link != null)
             return;
         // JV-Link の ActiveX が登録されていない（Mono など）ときは、フォルダのファイルを配る代わり（stubs/JvLink）。
-        if (Type.GetTypeFromProgID("JVDTLab.JVLink") == null) { _link = new JvLinkStandIn(AppConfig.Instance.JvLinkDataDir); return; }
+        if (!JvLinkStandIn.IsComRegistered()) { _link = new JvLinkStandIn(AppConfig.Instance.JvLinkDataDir); return; }
         _host = new Form
         {
             Text = "JVLink host",
