@@ -22,7 +22,7 @@ internal static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        TabShortcut.Install();
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) TabShortcut.Install(); // user32 の GetFocus を使う
         SplashScreen.Show();
         var main = new FormMain();
         if (!main.OpenAtStartup()) return 0;
