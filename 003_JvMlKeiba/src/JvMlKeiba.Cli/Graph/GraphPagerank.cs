@@ -138,7 +138,7 @@ public static class GraphPagerankCalculator
         var sumDang = 0.0;
         for (var _ = 0; _ < MaxIter; _++)
         {
-            Array.Clear(xl, 0, n);
+            Array.Clear(xl);
             for (var i = 0; i < n; i++)
             {
                 var xi = x[i];

@@ -77,7 +77,7 @@ public sealed class TabButtonStrip : ToolStrip
     public void Bind(TabControl pages, Func<TabPage, Color[]> accentsOf = null)
     {
         _pages = pages ?? throw new ArgumentNullException(nameof(pages));
-        Strips.Remove(_pages); Strips.Add(_pages, this);
+        Strips.AddOrUpdate(_pages, this);
         _accentsOf = accentsOf;
         _pages.SelectedIndexChanged += (_, _) => UpdateChecked();
         _pages.HandleCreated += (_, _) => _pages.BeginInvoke(new Action(UpdateChecked));
@@ -94,7 +94,7 @@ public sealed class TabButtonStrip : ToolStrip
         if (pages != null)
         {
             _pages = pages;
-            Strips.Remove(_pages); Strips.Add(_pages, this);
+            Strips.AddOrUpdate(_pages, this);
         }
         Rebuild();
     }
