@@ -46,7 +46,8 @@ public partial class FormMain : Form
 
             void ShowAndTile()
             {
-                form!.Show();
+                form!.MdiParent = this;
+                form.Show();
                 ReplaceSameKind(form);  // 同種の子はすでにあれば最新の画面に置き換える
             }
 
