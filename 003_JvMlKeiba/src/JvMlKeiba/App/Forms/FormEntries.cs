@@ -464,7 +464,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         if (h.Features is not { } f) return "";
         var name = "kishu_kyakushitsu_" + KishuKyakushitsuPrefixes[group];
 
-        string KkRatio(string key) => f.Get(name + key) is { } v ? PyMath.Format(v, 2) : "";
+        string KkRatio(string key) => f.Ranked(name + key).Value is { } v ? PyMath.Format(v, 2) : "";
 
         switch (item)
         {
