@@ -35,7 +35,13 @@ public sealed class JvLinkStandIn : IJVLink
 
     public int JVInit(string sid) => 0;
 
-    public int JVSetUIProperties() => 0;
+    /// <summary>JV-Link の設定画面の代わり: 配っているフォルダを示すだけ（設定するものはない）。</summary>
+    public int JVSetUIProperties()
+    {
+        MessageBox.Show("JV-Link の代わり（stubs/JvLink）: 次のフォルダの JV-Data を配っています。\n" + _root
+            + "\n\nフォルダは設定 JvLinkDataDir（JvMlKeiba.json）で変えられます。", "JV-Link の設定");
+        return 0;
+    }
 
     public int JVClose()
     {

@@ -2,21 +2,26 @@ using System.Text;
 using JvMlKeiba.Jv;
 using JvMlKeiba.Store;
 using JVData_Struct;
+using JvMlKeiba.App;
 
 namespace JvMlKeiba.Tests;
 
 /// <summary>
-/// stubs/JvLink/sample（make_sample.py が書く見本の JV-Data）を JV-Link の代役で読み、JvDataStore へ入れて
-/// JVData_Struct で読み戻す。JvLinkClient・JvImporter はまだビルドに入っていないので、その読み方
-/// （JVOpen / JVRTOpen → JVRead を 0 まで、-1 はファイルの切れ目）をここでなぞる。
+/// stubs/JvLink/sample（make_sample.py が書く見本の JV-Data）を、アプリと同じ道筋で取り込む:
+/// JvImporter → JvLinkClient（JV-Link が登録されていないので代役 JvLinkStandIn が AppConfig.JvLinkDataDir を配る）→ JvDataStore。
 /// </summary>
 public sealed class JvLinkSampleTests : IDisposable
 {
     private static readonly Encoding Sjis = Encoding.GetEncoding(932);
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "jvml-sample-" + Guid.NewGuid().ToString("N"));
-    private readonly JvLinkStandIn _link;
+    private readonly string _savedDataDir = AppConfig.Instance.JvLinkDataDir;
+    private readonly JvLinkClient _client = new(AppInfo.SoftwareId);
+    private readonly JvDataStore _store;
+    private readonly JvImporter _importer;
 
     private const string JapanCup = "2026112905051011", Stayers = "2026120506050111";
+    // 12/03 に届く出馬表（12/05・06 の RA・SE）。差分取得の試験ではセットアップのあとに置く。
+    private const string DayAheadFiles = "*W20261203120000.jvd";
 
     public JvLinkSampleTests()
     {
@@ -27,11 +32,16 @@ public sealed class JvLinkSampleTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             File.Copy(file, dest);
         }
-        _link = new JvLinkStandIn(Path.Combine(_dir, "jvdata"));
+        AppConfig.Instance.JvLinkDataDir = Path.Combine(_dir, "jvdata");
+        _store = new JvDataStore(Path.Combine(_dir, "store"));
+        _importer = new JvImporter(_client, _store);
     }
 
     public void Dispose()
     {
+        AppConfig.Instance.JvLinkDataDir = _savedDataDir;
+        _client.Dispose();
+        _store.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
@@ -45,38 +55,7 @@ public sealed class JvLinkSampleTests : IDisposable
         throw new DirectoryNotFoundException("stubs/JvLink/sample");
     }
 
-    /// <summary>開いたデータを最後まで読む（JvLinkClient と同じく、-1 はファイルの切れ目として読み続ける）。</summary>
-    private List<byte[]> ReadAll()
-    {
-        var list = new List<byte[]>();
-        while (true)
-        {
-            int size = 0;
-            var rc = _link.JVRead(out var buff, ref size, out _);
-            if (rc == 0) return list;
-            if (rc > 0) list.Add(Sjis.GetBytes(buff));
-        }
-    }
-
-    private List<byte[]> Open(string spec, string from)
-    {
-        int read = 0, download = 0;
-        Assert.Equal(0, _link.JVOpen(spec, from, 4, ref read, ref download, out _));
-        return ReadAll();
-    }
-
-    private List<byte[]> RealTime(string spec, string key)
-    {
-        Assert.Equal(0, _link.JVRTOpen(spec, key));
-        return ReadAll();
-    }
-
-    private static void Import(JvDataStore store, IEnumerable<byte[]> records)
-    {
-        store.BeginImport();
-        foreach (var raw in records) Assert.True(store.Put(raw), Encoding.ASCII.GetString(raw, 0, 2));
-        store.EndImport();
-    }
+    private string Setup() => _importer.Setup(RecordKinds.Accumulated, new DateTime(2020, 1, 1));
 
     private static JV_RA_RACE Ra(byte[] raw) { var t = Sjis.GetString(raw); var r = new JV_RA_RACE(); r.SetDataB(ref t); return r; }
     private static JV_SE_RACE_UMA Se(byte[] raw) { var t = Sjis.GetString(raw); var r = new JV_SE_RACE_UMA(); r.SetDataB(ref t); return r; }
@@ -87,18 +66,13 @@ public sealed class JvLinkSampleTests : IDisposable
     [Fact]
     public void SetupImportsEverySpecAndTheRunDayIsConsistent()
     {
-        using var store = new JvDataStore(Path.Combine(_dir, "store"));
-        foreach (var spec in RecordKinds.DataSpecs)
-        {
-            var records = Open(spec, "20260101000000");
-            Assert.All(records, raw => Assert.True(RecordKinds.IsDeliveredBy(RecordKinds.Find(Encoding.ASCII.GetString(raw, 0, 2))!, spec)));
-            Import(store, records);
-            Assert.Empty(store.Stats.BadLength);
-        }
+        Assert.DoesNotContain("中止", Setup());
+        var store = _store;
         foreach (var kind in new[] { RecordKinds.RA, RecordKinds.SE, RecordKinds.HR, RecordKinds.O1, RecordKinds.O6, RecordKinds.TK, RecordKinds.UM,
                      RecordKinds.KS, RecordKinds.CH, RecordKinds.BN, RecordKinds.BR, RecordKinds.HN, RecordKinds.BT, RecordKinds.HS, RecordKinds.HY,
                      RecordKinds.CS, RecordKinds.DM, RecordKinds.TM })
             Assert.True(store.Count(kind) > 0, kind.Id);
+        Assert.All(RecordKinds.DataSpecs, spec => Assert.True(_importer.IsSetUp(spec), spec));
 
         var race = Ra(store.Get(RecordKinds.RA, JapanCup)!);
         Assert.Equal(("ジャパンカップ", "2400", "A", "7"), (Trim(race.RaceInfo.Hondai), race.Kyori, race.GradeCD, race.head.DataKubun));
@@ -130,32 +104,43 @@ public sealed class JvLinkSampleTests : IDisposable
     [Fact]
     public void IncrementalFetchPicksUpOnlyTheNewerRaceFile()
     {
-        int read = 0, download = 0;
-        Assert.Equal(0, _link.JVOpen("RACE", "20261130180000", 0, ref read, ref download, out var last));
-        Assert.Equal((2, "20261203120000"), (read, last));
-        var records = ReadAll();
-        Assert.All(records, raw => Assert.Equal("2", Encoding.ASCII.GetString(raw, 2, 1)));
-        Assert.Equal(new[] { "RA", "SE" }, records.Select(r => Encoding.ASCII.GetString(r, 0, 2)).Distinct());
-        Assert.Equal(new[] { "20261205", "20261206" }, records.Select(r => Encoding.ASCII.GetString(r, 11, 8)).Distinct());
+        var later = Path.Combine(_dir, "later");
+        Directory.CreateDirectory(later);
+        var race = Path.Combine(_dir, "jvdata", "RACE");
+        foreach (var f in Directory.GetFiles(race, DayAheadFiles)) File.Move(f, Path.Combine(later, Path.GetFileName(f)));
+        Setup();
+        Assert.Null(_store.Get(RecordKinds.RA, Stayers));
+        var runs = _store.Count(RecordKinds.RA);
+
+        foreach (var f in Directory.GetFiles(later)) File.Move(f, Path.Combine(race, Path.GetFileName(f)));
+        _importer.Update("20200101");
+        Assert.Equal("20261203120000", _store.State.LastTimestamp("RACE"));
+        Assert.Equal("ステイヤーズステークス", Trim(Ra(_store.Get(RecordKinds.RA, Stayers)!).RaceInfo.Hondai));
+        var withDayAhead = _store.Count(RecordKinds.RA);
+        Assert.True(withDayAhead > runs);
+        // 2 度目は何も新しくない
+        _importer.Update("20200101");
+        Assert.Equal(withDayAhead, _store.Count(RecordKinds.RA));
+    }
+
+    [Fact]
+    public void CancelStopsTheFetchAndLeavesTheSpecNotSetUp()
+    {
+        _client.OnFileRead = (_, _) => _client.Cancelled = true;
+        Assert.Contains("取得を中止しました", Setup());
+        // 最初のファイルで止まり、どの種別も取得済みにならない（次の差分取得は初回取得からやり直す）
+        Assert.DoesNotContain(RecordKinds.DataSpecs, _importer.IsSetUp);
     }
 
     [Fact]
     public void FlashFetchUpdatesTheDayAheadOverItsEntries()
     {
-        using var store = new JvDataStore(Path.Combine(_dir, "store"));
-        Import(store, Open("RACE", "20261201000000").Concat(Open("TOKU", "20261101000000")));
+        Setup();
+        var store = _store;
         var entries = store.Scan(RecordKinds.SE, Stayers).Select(Se).ToList();
         Assert.All(entries, e => Assert.Equal(("00", "   "), (e.KakuteiJuni, e.BaTaiju)));
-        var tk = Sjis.GetString(store.Get(RecordKinds.TK, Stayers)!);
-        var toku = new JV_TK_TOKUUMA(); toku.SetDataB(ref tk);
-        Assert.Subset(new HashSet<string>(toku.TokuUmaInfo.Select(t => t.KettoNum)), new HashSet<string>(entries.Select(e => e.KettoNum)));
 
-        foreach (var spec in new[] { "0B15", "0B11", "0B14", "0B13", "0B17" })
-            Import(store, RealTime(spec, "20261205"));
-        var odds = RealTime("0B30", Stayers);
-        Assert.Equal(new[] { "O1", "O2", "O3", "O4", "O5", "O6" }, odds.Select(r => Encoding.ASCII.GetString(r, 0, 2)));
-        Import(store, odds);
-
+        _importer.FetchSokuhou(new DateTime(2026, 12, 5));
         var now = store.Scan(RecordKinds.SE, Stayers).Select(Se).ToList();
         Assert.All(now, e => Assert.Equal("20261205", e.head.MakeDate.Year + e.head.MakeDate.Month + e.head.MakeDate.Day));
         Assert.All(now, e => Assert.NotEqual("   ", e.BaTaiju));

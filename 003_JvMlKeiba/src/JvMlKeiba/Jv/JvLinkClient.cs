@@ -290,7 +290,7 @@ public sealed class JvLinkClient : IDisposable
         }
         finally
         {
-            SetParent(_host!.Handle);
+            SetParent(_host?.Handle ?? IntPtr.Zero);
         }
     }
 
