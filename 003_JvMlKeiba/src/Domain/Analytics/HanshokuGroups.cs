@@ -1,7 +1,7 @@
 namespace JvMlKeiba.Domain.Entities;
 
 /// <summary>
-/// 繁殖（父・母父）の成績のまとめ方。全体・芝ダート障害・競馬場×トラック・条件×トラック。
+/// 繁殖（父・母父）の成績のまとめ方。全体・芝ダート障害・競馬場・競馬場×トラック・条件・条件×芝ダート。
 /// 名前の付け方は <see cref="Analytics.AnalyticsGroups"/> と同じ（place_01_shiba、jouken_005_dirt …）。
 /// </summary>
 public static class HanshokuGroups
@@ -16,10 +16,13 @@ public static class HanshokuGroups
 
     static HanshokuGroups()
     {
+        // AnalyticsGroups の並びから枠と障害の条件を除いた 71 通り（HanshokuCounts = 71 × 5、HanshokuKyoriSums = 71 × 3）。
         var names = new List<string> { "" };
         names.AddRange(Tracks);
+        foreach (var p in Places) names.Add("place_" + p);
         foreach (var p in Places) foreach (var t in Tracks) names.Add("place_" + p + "_" + t);
-        foreach (var j in Joukens) foreach (var t in Tracks) names.Add("jouken_" + j + "_" + t);
+        foreach (var j in Joukens) names.Add("jouken_" + j);
+        foreach (var j in Joukens) foreach (var t in Tracks.Take(2)) names.Add("jouken_" + j + "_" + t);
         Names = names;
         for (var i = 0; i < names.Count; i++) IndexByName[names[i]] = i;
     }
@@ -29,13 +32,15 @@ public static class HanshokuGroups
     /// <summary>名前から列位置。無ければ -1。</summary>
     public static int Find(string? name) => name is not null && IndexByName.TryGetValue(name, out var i) ? i : -1;
 
-    /// <summary>レースが入るまとまりを <paramref name="into"/> に足す（全体・トラック・競馬場×トラック・条件×トラック）。</summary>
+    /// <summary>レースが入るまとまりを <paramref name="into"/> に足す（全体・トラック・競馬場・競馬場×トラック・条件・条件×芝ダート）。</summary>
     public static void Match(string trackCode, string placeCode, string jokenCode, string gradeCode, List<int> into)
     {
         into.Add(0);
         if (Analytics.AnalyticsGroups.TrackType(trackCode) is not { } track) return;
         into.Add(IndexByName[track]);
-        if (Array.IndexOf(Places, placeCode) >= 0) into.Add(IndexByName["place_" + placeCode + "_" + track]);
-        if (new Joken(jokenCode, gradeCode).AnalyticsKey is { } jouken) into.Add(IndexByName["jouken_" + jouken + "_" + track]);
+        if (Array.IndexOf(Places, placeCode) >= 0) { into.Add(IndexByName["place_" + placeCode]); into.Add(IndexByName["place_" + placeCode + "_" + track]); }
+        if (new Joken(jokenCode, gradeCode).AnalyticsKey is not { } jouken || !IndexByName.TryGetValue("jouken_" + jouken, out var j)) return;
+        into.Add(j);
+        if (IndexByName.TryGetValue("jouken_" + jouken + "_" + track, out var jt)) into.Add(jt);
     }
 }
