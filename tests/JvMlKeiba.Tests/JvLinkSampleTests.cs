@@ -10,6 +10,7 @@ namespace JvMlKeiba.Tests;
 /// stubs/JvLink/sample（make_sample.py が書く見本の JV-Data）を、アプリと同じ道筋で取り込む:
 /// JvImporter → JvLinkClient（JV-Link が登録されていないので代役 JvLinkStandIn が AppConfig.JvLinkDataDir を配る）→ JvDataStore。
 /// </summary>
+[Collection("JvLinkDataDir")]
 public sealed class JvLinkSampleTests : IDisposable
 {
     private static readonly Encoding Sjis = Encoding.GetEncoding(932);
