@@ -15,6 +15,14 @@ internal static class BclGaps
         }
     }
 
+    extension(Environment)
+    {
+        /// <summary>.NET 6 の <c>Environment.ProcessPath</c>。Mono では mono 自身ではなくアプリの exe（Process.Start で mono の下に走る）。</summary>
+        public static string? ProcessPath => Type.GetType("Mono.Runtime") is null
+            ? System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName
+            : System.Reflection.Assembly.GetEntryAssembly()?.Location;
+    }
+
     extension(string)
     {
         /// <summary>.NET 6 の <c>string.Create(IFormatProvider, ref DefaultInterpolatedStringHandler)</c>。</summary>
