@@ -28,6 +28,7 @@ public partial class FormMain : Form
         {
             try { return (T)Invoke(() => run(_services!)); }
             catch (ObjectDisposedException) { throw new InvalidOperationException("Jv ML Keiba を閉じているところです"); }
+            catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException != null) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; } // Mono の Invoke は例外を包む（.NET Framework は中の例外のまま返す）
         }
         return run(_services!);
     }

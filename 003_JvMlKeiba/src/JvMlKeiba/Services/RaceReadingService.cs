@@ -18,7 +18,7 @@ namespace JvMlKeiba.Services;
 /// </summary>
 public sealed class RaceReadingService
 {
-    private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver() }; // System.Text.Json 8 は JsonArray.Add<T> の値を書くのにこれが要る
 
     /// <summary>結果の JSON に載せるモデル（テーブルに出る並び順）。</summary>
     private static readonly (string Model, string Key)[] ResultModels =

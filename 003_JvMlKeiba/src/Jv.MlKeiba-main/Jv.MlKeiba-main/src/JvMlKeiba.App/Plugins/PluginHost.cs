@@ -129,6 +129,7 @@ internal sealed class PluginHost : IPluginHost
 		if (!_main.InvokeRequired) return run();
 		try { return (T)_main.Invoke(run); }
 		catch (ObjectDisposedException) { throw new InvalidOperationException("Jv ML Keiba を閉じているところです"); }
+		catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException != null) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; } // Mono の Invoke は例外を包む（.NET Framework は中の例外のまま返す）
 	}
 
 	public string BuildRaceListJson(string raceDate) => _main.RunForPlugin(s => s.RaceReading.BuildRaceListJson(raceDate));
