@@ -79,7 +79,7 @@ public static class TaskDialog
             flow.Controls.Add(toggle);
             flow.Controls.Add(detail);
         }
-        var row = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Anchor = AnchorStyles.Right };
+        var row = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, WrapContents = false, Anchor = AnchorStyles.Right };
         foreach (var b in buttons.AsEnumerable().Reverse())
         {
             var button = new Button { Text = b.Text, Enabled = b.Enabled, AutoSize = true, MinimumSize = new System.Drawing.Size(88, 0) };
