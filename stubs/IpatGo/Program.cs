@@ -1,6 +1,7 @@
 // Stand-in for ipatgo.exe, the outside program through which IpatService votes on JRA's IPAT.
 // It never reaches a betting service: it records what it is sent and answers as IpatService reads it.
 //   ipatgo file    INETID KANYUSHA PIN PARS <vote csv>  → each line recorded in votes.csv with a receipt number; exit 0
+//                  (exit 1 after recording when a file named "fail" is beside the exe: the app then queries history)
 //   ipatgo deposit INETID KANYUSHA PIN PARS <amount>     → recorded in deposits.csv; exit 0
 //   ipatgo history INETID KANYUSHA PIN PARS              → writes receipt.csv and result.csv from votes.csv; exit 0
 // Every call is written to <yyyyMMdd>.log beside the exe. A malformed call exits 2.
@@ -22,7 +23,7 @@ switch (args[0])
         if (lines.Any(l => l.Split(',').Length != 8)) return 2;
         var receipt = (File.Exists(votes) ? File.ReadAllLines(votes).Length : 0) + 1;
         File.AppendAllLines(votes, lines.Select(l => $"{receipt:D4},{now:HH:mm},{l}"));
-        return 0;
+        return File.Exists(Path.Combine(dir, "fail")) ? 1 : 0;
     case "deposit" when args.Length == 6 && int.TryParse(args[5], out var amount) && amount > 0:
         File.AppendAllText(Path.Combine(dir, "deposits.csv"), $"{now:yyyyMMddHHmmss},{amount}\r\n");
         return 0;
