@@ -119,6 +119,8 @@ internal sealed class ScreenshotRunner
         form.Refresh();
         Application.DoEvents();
         var bounds = form.Parent?.RectangleToScreen(form.Bounds) ?? form.Bounds;     // MDI の子は親の中の位置
+        // 画面からはみ出た部分は写せない（X11 の XGetImage は失敗する）ので、画面に映っている部分だけにする
+        bounds.Intersect(SystemInformation.VirtualScreen);
         using var bitmap = new Bitmap(bounds.Width, bounds.Height);
         using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
         _number++;
