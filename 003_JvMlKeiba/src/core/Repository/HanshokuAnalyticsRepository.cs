@@ -46,7 +46,7 @@ public sealed class HanshokuAnalyticsRepository
     {
         var e = new HanshokuAnalytics { RaceDate = r.RaceDateS, HanshokuNum = r.HanshokuNumS };
         CountsCopy.Read(r.Counts.AsSpan(), e.Groups);
-        ((ReadOnlySpan<int>)r.KyoriSums.AsSpan()).Slice(0, e.KyoriSums.Length).CopyTo(e.KyoriSums);
+        ((ReadOnlySpan<int>)r.KyoriSums.AsSpan()).CopyTo(e.KyoriSums);
         return e;
     }
 }
