@@ -86,7 +86,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
             () => _main.ShowNextRace(_denma!));
         var btnBreakdown = Button("内訳", ToolIcons.Breakdown(icon),
             "選択中の馬の予測の内訳（どの特徴量がどれだけ効いたか。SHAP 値）を別ウィンドウで開きます",
-            () => _main.ShowPredictionBreakdown(_denma!, null));
+            () => _main.ShowPredictionBreakdown(_denma!, EntriesTab.Of(CurrentGridOrNull)?.CurrentUma));
         var btnKetto = Button("血統", ToolIcons.Ketto(icon), "1番の馬の血統表（5代）を別ウィンドウで開きます（前の馬・次の馬で同じレースの出走馬へ移れます）",
             () =>
             {
