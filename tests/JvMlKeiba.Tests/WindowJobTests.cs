@@ -1,6 +1,8 @@
 using System.IO;
 using JvMlKeiba.Domain;
 using JvMlKeiba.Domain.Entities;
+using JvMlKeiba.Domain.Ri;
+using JvMlKeiba.Repository;
 using JvMlKeiba.Store;
 
 namespace JvMlKeiba.Tests;
@@ -83,5 +85,25 @@ public class WindowJobTests
             Assert.Equal("", rows[1]["単"]);
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void RaceLevelKijunWindow_ReadsAgeRowsForEveryCondition_FromTheShippedTableThatReplacesAnOlderCopy()
+    {
+        var computed = Path.Combine(Path.GetTempPath(), $"window-job-{Guid.NewGuid():N}");
+        try
+        {
+            // 年齢の行の無い古い表が computed にある（サンプルのデータフォルダーと同じ）
+            var old = new RaceLevelTable { CreatedAt = "2026-01-01 00:00:00" };
+            old.Kijuns["芝a"] = new RaceLevelTable.Kijun { WinnerRi = 68 };
+            old.Save(Path.Combine(computed, RaceLevelRepository.TableFile));
+            Assert.Empty(old.Rows());
+
+            Assert.Contains(RaceLevelRepository.TableFile, new RiSeedRepository().EnsureTables(computed));
+            var rows = RaceLevelTable.Load(Path.Combine(computed, RaceLevelRepository.TableFile)).Rows();
+            Assert.Equal(18, rows.Select(r => r.Track + r.Jouken).Distinct().Count());
+            Assert.Contains(rows, r => r is { Track: "芝", Jouken: "G1", Age: "3歳上" } && r.Kijun.WinnerRi == 68);
+        }
+        finally { Directory.Delete(computed, true); }
     }
 }
