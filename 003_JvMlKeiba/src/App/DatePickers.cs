@@ -18,6 +18,8 @@ public static class DatePickers
             ShowUpDown = !dropDown,
             WithWeekday = !flat,
         };
+        // チェック欄付きは「指定なし」から始める（DateTimePicker はチェック済みで作られる）
+        if (checkBox) picker.Checked = false;
         if (endOfMonth)
         {
             var today = DateTime.Today;

@@ -204,8 +204,10 @@ public sealed class FormUmaSearch : Form
         Controls.Add(BuildConditionPanel());
         Controls.Add(BuildToolBar());
 
-        // 条件なしで開くときも空の条件を写す（生年月日の欄はチェック付きで作られるため外す）
-        SetCondition(initial ?? new UmaSearchCondition());
+        if (initial != null)
+        {
+            SetCondition(initial);
+        }
     }
 
     // 窓の幅は表の幅に合わせる。
