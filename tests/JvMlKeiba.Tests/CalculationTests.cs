@@ -27,7 +27,7 @@ public sealed class CalculationTests : IDisposable
 
     public CalculationTests()
     {
-        AppConfig.Instance.JvLinkDataDir = SampleDir();
+        AppConfig.Instance.JvLinkDataDir = JvLinkSampleTests.SampleDir();
         _store = new JvDataStore(Path.Combine(_dir, "data"));
         using (var client = new JvLinkClient(AppInfo.SoftwareId))
             Assert.DoesNotContain("中止", new JvImporter(client, _store).Setup(RecordKinds.Accumulated, new DateTime(2020, 1, 1)));
@@ -41,16 +41,6 @@ public sealed class CalculationTests : IDisposable
         _computed.Dispose();
         _store.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    private static string SampleDir()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var sample = Path.Combine(d.FullName, "stubs", "JvLink", "sample");
-            if (Directory.Exists(sample)) return sample;
-        }
-        throw new DirectoryNotFoundException("stubs/JvLink/sample");
     }
 
     private List<string> RunAll() => _app.RaceDayWork.RunAll("20261128", "20261206", _ => { }, () => false);

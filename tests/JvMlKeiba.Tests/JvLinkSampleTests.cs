@@ -46,7 +46,8 @@ public sealed class JvLinkSampleTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private static string SampleDir()
+    /// <summary>stubs/JvLink/sample（ほかの試験も使う）。</summary>
+    internal static string SampleDir()
     {
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
         {

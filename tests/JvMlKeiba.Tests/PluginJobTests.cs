@@ -4,6 +4,7 @@ using JvMlKeiba.Domain.Analytics;
 using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Extension.Kol;
 using JvMlKeiba.Extension.Mcp;
+using JvMlKeiba.Jv;
 using JvMlKeiba.Plugin;
 using JvMlKeiba.Repository;
 using JvMlKeiba.Services;
@@ -29,15 +30,9 @@ public sealed class PluginJobTests : IDisposable
         _store = new JvDataStore(Path.Combine(_dir, "store"));
         _store.BeginImport();
         foreach (var spec in new[] { "RACE", "DIFN", "BLOD" })
-            foreach (var file in Directory.GetFiles(Path.Combine(SampleDir(), spec), "*.jvd"))
-            {
-                var bytes = File.ReadAllBytes(file);
-                for (int start = 0, end; start < bytes.Length; start = end + 2)
-                {
-                    end = Array.IndexOf(bytes, (byte)'\n', start) - 1;
-                    _store.Put(bytes.Skip(start).Take(end + 2 - start).ToArray());
-                }
-            }
+            foreach (var file in Directory.GetFiles(Path.Combine(JvLinkSampleTests.SampleDir(), spec), "*.jvd"))
+                foreach (var raw in JvRecords.SplitRecords(File.ReadAllBytes(file)))
+                    _store.Put(raw);
         _store.EndImport();
         _computed = new ComputedStore(Path.Combine(_dir, "store"));
         _services = AppServices.Create(_store, _computed);
@@ -48,13 +43,6 @@ public sealed class PluginJobTests : IDisposable
         _computed.Dispose();
         _store.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    private static string SampleDir()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (Directory.Exists(Path.Combine(d.FullName, "stubs", "JvLink", "sample"))) return Path.Combine(d.FullName, "stubs", "JvLink", "sample");
-        throw new DirectoryNotFoundException("stubs/JvLink/sample");
     }
 
     private static KolCommentRecord Kol(string kolPlace, string kaiji, string nichiji, string race, string date, string umaban, string chakujun,
