@@ -6,25 +6,19 @@ namespace JvMlKeiba.Domain.Entities;
 /// </summary>
 public static class HanshokuGroups
 {
-    private static readonly string[] Tracks = ["shiba", "dirt", "shougai"];
-    private static readonly string[] Places = ["01", "02", "03", "04", "05", "06", "07", "08", "09", "10"];
-    private static readonly string[] Joukens = ["701", "703", "005", "010", "016", "999", "c", "b", "a"];
     private static readonly Dictionary<string, int> IndexByName = new(StringComparer.Ordinal);
 
     /// <summary>まとまりの名前（列位置の順）。</summary>
-    public static IReadOnlyList<string> Names { get; }
+    public static IReadOnlyList<string> Names { get; } =
+        // AnalyticsGroups の並びから枠と障害の条件を除いた 71 通り（HanshokuCounts = 71 × 5、HanshokuKyoriSums = 71 × 3）。
+        Analytics.AnalyticsGroups.Names
+            .Where(n => !n.StartsWith("waku_", StringComparison.Ordinal)
+                && !(n.StartsWith("jouken_", StringComparison.Ordinal) && n.EndsWith("_shougai", StringComparison.Ordinal)))
+            .ToList();
 
     static HanshokuGroups()
     {
-        // AnalyticsGroups の並びから枠と障害の条件を除いた 71 通り（HanshokuCounts = 71 × 5、HanshokuKyoriSums = 71 × 3）。
-        var names = new List<string> { "" };
-        names.AddRange(Tracks);
-        foreach (var p in Places) names.Add("place_" + p);
-        foreach (var p in Places) foreach (var t in Tracks) names.Add("place_" + p + "_" + t);
-        foreach (var j in Joukens) names.Add("jouken_" + j);
-        foreach (var j in Joukens) foreach (var t in Tracks.Take(2)) names.Add("jouken_" + j + "_" + t);
-        Names = names;
-        for (var i = 0; i < names.Count; i++) IndexByName[names[i]] = i;
+        for (var i = 0; i < Names.Count; i++) IndexByName[Names[i]] = i;
     }
 
     public static int Count => Names.Count;
@@ -38,7 +32,7 @@ public static class HanshokuGroups
         into.Add(0);
         if (Analytics.AnalyticsGroups.TrackType(trackCode) is not { } track) return;
         into.Add(IndexByName[track]);
-        if (Array.IndexOf(Places, placeCode) >= 0) { into.Add(IndexByName["place_" + placeCode]); into.Add(IndexByName["place_" + placeCode + "_" + track]); }
+        if (IndexByName.TryGetValue("place_" + placeCode, out var p)) { into.Add(p); into.Add(IndexByName["place_" + placeCode + "_" + track]); }
         if (new Joken(jokenCode, gradeCode).AnalyticsKey is not { } jouken || !IndexByName.TryGetValue("jouken_" + jouken, out var j)) return;
         into.Add(j);
         if (IndexByName.TryGetValue("jouken_" + jouken + "_" + track, out var jt)) into.Add(jt);
