@@ -50,7 +50,9 @@ internal static class SplashScreen
     private static Image? LoadBackground()
     {
         using var s = typeof(SplashScreen).Assembly.GetManifestResourceStream("JvMlKeiba.splash.png");
-        return s is null ? null : Image.FromStream(s);
+        if (s is null) return null;
+        using var img = Image.FromStream(s);
+        return new Bitmap(img);
     }
 
     private static void Draw(Graphics g, Rectangle r, float scale)
