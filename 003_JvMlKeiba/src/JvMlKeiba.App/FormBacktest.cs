@@ -734,9 +734,11 @@ public sealed class FormBacktest : Form
         charts.Controls.Add(_balancePlot, 0, 1);
         var metrics = new Panel { Dock = DockStyle.Left, Width = _timelineGrid.GetGridWidth() + 8 };
         metrics.Controls.Add(_timelineGrid);
-        var page = new TabPage("推移") { Controls = { charts, metrics, Row(
+        var kindRow = Row(
             Caption("券種"), _betKind,
-            Text0("1頭 100 円。選択した馬を開催日の順に継続して購入したときの累計（取消・除外は対象外）")) } };
+            Text0("1頭 100 円。選択した馬を開催日の順に継続して購入したときの累計（取消・除外は対象外）"));
+        kindRow.Dock = DockStyle.Top;
+        var page = new TabPage("推移") { Controls = { charts, metrics, kindRow } };
         return page;
     }
 
