@@ -167,7 +167,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
     }
 
     OddsGrid? CurrentGrid
-        => tabs.SelectedTab is { } t ? t.Controls.OfType<OddsGrid>().First() : null;
+        => tabs.SelectedTab is { } t ? t.Controls.OfType<OddsGrid>().FirstOrDefault() : null;
 
     /// <summary>名前で指定したタブを前面へ出す。次に開く時のタブの記憶には触れない</summary>
     public void SelectTab(string name)
