@@ -467,7 +467,8 @@ public sealed class FormYosouLogic : Form
     {
         if (_savedName == null) // 保存していないロジックを捨てる
         {
-            LoadLogic(_main.Services.YosouLogic.GetLogic(null), null);
+            var saved = _main.Services.YosouLogic.GetLogic(null);
+            LoadLogic(saved, saved?.Name);
             return;
         }
         if (MessageBox.Show(this, $"「{_savedName}」を削除しますか？", Text,
