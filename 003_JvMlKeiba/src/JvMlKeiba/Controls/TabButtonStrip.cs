@@ -79,10 +79,14 @@ public sealed class TabButtonStrip : ToolStrip
         _pages = pages ?? throw new ArgumentNullException(nameof(pages));
         Strips.AddOrUpdate(_pages, this);
         _accentsOf = accentsOf;
-        _pages.SelectedIndexChanged += (_, _) => UpdateChecked();
-        _pages.HandleCreated += (_, _) => _pages.BeginInvoke(new Action(UpdateChecked));
+        _pages.SelectedIndexChanged += Pages_SelectedIndexChanged;
+        _pages.HandleCreated += Pages_HandleCreated;
         Rebuild();
     }
+
+    private void Pages_SelectedIndexChanged(object sender, EventArgs e) => UpdateChecked();
+
+    private void Pages_HandleCreated(object sender, EventArgs e) => _pages.BeginInvoke(new Action(UpdateChecked));
 
     private int Scaled(int px96) => (int)Math.Round(px96 * DeviceDpi / 96.0);
 
@@ -93,6 +97,17 @@ public sealed class TabButtonStrip : ToolStrip
     {
         if (pages != null)
         {
+            if (pages != _pages)
+            {
+                if (_pages != null)
+                {
+                    _pages.SelectedIndexChanged -= Pages_SelectedIndexChanged;
+                    _pages.HandleCreated -= Pages_HandleCreated;
+                    if (Strips.TryGetValue(_pages, out var old) && old == this) Strips.Remove(_pages);
+                }
+                pages.SelectedIndexChanged += Pages_SelectedIndexChanged;
+                pages.HandleCreated += Pages_HandleCreated;
+            }
             _pages = pages;
             Strips.AddOrUpdate(_pages, this);
         }
