@@ -92,6 +92,7 @@ public class ServiceTests
         Assert.True(a.RaceUmaRate > 0 && b.RaceUmaRate < 0);
         Assert.Equal(1, a.TotalRaces);
         Assert.Equal(a.UmaRateAfter, a.PreRaceRating);
+        Assert.Equal(a.UmaRateAfter, a.MaxMu);
 
         var second = calc.Rate(new RaceCode("2024010806010101"), ["B", "A"]);
         Assert.Equal(a.UmaRateAfter, second[1].UmaRateBefore, 9);

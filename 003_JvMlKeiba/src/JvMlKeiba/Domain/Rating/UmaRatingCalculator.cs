@@ -51,7 +51,7 @@ public sealed class UmaRatingCalculator
         }
 
         var rating = _env.CreateRating();
-        return new UmaRatingState(rating, rating.Mu, rating.Sigma, 0);
+        return new UmaRatingState(rating, _env.Expose(rating), rating.Sigma, 0);
     }
 
     /// <summary>1 レースのレーティングを更新する。Python 版の <c>Rate</c>。</summary>
