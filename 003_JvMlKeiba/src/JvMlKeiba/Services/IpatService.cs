@@ -283,7 +283,19 @@ public sealed class IpatService
             psi.ArgumentList.Add(a);
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("ipatgo.exe を起動できませんでした");
         var exited = process.WaitForExitAsync();
-        return await Task.WhenAny(exited, Task.Delay(Timeout)) == exited ? process.ExitCode : null;
+        if (await Task.WhenAny(exited, Task.Delay(Timeout)) == exited)
+            return process.ExitCode;
+        try
+        {
+            process.Kill(entireProcessTree: true);
+        }
+        catch (InvalidOperationException)
+        {
+        }
+        catch (Win32Exception)
+        {
+        }
+        return null;
     }
 
     /// <summary>ログの末尾。認証情報は伏せる。</summary>
