@@ -87,6 +87,11 @@ public sealed class CalculationTests : IDisposable
         foreach (var step in work.StepsOf(WorkPhase.After).Where(s => s.Id != "rating"))
             Assert.Equal(WorkStatus.Done, status.Status[RaceDayWorkService.Key(step)]);
         Assert.Equal(WorkStatus.Done, work.GetStatus("20261205").Status["Before:kishu"]);
+
+        // 計算したあとに出馬表が届き直したら、レース前の工程は古い
+        _store.State.RecordImported([], [], ["20261205"]);
+        work.ClearStatusCache();
+        Assert.Equal(WorkStatus.Stale, work.GetStatus("20261205").Status["Before:kishu"]);
     }
 
     [Fact]

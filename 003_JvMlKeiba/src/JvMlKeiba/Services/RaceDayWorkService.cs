@@ -163,7 +163,7 @@ public sealed class RaceDayWorkService
             else if (step.Phase == WorkPhase.Before)
             {
                 status = StatusOf(step, date, resultsAt);
-                if (status == WorkStatus.Missing && IsStale(_state.FindComputedAt(step.Id, date), entriesAt))
+                if (status == WorkStatus.Done && IsStale(_state.FindComputedAt(step.Id, date), entriesAt))
                 {
                     status = WorkStatus.Stale;
                     result.StaleMaterials[Key(step)] = "出馬表";
