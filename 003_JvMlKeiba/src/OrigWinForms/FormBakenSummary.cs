@@ -254,7 +254,14 @@ public sealed class FormBakenSummary : Form
             + (unsettled.Count == 0 ? ""
                 : $"（未確定 {unsettled.Count} レース・{unsettled.Sum(r => r.Amount):#,0} 円は集計していない）");
         _cards.SuspendLayout();
+        var old = _cards.Controls.Cast<Control>().ToList();
         _cards.Controls.Clear();
+        foreach (var box in old)
+        {
+            var fonts = box.Controls.Cast<Control>().Select(c => c.Font).Where(f => !ReferenceEquals(f, box.Font)).ToList();
+            box.Dispose();
+            foreach (var f in fonts) f.Dispose();
+        }
         var t = _total;
         Card("レース", $"{t.Races:0}");
         Card("的中", $"{t.Hits:0}");
