@@ -68,6 +68,13 @@ public sealed class BettingFileHelpTests : IDisposable
         var bakens = PlanBox();
         Assert.Equal(["0306", "0309", "0609"], bakens.Select(b => b.Code).OrderBy(c => c));
         Assert.All(bakens, b => Assert.Equal(100, b.Unpurchased));
+
+        // 読めなくなった年のファイルに足しても、その年の買い目を消して書き直さない
+        var year = Path.Combine(_computed.BakenDir, "2026.json");
+        File.WriteAllText(year, File.ReadAllText(year)[..^1]);
+        var broken = File.ReadAllText(year);
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => _app.Baken.AddKumis(Tokyo11, BetType.Tansho, [("09", 100)]));
+        Assert.Equal(broken, File.ReadAllText(year));
     }
 
     [Fact]

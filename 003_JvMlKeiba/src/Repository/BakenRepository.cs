@@ -40,7 +40,7 @@ public sealed class BakenRepository(string dir)
     public void Save(Baken baken)
     {
         var year = YearOf(baken.RaceCode);
-        var list = ReadYear(year);
+        var list = ReadYearStrict(year);
         var i = list.FindIndex(b => b.Id == baken.Id);
         if (i >= 0) list[i] = baken; else list.Add(baken);
         WriteYear(year, list);
@@ -51,7 +51,7 @@ public sealed class BakenRepository(string dir)
     {
         foreach (var group in bakens.GroupBy(b => YearOf(b.RaceCode)))
         {
-            var list = ReadYear(group.Key);
+            var list = ReadYearStrict(group.Key);
             var index = list.Select((b, i) => (b.Id, i)).ToDictionary(x => x.Id, x => x.i);
             foreach (var baken in group)
             {
@@ -84,19 +84,24 @@ public sealed class BakenRepository(string dir)
 
     private List<Baken> ReadYear(int year)
     {
-        var file = PathOf(year);
-        if (!File.Exists(file)) return [];
         try
         {
-            var rows = JsonSerializer.Deserialize<List<Row>>(File.ReadAllText(file), Json) ?? [];
-            return rows.Where(r => r.Id != "" && r.RaceCode.Length == 16 && r.Code != "")
-                       .Select(ToEntity).ToList();
+            return ReadYearStrict(year);
         }
         catch (Exception ex) when (ex is JsonException or IOException)
         {
             // 壊れたら空として扱う。アプリは落とさない
             return [];
         }
+    }
+
+    private List<Baken> ReadYearStrict(int year)
+    {
+        var file = PathOf(year);
+        if (!File.Exists(file)) return [];
+        var rows = JsonSerializer.Deserialize<List<Row>>(File.ReadAllText(file), Json) ?? [];
+        return rows.Where(r => r.Id != "" && r.RaceCode.Length == 16 && r.Code != "")
+                   .Select(ToEntity).ToList();
     }
 
     private void WriteYear(int year, List<Baken> list)
