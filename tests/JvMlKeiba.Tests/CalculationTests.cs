@@ -1,5 +1,6 @@
 using JvMlKeiba.App;
 using JvMlKeiba.Domain;
+using JvMlKeiba.Domain.Entities;
 using JvMlKeiba.Domain.Rating;
 using JvMlKeiba.Domain.Ri;
 using JvMlKeiba.Jv;
@@ -92,6 +93,22 @@ public sealed class CalculationTests : IDisposable
         _store.State.RecordImported([], [], ["20261205"]);
         work.ClearStatusCache();
         Assert.Equal(WorkStatus.Stale, work.GetStatus("20261205").Status["Before:kishu"]);
+    }
+
+    [Fact]
+    public void CourseEditReplacesTheRowAndKeepsItsHandWrittenNote()
+    {
+        var courses = _app.CourseCharacteristics;
+        var row = courses.GetAllByCourse(new CourseKey("05", "11", "1400")).Last();
+        var rows = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(courses.FilePath))!.AsArray();
+        Assert.Equal((row.BaseDate, "1400"), ((string?)rows[0]!["baseDate"], (string?)rows[0]!["kyori"]));
+        rows[0]!["comment"] = "手で入れた注記";
+        File.WriteAllText(courses.FilePath, rows.ToJsonString());
+
+        row.Homestretch = 526.0;
+        Assert.Null(courses.Save(row));
+        Assert.Equal(526.0, courses.GetAllByCourse(row.Course).Last().Homestretch);
+        Assert.Contains("手で入れた注記", File.ReadAllText(courses.FilePath));
     }
 
     [Fact]

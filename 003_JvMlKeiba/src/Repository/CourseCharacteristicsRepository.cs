@@ -40,8 +40,10 @@ public sealed class CourseCharacteristicsRepository
     public void Save(CourseCharacteristics e)
     {
         List<Row> rows = Load();
+        Row row = ToRow(e);
+        row.Comment = rows.Find(r => SameKey(r, e.Course, e.BaseDate))?.Comment;
         rows.RemoveAll(r => SameKey(r, e.Course, e.BaseDate));
-        rows.Add(ToRow(e));
+        rows.Add(row);
         Write(rows);
     }
 
