@@ -22,6 +22,7 @@ public readonly struct Place
     {
         get
         {
+            if (Code == "") return 0;
             if (VoUtil.IsAllDigits(Code) && Code != "") return VoUtil.ToInt(Code, 0);
             // 非数字混在時は全文字の文字コードの連結を数値変換
             string comps = string.Concat(Code.Select(c => ((int)c).ToString(CultureInfo.InvariantCulture)));
