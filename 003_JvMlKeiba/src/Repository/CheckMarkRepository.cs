@@ -59,6 +59,8 @@ public sealed class CheckMarkRepository(string commentDir)
 
     public void Save(IEnumerable<CheckMark> marks)
     {
+        // 読めないファイルを空として読んだ一覧で上書きしない（ほかのチェックを消さない）
+        if (File.Exists(_path)) JsonSerializer.Deserialize<List<Row>>(File.ReadAllText(_path), Json);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         var rows = marks.Select(m => new Row
         {
