@@ -2,7 +2,7 @@ using JvMlKeiba.Domain;
 
 namespace JvMlKeiba.Store;
 
-// 予想の判定（Decisions.cs）の型を持つ設定（その型と一緒にビルドに入る）。
+// レース一覧の自動の印の条件（YosouEligibilityRule）の設定。
 public sealed partial class AppConfig
 {
     /// <summary>レース一覧で自動で印を付ける条件</summary>
