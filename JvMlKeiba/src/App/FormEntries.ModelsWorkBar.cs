@@ -172,11 +172,11 @@ public partial class FormEntries
     }
 
     /// <summary>撮影用のマイ出馬表の項目: 出馬表のタブの列。</summary>
-    private static EntriesUserItem ckd(string tabId, string? groupId, string columnId, string label = "") =>
+    private static EntriesUserItem TabColumnItem(string tabId, string? groupId, string columnId, string label = "") =>
         new() { TabId = tabId, GroupId = groupId, ColumnId = columnId, Label = label };
 
     /// <summary>撮影用のマイ出馬表の項目: 特徴量。</summary>
-    private static EntriesUserItem cke(string feature, string label, int? digits = null,
+    private static EntriesUserItem FeatureItem(string feature, string label, int? digits = null,
         JvMlKeiba.Store.EntriesFeatureColor color = default, double? threshold = null) =>
         new() { Feature = feature, Label = label, Digits = digits, Color = color, Threshold = threshold };
 }

@@ -232,13 +232,13 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
             Name = "マイ出馬表",
             Groups =
             [
-                new() { Items = { ckd(fixedSource, fixedSource, "mnf8s678", ""), ckd(fixedSource, fixedSource, "myn5ubvp", ""), ckd(fixedSource, fixedSource, "ka3bfndk", ""), ckd(fixedSource, fixedSource, "ojn81ajj", ""), ckd(fixedSource, fixedSource, KishuTabId, ""), ckd(fixedSource, fixedSource, "f26q5srf", ""), ckd(fixedSource, fixedSource, "u000uap5", "") } },
-                new() { ScrollFrom = true, LeftLine = true, Items = { ckd("h0x9wjhp", "s4qeq92r", "jegi9323", ""), ckd("h0x9wjhp", "s4qeq92r", "gj3il4zz", "") } },
-                new() { Items = { ckd("qdnwwmrw", "s4qeq92r", "jegi9323", ""), ckd("qdnwwmrw", "s4qeq92r", "gj3il4zz", "") } },
-                new() { Name = "能力", Items = { ckd(SummaryTabId, "h07axa3m", "fbg20qfy", "1着偏"), cke("current_pre_race_rating", "RA", 1, JvMlKeiba.Store.EntriesFeatureColor.RankDesc), cke("current_pre_race_rating_hensachi", "RA偏"), cke("current_race_ability_vs_last1race_race_ability_diff", "強化度", 1, JvMlKeiba.Store.EntriesFeatureColor.AtLeastWarning, 5) } },
-                new() { Name = "近走", PastRuns = [1, 2, 3], LeftLine = true, Items = { ckd(CornerTabId, null, "slk67npp"), ckd(CornerTabId, null, "ej6ibjux"), cke("race_interval", "間隔", null) } },
-                new() { Items = { ckd(ChangeTabId, ChangeTabId, "b8b1fwom"), ckd(ChangeTabId, ChangeTabId, KishuTabId) } },
-                new() { Name = "馬", Items = { ckd(fixedSource, fixedSource, "myn5ubvp", ""), ckd(fixedSource, fixedSource, "ojn81ajj", "") } },
+                new() { Items = { TabColumnItem(fixedSource, fixedSource, "mnf8s678", ""), TabColumnItem(fixedSource, fixedSource, "myn5ubvp", ""), TabColumnItem(fixedSource, fixedSource, "ka3bfndk", ""), TabColumnItem(fixedSource, fixedSource, "ojn81ajj", ""), TabColumnItem(fixedSource, fixedSource, KishuTabId, ""), TabColumnItem(fixedSource, fixedSource, "f26q5srf", ""), TabColumnItem(fixedSource, fixedSource, "u000uap5", "") } },
+                new() { ScrollFrom = true, LeftLine = true, Items = { TabColumnItem("h0x9wjhp", "s4qeq92r", "jegi9323", ""), TabColumnItem("h0x9wjhp", "s4qeq92r", "gj3il4zz", "") } },
+                new() { Items = { TabColumnItem("qdnwwmrw", "s4qeq92r", "jegi9323", ""), TabColumnItem("qdnwwmrw", "s4qeq92r", "gj3il4zz", "") } },
+                new() { Name = "能力", Items = { TabColumnItem(SummaryTabId, "h07axa3m", "fbg20qfy", "1着偏"), FeatureItem("current_pre_race_rating", "RA", 1, JvMlKeiba.Store.EntriesFeatureColor.RankDesc), FeatureItem("current_pre_race_rating_hensachi", "RA偏"), FeatureItem("current_race_ability_vs_last1race_race_ability_diff", "強化度", 1, JvMlKeiba.Store.EntriesFeatureColor.AtLeastWarning, 5) } },
+                new() { Name = "近走", PastRuns = [1, 2, 3], LeftLine = true, Items = { TabColumnItem(CornerTabId, null, "slk67npp"), TabColumnItem(CornerTabId, null, "ej6ibjux"), FeatureItem("race_interval", "間隔", null) } },
+                new() { Items = { TabColumnItem(ChangeTabId, ChangeTabId, "b8b1fwom"), TabColumnItem(ChangeTabId, ChangeTabId, KishuTabId) } },
+                new() { Name = "馬", Items = { TabColumnItem(fixedSource, fixedSource, "myn5ubvp", ""), TabColumnItem(fixedSource, fixedSource, "ojn81ajj", "") } },
             ],
         };
         EntriesUserTabs.Add(def);
