@@ -325,7 +325,7 @@ public partial class FormEntries : Form, IPreparedChild, IUmaMarkEditor, IUmaMen
         if (groups == null) return new StatsBlockValue(null, null, "", false); // レース前
         string suffix = block switch { 0 => "", 1 => "shiba_", 2 => "dirt_", 3 => "same_place_same_track_", _ => "same_jouken_same_track_" };
         var i = AnalyticsGroups.Find(AnalyticsSelection.YearGroup(suffix, h.Race, h));
-        if (i < 0 || i >= 73) return new StatsBlockValue(null, null, "", false);
+        if (i < 0 || i >= AnalyticsGroups.ChokyoshiCount) return new StatsBlockValue(null, null, "", false);
         return StatsBlockValue.Of(groups[i], ChakuCount.Ratio);
     }
 

@@ -136,8 +136,8 @@ public sealed class ChokyoshiAnalyticsService
     {
         using var keepDerived = _derivedRepository.KeepOpen();
         ChokyoshiAnalyticsSaveResult result = new();
-        AnalyticsWindow chokyoshiWindow = new(WindowDays, 73);
-        AnalyticsWindow chokyoshiKishuWindow = new(WindowDays, 73);
+        AnalyticsWindow chokyoshiWindow = new(WindowDays, AnalyticsGroups.ChokyoshiCount);
+        AnalyticsWindow chokyoshiKishuWindow = new(WindowDays, AnalyticsGroups.ChokyoshiCount);
         AnalyticsWindow chokyoshiDerivedWindow = new(WindowDays, ChokyoshiDerivedGroups.Count);
 
         var current = FirstRaceDate(Date8.AddDays(startDate, -WindowDays));
@@ -219,7 +219,7 @@ public sealed class ChokyoshiAnalyticsService
                 AnalyticsSource source = new(track, race.RaceCode.Place.Code, race.Joken.JokenCode.Trim(), race.Joken.GradeCode.Trim(), "");
                 condition.Clear();
                 AnalyticsGroups.Match(in source, condition);
-                var addConditions = condition.Where(i => i < 73).ToArray();
+                var addConditions = condition.Where(i => i < AnalyticsGroups.ChokyoshiCount).ToArray();
                 byDay.Chokyoshi.Add(new AnalyticsEntry(uma.ChokyoshiCode, addConditions, chakujunId));
                 byDay.ChokyoshiKishu.Add(new AnalyticsEntry(KumiKey(uma.ChokyoshiCode, uma.KishuCode), addConditions, chakujunId));
                 if (uma.Chakujun.CountsInChakudosu)

@@ -5,7 +5,7 @@ public sealed class ChokyoshiAnalytics
 {
     public string RaceDate = "";
     public string ChokyoshiCode = "";
-    public JvMlKeiba.Domain.Analytics.ChakuCount[] Groups = new Analytics.ChakuCount[73];
+    public JvMlKeiba.Domain.Analytics.ChakuCount[] Groups = new Analytics.ChakuCount[Analytics.AnalyticsGroups.ChokyoshiCount];
 
     public Analytics.ChakuCount this[string group] => Groups[ChokyoshiGroupIndex(group)];
 
@@ -13,12 +13,12 @@ public sealed class ChokyoshiAnalytics
 
     /// <summary>調教師を引けるまとまり（persons + baba）。クエリのマッピング判定用。C#のみ。</summary>
     public static bool HasGroup(string group) =>
-        Analytics.AnalyticsGroups.Names.Take(73).Contains(group);
+        Analytics.AnalyticsGroups.Names.Take(Analytics.AnalyticsGroups.ChokyoshiCount).Contains(group);
 
     internal static int ChokyoshiGroupIndex(string group)
     {
         int i = Analytics.AnalyticsGroups.IndexOf(group);
-        return i < 73
+        return i < Analytics.AnalyticsGroups.ChokyoshiCount
             ? i
             : throw new ArgumentException($"調教師統計にまとまり {group} はありません");
     }

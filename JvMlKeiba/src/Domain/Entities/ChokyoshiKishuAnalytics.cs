@@ -14,7 +14,7 @@ public sealed class ChokyoshiKishuAnalytics
     public string KishuCode = "";
 
     /// <summary>長さ 73 のグループ別1着数集計。</summary>
-    public ChakuCount[] Groups = new ChakuCount[73];
+    public ChakuCount[] Groups = new ChakuCount[AnalyticsGroups.ChokyoshiCount];
 
     public ChakuCount this[string group] => Groups[ChokyoshiAnalytics.ChokyoshiGroupIndex(group)];
 

@@ -103,7 +103,7 @@ public static class KishuChokyoshiFeatureCalculator
 
         foreach (var p in YearPrefixes)
         {
-            Run(rows, features, FeatureName("chokyoshi", p), RankTrack(p, track), (h) => YearStats(h.ChokyoshiAnalytics?.Groups, AnalyticsSelection.YearGroup(p, race, h), 73));
+            Run(rows, features, FeatureName("chokyoshi", p), RankTrack(p, track), (h) => YearStats(h.ChokyoshiAnalytics?.Groups, AnalyticsSelection.YearGroup(p, race, h), AnalyticsGroups.ChokyoshiCount));
         }
 
         // 派生: コース文脈なしで順位付けする。
@@ -114,7 +114,7 @@ public static class KishuChokyoshiFeatureCalculator
 
         foreach (var p in YearPrefixes)
         {
-            Run(rows, features, FeatureName("chokyoshi_kishu", p), RankTrack(p, track), (h) => YearStats(h.ChokyoshiKishuAnalytics?.Groups, AnalyticsSelection.YearGroup(p, race, h), 73));
+            Run(rows, features, FeatureName("chokyoshi_kishu", p), RankTrack(p, track), (h) => YearStats(h.ChokyoshiKishuAnalytics?.Groups, AnalyticsSelection.YearGroup(p, race, h), AnalyticsGroups.ChokyoshiCount));
         }
     }
 
