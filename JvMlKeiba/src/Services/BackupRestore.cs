@@ -17,16 +17,16 @@ public static class BackupRestore
     public static BackupInfo Inspect(string zipPath)
     {
         using var zip = ZipFile.OpenRead(zipPath);
-        var README = zip.GetEntry("README.txt");
+        var readmeEntry = zip.GetEntry("README.txt");
         var files = Targets(zip).ToList();
-        if (README == null || files.Count == 0)
+        if (readmeEntry == null || files.Count == 0)
             throw new InvalidDataException("Jv ML Keiba のバックアップではありません");
 
         var settings = zip.GetEntry(SettingsFile);
         if (settings != null) CheckSettings(settings);
 
         string readme;
-        using (var reader = new StreamReader(README.Open(), Encoding.UTF8))
+        using (var reader = new StreamReader(readmeEntry.Open(), Encoding.UTF8))
             readme = reader.ReadToEnd();
 
         var folders = files.Select(FolderOf).Where(f => f != null)
