@@ -32,7 +32,7 @@ public sealed class CheckMarkRepository(string commentDir)
         if (!File.Exists(_path)) return [];
         try
         {
-            var rows = JsonSerializer.Deserialize<List<Row>>(File.ReadAllText(_path), Json) ?? [];
+            var rows = ReadRows();
             return rows
                 .Select(r => (Kind: r.Kind switch
                 {
@@ -57,10 +57,12 @@ public sealed class CheckMarkRepository(string commentDir)
         catch (Exception ex) when (ex is JsonException or IOException) { return []; }
     }
 
+    private List<Row> ReadRows() => JsonSerializer.Deserialize<List<Row>>(File.ReadAllText(_path), Json) ?? [];
+
     public void Save(IEnumerable<CheckMark> marks)
     {
         // 読めないファイルを空として読んだ一覧で上書きしない（ほかのチェックを消さない）
-        if (File.Exists(_path)) JsonSerializer.Deserialize<List<Row>>(File.ReadAllText(_path), Json);
+        if (File.Exists(_path)) ReadRows();
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         var rows = marks.Select(m => new Row
         {
