@@ -30,6 +30,9 @@ public sealed class JvLinkSampleTests : IDisposable
         foreach (var file in Directory.GetFiles(sample, "*.jvd", SearchOption.AllDirectories))
         {
             var dest = Path.Combine(_dir, "jvdata", file.Substring(sample.Length + 1));
+            // 特別登録（TOKU）は今日から 14 日前以降だけを取り込むので、見本の TK は昨日届いたことにする
+            if (Path.GetFileName(file).StartsWith("TK", StringComparison.Ordinal))
+                dest = Path.Combine(Path.GetDirectoryName(dest)!, "TK1W" + DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "170000.jvd");
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             File.Copy(file, dest);
         }
