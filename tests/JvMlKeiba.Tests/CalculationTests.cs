@@ -71,6 +71,8 @@ public sealed class CalculationTests : IDisposable
         Assert.All(denma.RaceUmaList, h => Assert.True(h.KishuKyakushitsuAnalytics!.Stats("").Total > 0, h.KishuCode));
         Assert.All(denma.RaceUmaList, h => Assert.NotNull(h.ChokyoshiAnalytics));
         Assert.Contains(denma.RaceUmaList, h => h.SireAnalytics != null && h.SireAnalytics.Groups[0].Total > 0);
+        // 父の全体の成績（sire_total）は芝・ダートを問わない全体のまとまりから
+        Assert.All(denma.RaceUmaList.Where(h => h.SireAnalytics != null), h => Assert.Equal(h.SireAnalytics!.Groups[0].Total, h.Features.Chaku("sire")?.Total));
         Assert.Contains(denma.RaceUmaList, h => h.GraphPagerank != null);
         // 騎手＋脚質の率は順位つきの値として入る（出馬表はそれを読む）
         Assert.All(denma.RaceUmaList, h => Assert.NotNull(h.Features.Ranked("kishu_kyakushitsu_nige_ratio").Value));

@@ -55,7 +55,7 @@ public static class HanshokuFeatureCalculator
         var jouken = race.Joken.AnalyticsKey;
         var cols = new[]
         {
-            trackCol,
+            "",
             "shiba", "dirt", "shougai",
             trackCol,
             "place_" + race.RaceCode.Place.Code + "_" + trackCol,
