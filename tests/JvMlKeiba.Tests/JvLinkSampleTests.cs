@@ -3,6 +3,7 @@ using JvMlKeiba.Jv;
 using JvMlKeiba.Store;
 using JVData_Struct;
 using JvMlKeiba.App;
+using JvMlKeiba.Domain;
 
 namespace JvMlKeiba.Tests;
 
@@ -32,7 +33,7 @@ public sealed class JvLinkSampleTests : IDisposable
             var dest = Path.Combine(_dir, "jvdata", file.Substring(sample.Length + 1));
             // 特別登録（TOKU）は今日から 14 日前以降だけを取り込むので、見本の TK は昨日届いたことにする
             if (Path.GetFileName(file).StartsWith("TK", StringComparison.Ordinal))
-                dest = Path.Combine(Path.GetDirectoryName(dest)!, "TK1W" + DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "170000.jvd");
+                dest = Path.Combine(Path.GetDirectoryName(dest)!, "TK1W" + Date8.ToDate8(DateTime.Today.AddDays(-1)) + "170000.jvd");
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             File.Copy(file, dest);
         }
